@@ -76,7 +76,7 @@ namespace Clarion.Framework
                     // WM from this CA is only considered as such when his timestamp is smaller than the WM from S in processing. If not, one of those
                     // ocurrences is impossible to happen according to the timestamp or because any of the situations described above is invalid
                     bool any_s_holding = (ca_input == null || ca_input.TimeStamp < e.TimeStamp) ?
-                                        ca_hold.Any(x => x.Value.TimeStamp <= e.TimeStamp && !x.Value.IsReasoningComplete || x.Value.TimeStamp <= e.Precedes) :
+                                        ca_hold.Any(x => x.Value.TimeStamp <= e.TimeStamp && !x.Value.IsReasoningComplete || x.Value.TimeStamp <= e.TimeStamp) :
                                         true;
                     
                     // When nothing in the perception queue holds this change, the handler releases

@@ -54,7 +54,7 @@ namespace Clarion.Framework
                 // in order and only the first match runs for each type.
                 if (typeof(ParameterChangeRequestedEventArgs).IsAssignableFrom(t))
                     this.ParameterChangeRequest += ((ISubscribes<ParameterChangeRequestedEventArgs>)sender).OnEventHandler;
-                else if (typeof(WorkingMemoryUpdateRequestedEventArgs).IsAssignableFrom(t))
+                else if (typeof(WorkingMemoryUpdatedEventArgs).IsAssignableFrom(t))
                 {
                     this.WorkingMemoryUpdate += ((ISubscribes<WorkingMemoryUpdatedEventArgs>)sender).OnEventHandler;      //RENAMED DURING 6.2.0. UPDATE
                     // Taken as a read lock because contWMUpubs is only read here. It keeps the
@@ -135,7 +135,7 @@ namespace Clarion.Framework
             {
                 if (typeof(ParameterChangeRequestedEventArgs).IsAssignableFrom(t))
                     this.ParameterChangeRequest -= ((ISubscribes<ParameterChangeRequestedEventArgs>)sender).OnEventHandler;
-                else if (typeof(WorkingMemoryUpdateRequestedEventArgs).IsAssignableFrom(t))
+                else if (typeof(WorkingMemoryUpdatedEventArgs).IsAssignableFrom(t))
                 {
                     // Removing a handler that was never attached is a no-op for C# delegates, so a
                     // repeated unsubscribe does not throw here.

@@ -65,7 +65,7 @@ namespace Clarion.Framework
                 // After waking, alive_ca has to be checked again.
                 _alocker.ExitReadLock();
                 caWaitHandle.WaitOne();//--WAIT--Until the choose action thread is signaled --WAIT--
-                Trace.WriteLineIf(World.LoggingSwitch.TraceVerbose, "The choose action thread (in the ACS of agent " + (a != null ? a.Name : aID.ToString()) + ") was signaled at time: " + ca_input.TimeStamp);
+                Trace.WriteLineIf(World.LoggingSwitch.TraceVerbose, "The choose action thread (in the ACS of agent " + (a != null ? a.Name : aID.ToString()) + ") was signaled at time: " + ca_input?.TimeStamp);
 
                 //Protect against shutting down
                 _alocker.EnterReadLock();

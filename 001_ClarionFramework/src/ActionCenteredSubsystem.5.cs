@@ -5,7 +5,6 @@ using System.Linq;
 using Clarion.Framework.Templates;
 using Clarion.Framework.Core;
 using Clarion.Framework.Core.Emotion;
-using Clarion.Utilities;
 
 namespace Clarion.Framework
 {

@@ -8,7 +8,6 @@ using Clarion.Framework;
 using Clarion.Framework.Core;
 using Clarion.Framework.Templates;
 using Clarion.Framework.Core.Emotion;
-using Clarion.Framework.Core.Exceptions;
 
 namespace Clarion.Framework
 {

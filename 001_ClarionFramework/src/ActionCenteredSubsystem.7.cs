@@ -4,8 +4,6 @@ using System.Linq;
 using Clarion.Framework.Templates;
 using System.Diagnostics;
 using Clarion.Framework.Core;
-using Clarion.Framework.Core.DataObjectBases;
-using Clarion.Framework.Core.Filters;
 using Clarion.Framework.Core.Emotion;
 
 namespace Clarion.Framework
@@ -547,7 +545,7 @@ namespace Clarion.Framework
             {
                 // The agent's last perception time stamps all deletions and promotions in this
                 // pass, because there is no learning record here.
-                DateTime timestamp = a.LastPerceptionAt;
+                long timestamp = a.LastPerceptionAt;
 
                 // ToList materializes the matches, so removing rules does not alter the sequence
                 // being enumerated.

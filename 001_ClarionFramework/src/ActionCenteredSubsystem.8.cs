@@ -4,9 +4,6 @@ using System.Linq;
 using Clarion.Framework.Templates;
 using Clarion.Framework.Core.Emotion;
 using Clarion.Framework.Core;
-using RefineableRuleType = System.Collections.Concurrent.ConcurrentSet<Clarion.Framework.RefineableActionRule>;
-using IRLRuleType = System.Collections.Concurrent.ConcurrentSet<Clarion.Framework.IRLRule>;
-using FRRuleType = System.Collections.Concurrent.ConcurrentSet<Clarion.Framework.FixedRule>;
 
 namespace Clarion.Framework
 {

@@ -4,10 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Serialization;
 using System.Threading;
 using Clarion.Framework.Core;
-using Clarion.Framework.Core.Cognitive;
-using Clarion.Framework.Core.Cognitive.Chunks;
-using Clarion.Framework.Core.Cognitive.Chunks.ChunkSpecifications;
-using Clarion.Framework.Core.Cognitive.Chunks.Dimensions;
 using Clarion.Framework.Core.Emotion;
 using Clarion.Framework.Templates;
 

@@ -850,7 +850,7 @@ namespace Clarion.Framework
                 daReadyHandle.Set();
                 _alocker.ExitReadLock();
                 daWaitHandle.WaitOne();
-                Trace.WriteLineIf(World.LoggingSwitch.TraceVerbose, "The deliver external action thread (in agent " + agentName + ") was signaled at time: " + da_input.TimeStamp + " and is handling the request");
+                Trace.WriteLineIf(World.LoggingSwitch.TraceVerbose, "The deliver external action thread (in agent " + agentName + ") was signaled at time: " + da_input?.TimeStamp + " and is handling the request");
                 _alocker.EnterReadLock();
                 if (alive_da)
                 {
@@ -959,7 +959,7 @@ namespace Clarion.Framework
                 Trace.WriteLineIf(World.LoggingSwitch.TraceVerbose, "The perceived thread (in agent " + agentName + ") is waiting for a perception to process");
                 _alocker.ExitReadLock();
                 pWaitHandle.WaitOne();
-                Trace.WriteLineIf(World.LoggingSwitch.TraceVerbose, "The perceived thread (in agent " + agentName + ") was signaled at time: " + p_current.TimeStamp + " and is handling the request");
+                Trace.WriteLineIf(World.LoggingSwitch.TraceVerbose, "The perceived thread (in agent " + agentName + ") was signaled at time: " + p_current?.TimeStamp + " and is handling the request");
                 _alocker.EnterReadLock();
                 if (alive_p)
                 {

@@ -1,9 +1,7 @@
 using System;
 using Clarion.Framework.Templates;
 using System.Runtime.Serialization;
-using Clarion.Framework.Core.Serialization;
 using Clarion.Framework.Core;
-using Clarion.Framework.Core.Serialization.Factory;
 
 namespace Clarion.Framework
 {

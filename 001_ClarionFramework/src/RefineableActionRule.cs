@@ -85,8 +85,8 @@ namespace Clarion.Framework
                 // Rules never share the parameters object they were given: a shallow copy is made
                 // either of the caller's parameters or of GlobalParameters, so later edits to the
                 // source object do not reach this rule.
-                if (pars == null) pars = new RefineableActionRuleParameters(GlobalParameters, deep: false);
-                else pars = new RefineableActionRuleParameters(pars, deep: false);
+                if (pars == null) pars = new RefineableActionRuleParameters(GlobalParameters, false);
+                else pars = new RefineableActionRuleParameters(pars, false);
 
                 var newRule = new RefineableActionRule(pars, ac, pm, gm, sm, dm, em);
 
