@@ -53,7 +53,7 @@ namespace Tests
                 Assert.Same(turn, Choose(agent, wall, food));
                 Assert.Same(eat, Choose(agent, food, wall));
                 Assert.Same(ExternalActionChunk.DO_NOTHING, Choose(agent, none, wall));
-                Assert.Equal(new HashSet<ICommitable> { turnRule, eatRule }, agent.GetInternals(Agent.InternalContainers.ACTION_RULES));
+                Assert.Equal(new HashSet<ICommitable> { turnRule, eatRule }, new HashSet<ICommitable>(agent.GetInternals(Agent.InternalContainers.ACTION_RULES)));
 
                 agent.Retract(eatRule, Agent.InternalContainers.ACTION_RULES);
                 Assert.DoesNotContain(eatRule, agent.GetInternals(Agent.InternalContainers.ACTION_RULES));
