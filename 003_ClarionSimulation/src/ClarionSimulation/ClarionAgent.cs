@@ -10,7 +10,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using WorldServerLibrary.Model;
-using WorldServerLibrary.Util;
 using System.Timers;
 
 namespace ClarionSimulation {
@@ -255,9 +254,9 @@ namespace ClarionSimulation {
 
             // Level selection is fixed. With a fixed-rule measure of 1 and every other level at 0,
             // fixed rules decide whenever their support allows it.
-            CurrentAgent.ACS.Parameters.LEVEL_SELECTION_METHOD = ActionCenteredSubsystem.LevelSelectionMethods.Fixed;
+            CurrentAgent.ACS.Parameters.LEVEL_SELECTION_METHOD = ActionCenteredSubsystem.LevelSelectionMethods.STOCHASTIC;
             CurrentAgent.ACS.Parameters.LEVEL_SELECTION_OPTION
-                = ActionCenteredSubsystem.LevelSelectionOptions.Probabalistic;
+                = ActionCenteredSubsystem.LevelSelectionOptions.FIXED;
 
             CurrentAgent.ACS.Parameters.FIXED_FR_LEVEL_SELECTION_MEASURE = 1;
             CurrentAgent.ACS.Parameters.FIXED_IRL_LEVEL_SELECTION_MEASURE = 0;
@@ -272,8 +271,8 @@ namespace ClarionSimulation {
 
             GoalStructureUpdateActionChunk eatFoodGoalActionChunk = Clarion.World.NewGoalStructureUpdateActionChunk();
             GoalStructureUpdateActionChunk fulfillLeafletGoalActionChunk = Clarion.World.NewGoalStructureUpdateActionChunk();
-            eatFoodGoalActionChunk.Add(GoalStructure.RecognizedActions.PUSH, eatFood);
-            fulfillLeafletGoalActionChunk.Add(GoalStructure.RecognizedActions.PUSH, fulfillLeaflet);
+            eatFoodGoalActionChunk.Add(GoalStructure.RecognizedActions.SET, eatFood);
+            fulfillLeafletGoalActionChunk.Add(GoalStructure.RecognizedActions.SET, fulfillLeaflet);
 
 
             DeficitChangeProcessor deficitChangeDelegate = new DeficitChangeProcessor(EatFoodAndFulFillLeafletDrives_DeficitChange);
@@ -358,7 +357,7 @@ namespace ClarionSimulation {
                 go_deliverySpot.Add(Clarion.World.NewDimensionValuePair("type", ClarionAgentActionType.GO_POSITION.ToString()));
                 // go_deliverySpot is added to the movement network only on the first cycle.
                 // Because deliverySpot stays non-null after that, it is never added twice.
-                CurrentAgent.Retract(movementNet, Agent.InternalContainers.WM);
+                CurrentAgent.Retract(movementNet, Agent.InternalContainers.IMPLICIT_DECISION_NETWORKS);
                 movementNet.Output.Add(go_deliverySpot, 0);
                 CurrentAgent.Commit(movementNet);
                 Console.WriteLine(">>>> Added delivery spot ({0}, {1}) into the agent", deliverySpot.X1, deliverySpot.Y1);
@@ -460,7 +459,7 @@ namespace ClarionSimulation {
                     // A network has to be retracted from working memory before its input or output
                     // set changes, then committed again. That is why every change to talkingNet
                     // and movementNet is wrapped this way.
-                    CurrentAgent.Retract(talkingNet, Agent.InternalContainers.WM);
+                    CurrentAgent.Retract(talkingNet, Agent.InternalContainers.IMPLICIT_DECISION_NETWORKS);
                     talkingNet.Input.Add(dimension, 0);
                     CurrentAgent.Commit(talkingNet);
                 }
@@ -492,12 +491,12 @@ namespace ClarionSimulation {
             // stays inside an 800 by 600 area.
             sensoryInformation.Add(pos_x, currentCreature.X1 / 800);
             sensoryInformation.Add(pos_y, currentCreature.Y1 / 600);
-            sensoryInformation.Add(missing_red, jewelsActivation[(int)jewelColors.RED] );
-            sensoryInformation.Add(missing_green, jewelsActivation[(int)jewelColors.GREEN]  );
-            sensoryInformation.Add(missing_blue, jewelsActivation[(int)jewelColors.BLUE]  );
-            sensoryInformation.Add(missing_yellow, jewelsActivation[(int)jewelColors.YELLOW]  );
-            sensoryInformation.Add(missing_magenta, jewelsActivation[(int)jewelColors.MAGENTA]  );
-            sensoryInformation.Add(missing_white, jewelsActivation[(int)jewelColors.WHITE]  );
+            sensoryInformation.Add(missing_red, jewelsActivation[(int)jewelColors.red] );
+            sensoryInformation.Add(missing_green, jewelsActivation[(int)jewelColors.green]  );
+            sensoryInformation.Add(missing_blue, jewelsActivation[(int)jewelColors.blue]  );
+            sensoryInformation.Add(missing_yellow, jewelsActivation[(int)jewelColors.yellow]  );
+            sensoryInformation.Add(missing_magenta, jewelsActivation[(int)jewelColors.magenta]  );
+            sensoryInformation.Add(missing_white, jewelsActivation[(int)jewelColors.white]  );
 
             // The half-saturation meta value acts as an on/off switch for the food drive. With 300
             // as the minimum and fuel at 200, 300/200 = 1.5 gives 1. With fuel at 600, 0.5 gives
@@ -525,7 +524,7 @@ namespace ClarionSimulation {
                 bool completed = true;
                 foreach(LeafletItem jewelColor in leaflet.items) {
                     // The need for each color is summed over every visible leaflet, so two
-                    // leaflets asking for 1 red each give jewelsNeeded[RED] = 2. A color string
+                    // leaflets asking for 1 red each give jewelsNeeded[red] = 2. A color string
                     // that is not a jewelColors name makes Enum.Parse throw and stops the
                     // cognitive cycle.
                     jewelsNeeded[(int)System.Enum.Parse(typeof(jewelColors), jewelColor.color, true)] += jewelColor.desiredQuantity;
@@ -545,7 +544,7 @@ namespace ClarionSimulation {
             }
 
             for(int i = 0; i < jewelsActivation.Length; i++) {
-                // This matches collected jewels by the enum name of index i, such as "RED". A
+                // This matches collected jewels by the enum name of index i, such as "red". A
                 // jewel color string that differs only in case from that name will not be counted
                 // here, although Enum.Parse below ignores case.
                 int currentNumberOfCollectedJewels = collectedJewels.FindAll(item => item.Material.Color == System.Enum.GetName(typeof(jewelColors), i) ).Count;
@@ -594,7 +593,7 @@ namespace ClarionSimulation {
             SupportCalculator eatFoodSC = new SupportCalculator(FixedRuleDelegateToCollectOrEat);
             FixedRule eatFoodRule = AgentInitializer.InitializeActionRule<FixedRule>(CurrentAgent, FixedRule.Factory, eat_whichFood, eatFoodSC);
             CurrentAgent.Commit(eatFoodRule);
-            CurrentAgent.Retract(movementNet, Agent.InternalContainers.WM);
+            CurrentAgent.Retract(movementNet, Agent.InternalContainers.IMPLICIT_DECISION_NETWORKS);
             movementNet.Output.Add(go_whichFood, 0);
             CurrentAgent.Commit(movementNet);
             Console.WriteLine(">>>> Added food {0} into the agent", whichFood.Name);
@@ -625,7 +624,7 @@ namespace ClarionSimulation {
             SupportCalculator collectJewelSC = new SupportCalculator(FixedRuleDelegateToCollectOrEat);
             FixedRule collectRule = AgentInitializer.InitializeActionRule<FixedRule>(CurrentAgent, FixedRule.Factory, collect_whichJewel, collectJewelSC);
             CurrentAgent.Commit(collectRule);
-            CurrentAgent.Retract(movementNet, Agent.InternalContainers.WM);
+            CurrentAgent.Retract(movementNet, Agent.InternalContainers.IMPLICIT_DECISION_NETWORKS);
             movementNet.Output.Add(go_whichJewel, 0);
             CurrentAgent.Commit(movementNet);
             Console.WriteLine(">>>> Added jewel {0} into the agent", whichJewel.Name);
@@ -639,7 +638,7 @@ namespace ClarionSimulation {
             string actionPrefix;
             bool isjewel = false;
 
-            IEnumerable<ICommitable> commited = CurrentAgent.GetInternals(Agent.InternalContainers.CS);
+            IEnumerable<ICommitable> commited = CurrentAgent.GetInternals(Agent.InternalContainers.ACTION_RULES);
             
             if(whichThing.IndexOf("Jewel") >= 0) {
                 actionPrefix = "collect_";
@@ -654,14 +653,14 @@ namespace ClarionSimulation {
                 // the name. The label scheme here must match the one used in CreateRulesForFood
                 // and CreateRulesForJewel.
                 if(commit is FixedRule && ((FixedRule)commit).OutputChunk.LabelAsIComparable.ToString() == actionPrefix + whichThing) {
-                    CurrentAgent.Retract(commit, Agent.InternalContainers.CS);
+                    CurrentAgent.Retract(commit, Agent.InternalContainers.ACTION_RULES);
                     CurrentAgent.Remove(commit);
                 }
             }
 
             // The go_ chunk has to leave the movement network before its dimensions and the chunk
             // itself are removed from the world.
-            CurrentAgent.Retract(movementNet, Agent.InternalContainers.WM);
+            CurrentAgent.Retract(movementNet, Agent.InternalContainers.IMPLICIT_DECISION_NETWORKS);
             // Despite its name, this variable holds the go_ chunk, and goChunk further down holds
             // the collect_ or eat_ chunk.
             ExternalActionChunk eatChunk = (ExternalActionChunk)Clarion.World.GetActionChunk("go_"+whichThing);
