@@ -35,17 +35,23 @@ namespace Clarion.Framework
         /// </summary>
         public Tuple<Guid, long, double> CG
         {
-            get { return goals.Count > 0 ? goals.Last() : new Tuple<Guid, long, double>(DimensionValuePair.NULL_DV_PAIR.WorldID, -1, 0); }
+            get { lock (goals) return goals.Count > 0 ? goals.Last() : new Tuple<Guid, long, double>(DimensionValuePair.NULL_DV_PAIR.WorldID, -1, 0); }
         }
 
+        /// <summary>
+        /// The current goal, which can be read while the goal structure is being updated.
+        /// </summary>
         public GoalChunkTuple CurrentGoal
         {
             get
             {
-                if (goals.Count == 0)
-                    return new GoalChunkTuple();
-                Tuple<Guid, long, double> g = goals.Last();
-                return new GoalChunkTuple(World.GetWorldObject(g.Item1) as GoalChunk, g.Item3, g.Item2);
+                lock (goals)
+                {
+                    if (goals.Count == 0)
+                        return new GoalChunkTuple();
+                    Tuple<Guid, long, double> g = goals.Last();
+                    return new GoalChunkTuple(World.GetWorldObject(g.Item1) as GoalChunk, g.Item3, g.Item2);
+                }
             }
         }
 
@@ -53,18 +59,24 @@ namespace Clarion.Framework
 
         internal void Update(RecognizedActions action, Guid goal, double activation, long timeStamp)
         {
-            if (action == RecognizedActions.RESET_ALL || action == RecognizedActions.SET_RESET ||
-                (action == RecognizedActions.SET && pars.CURRENT_GOAL_ACTIVATION_OPTION == MotivationalSubsystem.CurrentGoalActivationOptions.OnlyChoseOne))
-                goals.Clear();
-            else
-                goals.RemoveAll(g => g.Item1 == goal);
-            if (action == RecognizedActions.SET || action == RecognizedActions.SET_RESET)
-                goals.Add(new Tuple<Guid, long, double>(goal, timeStamp, activation));
+            lock (goals)
+            {
+                if (action == RecognizedActions.RESET_ALL || action == RecognizedActions.SET_RESET ||
+                    (action == RecognizedActions.SET && pars.CURRENT_GOAL_ACTIVATION_OPTION == MotivationalSubsystem.CurrentGoalActivationOptions.OnlyChoseOne))
+                    goals.Clear();
+                else
+                    goals.RemoveAll(g => g.Item1 == goal);
+                if (action == RecognizedActions.SET || action == RecognizedActions.SET_RESET)
+                    goals.Add(new Tuple<Guid, long, double>(goal, timeStamp, activation));
+            }
         }
 
         public IEnumerator<ChunkTuple> GetEnumerator()
         {
-            return goals.ToList().Select(g => new ChunkTuple(World.GetWorldObject(g.Item1) as Chunk, g.Item3, g.Item2)).GetEnumerator();
+            List<Tuple<Guid, long, double>> gs;
+            lock (goals)
+                gs = goals.ToList();
+            return gs.Select(g => new ChunkTuple(World.GetWorldObject(g.Item1) as Chunk, g.Item3, g.Item2)).GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()

@@ -61,6 +61,7 @@ namespace Clarion.Framework
         [DataMember(Name = "Drives")]
         private readonly List<Drive> drives = new List<Drive>();
         private ReaderWriterLockSlim _gslocker = new ReaderWriterLockSlim();
+        private readonly object perceptionLock = new object();
         private bool alive = true;
 
         private event EventHandler<GoalStructureUpdatedEventArgs> GoalStructureUpdate;
@@ -116,32 +117,50 @@ namespace Clarion.Framework
         }
 
         /// <summary>
-        /// Updates each drive's deficit and strength from the perception.
+        /// Updates each drive's deficit and strength from the perception; then each goal
+        /// selection module of the agent chooses from the drive strengths, and its goal update is
+        /// applied, at the agent's MAX_ACTIVATION. One perception is handled at a time.
         /// </summary>
         private void MotivationalSubsystem_OnSensoryInformationPerceived(object sender, SensoryInformationPerceivedEventArgs e)
         {
-            if (!alive)
-                return;
-            foreach (Drive d in Drives)
-                d.Update(e.SensoryInformation);
-            Trace.WriteLineIf(World.LoggingSwitch.TraceVerbose, "The MS (in agent " + Agent.TryGetName(aID) + ") updated its drives for time: " + e.TimeStamp);
+            Agent a = World.GetAgent(aID);
+            lock (perceptionLock)
+            {
+                if (!alive || a == null)
+                    return;
+                ActivationCollection strengths = new ActivationCollection();
+                foreach (Drive d in Drives)
+                    strengths.Add(d.GetDriveStrength(), d.Update(e.SensoryInformation));
+                Trace.WriteLineIf(World.LoggingSwitch.TraceVerbose, "The MS (in agent " + Agent.TryGetName(aID) + ") updated its drives for time: " + e.TimeStamp);
+                foreach (GoalSelectionModule m in a.MCS.Modules.OfType<GoalSelectionModule>())
+                {
+                    GoalStructureUpdateActionChunk u = m.ChooseGoalUpdate(strengths);
+                    if (u != null)
+                        UpdateGoalStructure(e.TimeStamp, u.Where(dv => dv.Dimension is GoalStructure.RecognizedActions).Select(dv =>
+                            new Tuple<GoalStructure.RecognizedActions, Guid, double>((GoalStructure.RecognizedActions)dv.Dimension, (Guid)dv.Value.AsIComparable, a.Parameters.MAX_ACTIVATION)));
+                }
+            }
+        }
+
+        private void MotivationalSubsystem_OnGoalStructureUpdateRequested(object sender, GoalStructureUpdateRequestedEventArgs e)
+        {
+            if (alive)
+                UpdateGoalStructure(e.TimeStamp, e.Actions);
         }
 
         /// <summary>
-        /// Applies the requested goal updates in order and publishes the updated goal structure.
+        /// Applies the goal updates in order and publishes the updated goal structure.
         /// </summary>
-        private void MotivationalSubsystem_OnGoalStructureUpdateRequested(object sender, GoalStructureUpdateRequestedEventArgs e)
+        private void UpdateGoalStructure(long timeStamp, IEnumerable<Tuple<GoalStructure.RecognizedActions, Guid, double>> actions)
         {
-            if (!alive)
-                return;
             _gslocker.EnterWriteLock();
-            foreach (Tuple<GoalStructure.RecognizedActions, Guid, double> a in e.Actions)
-                gs.Update(a.Item1, a.Item2, a.Item3, e.TimeStamp);
+            foreach (Tuple<GoalStructure.RecognizedActions, Guid, double> a in actions)
+                gs.Update(a.Item1, a.Item2, a.Item3, timeStamp);
             _gslocker.ExitWriteLock();
-            Trace.WriteLineIf(World.LoggingSwitch.TraceVerbose, "The MS (in agent " + Agent.TryGetName(aID) + ") updated its goal structure at time: " + e.TimeStamp);
+            Trace.WriteLineIf(World.LoggingSwitch.TraceVerbose, "The MS (in agent " + Agent.TryGetName(aID) + ") updated its goal structure at time: " + timeStamp);
             EventHandler<GoalStructureUpdatedEventArgs> temp = GoalStructureUpdate;
             if (temp != null)
-                temp(this, new GoalStructureUpdatedEventArgs(e.TimeStamp));
+                temp(this, new GoalStructureUpdatedEventArgs(timeStamp));
         }
 
         private void MotivationalSubsystem_OnSubscribeRequested(object sender, SubscribeRequestedEventArgs e)

@@ -94,8 +94,16 @@ namespace Clarion.Framework.Templates
         /// </summary>
         public double GetStimulus(ActivationCollection si)
         {
-            IWorldObject m = World.NewDimensionValuePair(GetType(), MetaInfoReservations.HalfSaturation);
+            IWorldObject m = GetStimulusPair();
             return si.Contains(m.WorldID) ? si[m] : 1;
+        }
+
+        /// <summary>
+        /// The pair that holds this drive type's HalfSaturation meta information in an input.
+        /// </summary>
+        internal IWorldObject GetStimulusPair()
+        {
+            return World.NewDimensionValuePair(GetType(), MetaInfoReservations.HalfSaturation);
         }
 
         /// <summary>
@@ -109,8 +117,8 @@ namespace Clarion.Framework.Templates
 
         /// <summary>
         /// Changes the deficit (by the deficit change processor, or by DEFICIT_CHANGE_RATE) and
-        /// computes the strength: by the component, as its output for the drive's strength pair,
-        /// or as BASELINE + DRIVE_GAIN * deficit * stimulus.
+        /// computes the strength: by the component, as its output for the drive's strength pair
+        /// from the input with the stimulus in it, or as BASELINE + DRIVE_GAIN * deficit * stimulus.
         /// </summary>
         internal double Update(SensoryInformation si)
         {
@@ -119,7 +127,10 @@ namespace Clarion.Framework.Templates
                 deficit = (deficitChange != null) ? deficitChange(si, this) : deficit * Parameters.DEFICIT_CHANGE_RATE;
                 if (component != null)
                 {
-                    component.Input = si;
+                    ActivationCollection input = new ActivationCollection();
+                    input.AddRange(si);
+                    input[GetStimulusPair()] = GetStimulus(si);
+                    component.Input = input;
                     component.PropagateActivation();
                     strength = component.Output[GetDriveStrength()];
                 }
