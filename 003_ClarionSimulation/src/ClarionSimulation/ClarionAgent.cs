@@ -1,7 +1,6 @@
 using Clarion;
 using Clarion.Framework;
 using Clarion.Framework.Core;
-using Clarion.Framework.Extensions;
 using Clarion.Framework.Templates;
 using System;
 using System.Collections.Generic;

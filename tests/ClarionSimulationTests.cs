@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using ClarionSimulation;
+using WorldServerLibrary.Model;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// 003's agent through its own two events: the test hands it the things it sees and records
+    /// the actions it chooses.
+    /// </summary>
+    public class ClarionSimulationTests
+    {
+        private class Run
+        {
+            public readonly List<Tuple<ClarionAgentActionType, Thing, string>> Actions = new List<Tuple<ClarionAgentActionType, Thing, string>>();
+            public Func<int, IList<Thing>> View;
+            public Func<string> Heard = () => "Nobody spoke.";
+
+            /// <summary>
+            /// Runs the agent until it has taken the given number of actions (or a minute has
+            /// passed) and returns them.
+            /// </summary>
+            public List<Tuple<ClarionAgentActionType, Thing, string>> Until(Func<List<Tuple<ClarionAgentActionType, Thing, string>>, bool> done)
+            {
+                ClarionAgent agent = new ClarionAgent();
+                int cycle = 0;
+                agent.OnNewVisualSensorialInformation += () => View(cycle++);
+                agent.OnNewExternalActionSelected += (action, thing, message) =>
+                {
+                    lock (Actions)
+                        Actions.Add(Tuple.Create(action, thing, message));
+                    return action == ClarionAgentActionType.LISTEN ? Heard() : "";
+                };
+                agent.Run();
+                Stopwatch watch = Stopwatch.StartNew();
+                while (!Done(done) && watch.Elapsed < TimeSpan.FromMinutes(1))
+                    Thread.Sleep(20);
+                agent.Abort(true);
+                lock (Actions)
+                    return Actions.ToList();
+            }
+
+            private bool Done(Func<List<Tuple<ClarionAgentActionType, Thing, string>>, bool> done)
+            {
+                lock (Actions)
+                    return done(Actions);
+            }
+        }
+
+        private static Creature Self(double x, double y)
+        {
+            return new Creature { Name = "Self", CategoryId = 0, X1 = x, Y1 = y, Fuel = 1000 };
+        }
+
+        private static Thing Spot()
+        {
+            return new Thing { Name = "Spot", CategoryId = 4, X1 = 30, Y1 = 30 };
+        }
+
+        private static Thing Jewel(string name, double x, double y, double distance)
+        {
+            return new Thing { Name = name, CategoryId = 3, X1 = x, Y1 = y, DistanceToCreature = distance, Material = new Material { Color = "red" } };
+        }
+
+        [Fact]
+        public void AWallAheadIsContouredAndThingsWithinReachAreEatenOrCollected()
+        {
+            Thing wall = new Thing { Name = "Wall", CategoryId = 1, X1 = 410, Y1 = 300, DistanceToCreature = 10 };
+            var contour = new Run { View = c => new List<Thing> { Self(400, 300), Spot(), wall } }.Until(a => a.Count > 0);
+            Assert.Equal(ClarionAgentActionType.CONTOUR_OBSTACLE, contour[0].Item1);
+            Assert.Same(wall, contour[0].Item2);
+
+            Thing food = new Thing { Name = "FoodTest", CategoryId = 21, X1 = 410, Y1 = 300, DistanceToCreature = 10 };
+            var eat = new Run { View = c => c == 0 ? new List<Thing> { Self(400, 300), Spot(), food } : new List<Thing> { Self(400, 300), Spot() } }.Until(a => a.Count > 2);
+            Assert.Equal(ClarionAgentActionType.EAT_FOOD, eat[0].Item1);
+            Assert.Same(food, eat[0].Item2);
+            Assert.DoesNotContain(eat.Skip(1), a => a.Item1 == ClarionAgentActionType.EAT_FOOD || a.Item2 == food);
+
+            Thing jewel = Jewel("JewelCollectTest", 410, 300, 10);
+            var collect = new Run { View = c => new List<Thing> { Self(400, 300), Spot(), jewel } }.Until(a => a.Count > 0);
+            Assert.Equal(ClarionAgentActionType.COLLECT_JEWEL, collect[0].Item1);
+            Assert.Same(jewel, collect[0].Item2);
+        }
+
+        [Fact]
+        public void ACompletedLeafletIsDeliveredAtTheSpotWithTheJewelsItTakes()
+        {
+            Leaflet leaflet = new Leaflet { ID = 7, CategoryId = 5555, items = new List<LeafletItem> { new LeafletItem { color = "red", desiredQuantity = 1 } } };
+            Thing jewel = Jewel("JewelDeliverTest", 40, 35, 5);
+            var actions = new Run
+            {
+                View = c => c == 0 ? new List<Thing> { Self(35, 35), Spot(), leaflet, jewel } : new List<Thing> { Self(35, 35), Spot(), leaflet }
+            }.Until(a => a.Count > 2);
+            Assert.Equal(ClarionAgentActionType.COLLECT_JEWEL, actions[0].Item1);
+            Assert.Equal(ClarionAgentActionType.DELIVER_LEAFLET, actions[1].Item1);
+            Assert.Same(leaflet, actions[1].Item2);
+            // The red jewel left the collected pool with the delivery, so the leaflet is not
+            // complete any more.
+            Assert.NotEqual(ClarionAgentActionType.DELIVER_LEAFLET, actions[2].Item1);
+        }
+
+        [Fact]
+        public void ACreatureNearbyTurnsItToTheExchangeWhichMovesOnWhenItHearsTheWordOfItsStep()
+        {
+            Creature other = new Creature { Name = "Other", CategoryId = 0, X1 = 430, Y1 = 300, DistanceToCreature = 30 };
+            string[] words = { "hello", "carring", "bye" };
+            int step = 0;
+            Run run = new Run { View = c => new List<Thing> { Self(400, 300), Spot(), other } };
+            // The other creature answers each listen with the word of the step the agent is on,
+            // once the agent has said it.
+            run.Heard = () =>
+            {
+                List<string> said = run.Actions.Where(a => a.Item1 == ClarionAgentActionType.TALK).Select(a => a.Item3).ToList();
+                if (said.Count > 0 && said.Last() == words[step])
+                    return "Ok. Other says: " + words[step++];
+                return "Nobody spoke.";
+            };
+            var actions = run.Until(a => a.Count(t => t.Item1 == ClarionAgentActionType.TALK) >= 2 || a.Count > 60);
+
+            Assert.All(actions, a => Assert.Contains(a.Item1, new[] { ClarionAgentActionType.TALK, ClarionAgentActionType.LISTEN }));
+            List<string> talks = actions.Where(a => a.Item1 == ClarionAgentActionType.TALK).Select(a => a.Item3).ToList();
+            Assert.Equal(new[] { "hello", "carring" }, talks.Take(2));
+        }
+    }
+}
