@@ -53,11 +53,11 @@ namespace Clarion.Framework
             
 
             // The read lock is held for the whole pass over idns. Every path through the loop must
-            // reach the matching ExitReadLock below.
+            // reach the matching ExitReadLock below. A network still being committed is passed over.
             _idnlocker.EnterReadLock();
             foreach (ImplicitComponent idn in idns)
             {
-                if (idn.IsEligible(ca_input))
+                if (idn.IsReadOnly && idn.IsEligible(ca_input))
                 {
                     idn.LastEligibleTimeStamp = ca_input.TimeStamp;
                     idn.Input = ca_input;

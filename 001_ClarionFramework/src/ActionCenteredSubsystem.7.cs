@@ -47,9 +47,10 @@ namespace Clarion.Framework
 
             // ComponentsUsed may mix bottom-level networks and top-level rules. Each kind records
             // what it contributed to outputs_retrieved, which the COMBINED level selection needs.
+            // A network retracted since the choice, or not yet committed again, learns nothing.
             foreach (ClarionComponent c in lem_tuple.ComponentsUsed)
             {
-                if (c is ImplicitComponent)
+                if (c is ImplicitComponent && idns.Contains(c as ImplicitComponent) && c.IsReadOnly)
                 {
                     // This only records that a network took part. It holds even when the network
                     // is not reinforcement-trainable and therefore learns nothing.
@@ -429,10 +430,10 @@ namespace Clarion.Framework
                 // runs only when bottom-level learning is also enabled.
                 if (Parameters.PERFORM_TOP_DOWN_LEARNING && Parameters.PERFORM_BL_LEARNING)
                 {
-                    // Match-all networks are skipped, and a network is trained only if it was
-                    // eligible for the stored input. Every network here is treated as
-                    // reinforcement-trainable.
-                    foreach (ImplicitComponent idn in this.idns.Where<ImplicitComponent>(idn => idn.IsMatchAll != true))
+                    // Match-all networks and networks still being committed are skipped, and a
+                    // network is trained only if it was eligible for the stored input. Every
+                    // network here is treated as reinforcement-trainable.
+                    foreach (ImplicitComponent idn in this.idns.Where<ImplicitComponent>(idn => idn.IsMatchAll != true && idn.IsReadOnly))
                     {
                         if (idn.IsEligible(lem_tuple.RelatedSI))
                         {

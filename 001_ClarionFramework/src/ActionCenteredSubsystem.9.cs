@@ -680,14 +680,12 @@ namespace Clarion.Framework
             else if (r is IRLRule)
                 irls.Add((IRLRule)r);
             else if (r is RefineableActionRule)
-            {
                 rers.Add((RefineableActionRule)r);
-                if (!mas.ContainsKey(r.ActionChunkID))
-                {
-                    RefineableActionRule ma = (RefineableActionRule)extractFactory.Generate(r.Action);
-                    ma.IsMatchAll = true;
-                    mas.Add(r.ActionChunkID, ma);
-                }
+            if (!(r is FixedRule) && !mas.ContainsKey(r.ActionChunkID))
+            {
+                RefineableActionRule ma = (RefineableActionRule)extractFactory.Generate(r.Action);
+                ma.IsMatchAll = true;
+                mas.Add(r.ActionChunkID, ma);
             }
             _rlocker.ExitWriteLock();
         }

@@ -391,12 +391,14 @@ namespace Clarion.Framework.Core
         public bool Remove(T rule)
         {
             // This is a read lock, like Add, so it only keeps removals out while Clear is running.
+            // A rule the collection does not hold (e.g. a child another parent already promoted)
+            // is left alone.
             _flocker.EnterReadLock();
 
             bool retVal = false;
             if (!finalized)
             {
-                retVal = DoRemove(rule);
+                retVal = Contains(rule) && DoRemove(rule);
                 if (retVal)
                     rcount--;
             }

@@ -2,6 +2,7 @@ namespace Clarion.Framework.Templates
 {
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Runtime.Serialization;
     using Clarion.Framework.Core;
 
@@ -81,9 +82,11 @@ namespace Clarion.Framework.Templates
             CommitLock.EnterWriteLock();          
             
             // Weights and thresholds are only generated when asked; otherwise previously loaded or
-            // learned tables are kept, and they must already exist before activation.
+            // learned tables are kept, fitted to the nodes added or removed since.
             if (InitializeOnCommit)
                 InitializeWeights();
+            else
+                FitWeights();
 
             // The base commit is called after the weights are built, because initialization still
             // needs to change the hidden layer before the component becomes read-only.
@@ -183,6 +186,32 @@ namespace Clarion.Framework.Templates
                 {
                     h2oW[i][outId] = RandomWeights();
                 }
+            }
+        }
+
+        /// <summary>
+        /// Fits the weight and threshold tables to the nodes the layers hold now: the weights of
+        /// the nodes that stay are kept, new nodes get random ones as on initialization, and those
+        /// of removed nodes are dropped. The hidden layer keeps its size.
+        /// </summary>
+        void FitWeights()
+        {
+            foreach (Guid inId in i2hW.Keys.Where(id => !Input.Contains(id)).ToList())
+                i2hW.Remove(inId);
+            foreach (Guid inId in Input.UnboxedCollection.Keys.Where(id => !i2hW.ContainsKey(id)))
+                i2hW[inId] = hidden.Select(h => RandomWeights()).ToList();
+
+            foreach (Guid outId in oT.Keys.Where(id => !Output.Contains(id)).ToList())
+            {
+                oT.Remove(outId);
+                foreach (Dictionary<Guid, double> w in h2oW)
+                    w.Remove(outId);
+            }
+            foreach (Guid outId in Output.UnboxedCollection.Keys.Where(id => !oT.ContainsKey(id)))
+            {
+                oT[outId] = RandomThresholds();
+                foreach (Dictionary<Guid, double> w in h2oW)
+                    w[outId] = RandomWeights();
             }
         }
 
