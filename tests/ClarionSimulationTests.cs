@@ -13,6 +13,7 @@ namespace Tests
     /// 003's agent through its own two events: the test hands it the things it sees and records
     /// the actions it chooses.
     /// </summary>
+    [Collection("Global rule parameters")]
     public class ClarionSimulationTests
     {
         private class Run

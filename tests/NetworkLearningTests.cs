@@ -13,6 +13,7 @@ namespace Tests
     /// The bottom level of the ACS: networks made, filled and committed as the simulation's agent
     /// does it, chosen from, trained by feedback, and the rules extracted from them.
     /// </summary>
+    [Collection("Global rule parameters")]
     public class NetworkLearningTests : IDisposable
     {
         private readonly Agent agent = World.NewAgent("learner");
@@ -119,6 +120,11 @@ namespace Tests
         [InlineData(true)]
         public void ARuleExtractedFromASuccessfulChoiceIsSpecialisedOrDeletedByFeedbackAgainstIt(bool dimToo)
         {
+            // The simulation's agent changes these global parameters; this refinement needs their
+            // defaults.
+            RefineableActionRule.GlobalParameters.INFORMATION_GAIN_OPTION = Rule.IGOptions.PERFECT;
+            RefineableActionRule.GlobalParameters.GENERALIZATION_THRESHOLD_1 = 4;
+            RefineableActionRule.GlobalParameters.SPECIALIZATION_THRESHOLD_1 = 1;
             ExternalActionChunk go = World.NewExternalActionChunk("go");
             NewNetwork(null, go);
             agent.ACS.Parameters.PERFORM_RULE_EXTRACTION = true;
