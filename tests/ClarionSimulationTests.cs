@@ -23,14 +23,24 @@ namespace Tests
             public Func<string> Heard = () => "Nobody spoke.";
 
             /// <summary>
-            /// Runs the agent until it has taken the given number of actions (or a minute has
-            /// passed) and returns them.
+            /// Runs the agent until the actions taken satisfy the condition (or a minute has
+            /// passed), lets it end its cycle and returns the actions.
             /// </summary>
             public List<Tuple<ClarionAgentActionType, Thing, string>> Until(Func<List<Tuple<ClarionAgentActionType, Thing, string>>, bool> done)
             {
                 ClarionAgent agent = new ClarionAgent();
+                Thread runner = null;
+                Stopwatch watch = Stopwatch.StartNew();
                 int cycle = 0;
-                agent.OnNewVisualSensorialInformation += () => View(cycle++);
+                agent.OnNewVisualSensorialInformation += () =>
+                {
+                    runner = Thread.CurrentThread;
+                    // The cycle that finds the condition met is the last one, so that the agent
+                    // is never aborted in the middle of a cycle.
+                    if (Done(done) || watch.Elapsed > TimeSpan.FromMinutes(1))
+                        agent.MaxNumberOfCognitiveCycles = cycle + 1;
+                    return View(cycle++);
+                };
                 agent.OnNewExternalActionSelected += (action, thing, message) =>
                 {
                     lock (Actions)
@@ -38,8 +48,7 @@ namespace Tests
                     return action == ClarionAgentActionType.LISTEN ? Heard() : "";
                 };
                 agent.Run();
-                Stopwatch watch = Stopwatch.StartNew();
-                while (!Done(done) && watch.Elapsed < TimeSpan.FromMinutes(1))
+                while (runner == null || runner.IsAlive)
                     Thread.Sleep(20);
                 agent.Abort(true);
                 lock (Actions)
