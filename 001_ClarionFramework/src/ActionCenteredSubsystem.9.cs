@@ -473,17 +473,6 @@ namespace Clarion.Framework
             }
         }
 
-        private void AddHold(object sender, TimedEventArgs.Timings[] timings, long timeStamp)
-        {
-            _wlocker.EnterWriteLock();
-            foreach (TimedEventArgs.Timings t in timings)
-            {
-                if (WaitPublishers.ContainsKey(t) && WaitPublishers[t].ContainsKey((IPublishes)sender) && !WaitPublishers[t][(IPublishes)sender].IsContinuous)
-                    WaitPublishers[t][(IPublishes)sender].IncrementCount(timeStamp);
-            }
-            _wlocker.ExitWriteLock();
-        }
-
         #endregion
 
         #region Handlers
@@ -593,9 +582,19 @@ namespace Clarion.Framework
                 UpdateWaitPublisherHolds((IPublishes)sender, e.TimeStamp, e.Precedes);
         }
 
+        /// <summary>
+        /// Adds a hold for the time stamp on each timing for which the sender is a registered,
+        /// not continuous, publisher.
+        /// </summary>
         private void ActionCenteredSubsystem_OnTimingHoldRequested(object sender, TimingHoldRequestedEventArgs e)
         {
-            AddHold(sender, e.Precedes, e.TimeStamp);
+            _wlocker.EnterWriteLock();
+            foreach (TimedEventArgs.Timings t in e.Precedes)
+            {
+                if (WaitPublishers.ContainsKey(t) && WaitPublishers[t].ContainsKey((IPublishes)sender) && !WaitPublishers[t][(IPublishes)sender].IsContinuous)
+                    WaitPublishers[t][(IPublishes)sender].IncrementCount(e.TimeStamp);
+            }
+            _wlocker.ExitWriteLock();
         }
 
         EventHandler<ParameterChangeRequestedEventArgs> ISubscribes<ParameterChangeRequestedEventArgs>.OnEventHandler { get { return new EventHandler<ParameterChangeRequestedEventArgs>(ActionCenteredSubsystem_OnParameterChangeRequested); } }

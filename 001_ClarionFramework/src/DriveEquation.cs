@@ -31,7 +31,7 @@ namespace Clarion.Framework
 
         public override void PropagateActivation()
         {
-            Output[drive.GetDriveStrength()] = drive.Parameters.BASELINE + drive.Parameters.DRIVE_GAIN * drive.Deficit * drive.GetStimulus(Input);
+            Output[drive.GetDriveStrength()] = drive.StrengthFor(drive.GetStimulus(Input));
         }
 
         /// <summary>

@@ -58,8 +58,6 @@ namespace Clarion.Framework
             aID = agentID;
         }
 
-        protected Guid AgentID { get { return aID; } }
-
         protected ImplicitComponent DecisionNetwork { get { return decisionNetwork; } }
 
         /// <summary>

@@ -47,18 +47,7 @@ namespace Clarion.Framework.Core
     /// <summary>
     /// The stretch of time from which an episodic memory is to be made.
     /// </summary>
-    public class Episode
-    {
-        public Episode(long start, long end)
-        {
-            Start = start;
-            End = end;
-        }
-
-        public long Start { get; private set; }
-
-        public long End { get; private set; }
-    }
+    public class Episode { }
 
     /// <summary>
     /// A requested value of a named parameter and the timing at which it is to be set. A tuple
@@ -126,7 +115,6 @@ namespace Clarion.Framework.Core
             RelatedSI = relatedSI;
             ChosenActionID = chosenActionID;
             ComponentsUsed = componentsUsed.ToList();
-            ActionActivations = new Dictionary<Guid, double>(actionActivations);
             ExpectsNewSensoryInformation = expectsNewSensoryInformation;
         }
 
@@ -135,8 +123,6 @@ namespace Clarion.Framework.Core
         public Guid ChosenActionID { get; private set; }
 
         public IEnumerable<ClarionComponent> ComponentsUsed { get; private set; }
-
-        public Dictionary<Guid, double> ActionActivations { get; private set; }
 
         public bool ExpectsNewSensoryInformation { get; private set; }
     }

@@ -107,6 +107,14 @@ namespace Clarion.Framework.Templates
         }
 
         /// <summary>
+        /// BASELINE + DRIVE_GAIN * deficit * stimulus.
+        /// </summary>
+        internal double StrengthFor(double stimulus)
+        {
+            return Parameters.BASELINE + Parameters.DRIVE_GAIN * Deficit * stimulus;
+        }
+
+        /// <summary>
         /// Gives the drive the component that computes its strength, and commits it.
         /// </summary>
         public void Commit(ImplicitComponent driveComponent)
@@ -135,7 +143,7 @@ namespace Clarion.Framework.Templates
                     strength = component.Output[GetDriveStrength()];
                 }
                 else
-                    strength = Parameters.BASELINE + Parameters.DRIVE_GAIN * deficit * GetStimulus(si);
+                    strength = StrengthFor(GetStimulus(si));
                 return strength;
             }
         }
