@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using WorldServerLibrary;
 using WorldServerLibrary.Model;
@@ -49,7 +51,7 @@ namespace Tests
 
             List<Thing> ahead = view.Skip(2 + leaflets.Count).ToList();
             Assert.NotEmpty(ahead);
-            Assert.All(ahead, t => Assert.InRange(t.DistanceToCreature, 0, 250));
+            Assert.All(ahead, t => Assert.InRange(t.DistanceToCreature, 0, 1000));
             Assert.All(ahead.Where(t => t.CategoryId != 1), t =>
                 Assert.Equal(Math.Sqrt(Math.Pow(t.X1 - 400, 2) + Math.Pow(t.Y1 - 300, 2)), t.DistanceToCreature, 2));
             Assert.All(ahead.Where(t => t.CategoryId == 3), t => Assert.Contains(t.Material.Color,
@@ -160,6 +162,31 @@ namespace Tests
             Assert.Equal("Nobody spoke.", client.Listen("Bob"));
             client.Say("Ann", "hello");
             Assert.Equal("Nobody spoke.", client.Listen("Ann"));
+        }
+
+        [Fact]
+        public void AnAbortWhileWaitingForAReplyEndsTheThreadAsAnAbort()
+        {
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            Exception ended = null;
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    new WorldServerClient("127.0.0.1", ((IPEndPoint)silent.LocalEndpoint).Port).GetView("Ann");
+                }
+                catch (Exception e)
+                {
+                    ended = e;
+                }
+            });
+            thread.Start();
+            Thread.Sleep(300);
+            thread.Abort();
+            thread.Join();
+            silent.Stop();
+            Assert.IsType<ThreadAbortException>(ended);
         }
 
         private Creature Self(string name)

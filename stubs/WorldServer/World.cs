@@ -21,7 +21,7 @@ namespace WorldServer
         private const double Speed = 8;
         private const double BodyRadius = 10;
         private const double Reach = 40;
-        private const double SightRange = 250;
+        private const double SightRange = 1000;
         private const double HalfFieldOfView = 60;
         private const double RotateStep = 30;
         private const double HearRange = 100;
@@ -277,8 +277,9 @@ namespace WorldServer
         }
 
         /// <summary>
-        /// Moves each creature toward its target or along its heading, stopping it at a wall or
-        /// the border, and burns its fuel.
+        /// Moves each creature toward its target or along its heading, and burns its fuel. A move
+        /// that would touch a wall or cross the border keeps just its x part, or else just its y
+        /// part, where that part is free, so that the creature slides along; else it stops.
         /// </summary>
         private void Tick(object state)
         {
@@ -300,7 +301,17 @@ namespace WorldServer
                     }
                     double x = arrived ? b.Target[0] : b.X + Speed * Math.Cos(b.Heading * Math.PI / 180);
                     double y = arrived ? b.Target[1] : b.Y + Speed * Math.Sin(b.Heading * Math.PI / 180);
-                    bool blocked = x < 0 || y < 0 || x > Width || y > Height || HitsWall(x, y, BodyRadius);
+                    bool blocked = Blocked(x, y);
+                    if (blocked && !Blocked(x, b.Y))
+                    {
+                        y = b.Y;
+                        blocked = false;
+                    }
+                    else if (blocked && !Blocked(b.X, y))
+                    {
+                        x = b.X;
+                        blocked = false;
+                    }
                     if (!blocked)
                     {
                         b.X = x;
@@ -312,6 +323,11 @@ namespace WorldServer
                     }
                 }
             }
+        }
+
+        private bool Blocked(double x, double y)
+        {
+            return x < 0 || y < 0 || x > Width || y > Height || HitsWall(x, y, BodyRadius);
         }
 
         private bool HitsWall(double x, double y, double margin)

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using WorldServerLibrary.Model;
 
 namespace WorldServerLibrary
@@ -104,10 +105,18 @@ namespace WorldServerLibrary
         {
             string request = string.Join(" ", words.Select(w => Convert.ToString(w, CultureInfo.InvariantCulture)));
             string reply;
-            lock (gate)
+            try
             {
-                writer.WriteLine(request);
-                reply = reader.ReadLine();
+                lock (gate)
+                {
+                    writer.WriteLine(request);
+                    reply = reader.ReadLine();
+                }
+            }
+            catch (IOException e) when (e.InnerException is ThreadAbortException)
+            {
+                // The stream wraps an abort of the calling thread; end the thread as the abort.
+                throw e.InnerException;
             }
             if (reply == null)
             {
