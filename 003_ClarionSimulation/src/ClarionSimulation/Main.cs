@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Gtk;
 using WorldServerLibrary;
 using WorldServerLibrary.Model;
@@ -22,6 +23,8 @@ namespace ClarionSimulation
         private static WorldServerClient client;
         private static string creatureName;
         private static Creature creature;
+        private static volatile bool closing;
+        private static readonly ManualResetEvent parked = new ManualResetEvent(false);
 
         /// <summary>
         /// Arguments: the world server's host and port (default 127.0.0.1 and 4011), then the
@@ -48,6 +51,11 @@ namespace ClarionSimulation
             Mind mind = new Mind();
             mind.DeleteEvent += (o, e) =>
             {
+                // The agent's thread is aborted where it asks for its next view, outside the
+                // framework's locks; aborted inside them, it would leave them held and the
+                // agent could not die.
+                closing = true;
+                parked.WaitOne(TimeSpan.FromSeconds(5));
                 agent.Abort(true);
                 Application.Quit();
             };
@@ -58,6 +66,11 @@ namespace ClarionSimulation
 
         private static IList<Thing> See()
         {
+            if (closing)
+            {
+                parked.Set();
+                Thread.Sleep(System.Threading.Timeout.Infinite);
+            }
             IList<Thing> view = client.GetView(creatureName);
             creature = (Creature)view[0];
             return view;
