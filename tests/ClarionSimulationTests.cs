@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using ClarionSimulation;
 using WorldServerLibrary.Model;
@@ -21,6 +22,7 @@ namespace Tests
             public readonly List<Tuple<ClarionAgentActionType, Thing, string>> Actions = new List<Tuple<ClarionAgentActionType, Thing, string>>();
             public Func<int, IList<Thing>> View;
             public Func<string> Heard = () => "Nobody spoke.";
+            public ClarionAgent Agent;
 
             /// <summary>
             /// Runs the agent until the actions taken satisfy the condition (or a minute has
@@ -28,7 +30,7 @@ namespace Tests
             /// </summary>
             public List<Tuple<ClarionAgentActionType, Thing, string>> Until(Func<List<Tuple<ClarionAgentActionType, Thing, string>>, bool> done)
             {
-                ClarionAgent agent = new ClarionAgent();
+                ClarionAgent agent = Agent = new ClarionAgent();
                 Thread runner = null;
                 Stopwatch watch = Stopwatch.StartNew();
                 int cycle = 0;
@@ -112,6 +114,26 @@ namespace Tests
             // The red jewel left the collected pool with the delivery, so the leaflet is not
             // complete any more.
             Assert.NotEqual(ClarionAgentActionType.DELIVER_LEAFLET, actions[2].Item1);
+
+            // A jewel seen at a new position was not collected: the leaflet stays incomplete.
+            Thing moved = Jewel("JewelMovedTest", 600, 300, 500);
+            var notCollected = new Run
+            {
+                View = c => new List<Thing> { Self(35, 35), Spot(), leaflet, c == 0 ? moved : Jewel("JewelMovedTest", 610, 300, 500) }
+            }.Until(a => a.Count > 1);
+            Assert.DoesNotContain(notCollected, a => a.Item1 == ClarionAgentActionType.DELIVER_LEAFLET);
+        }
+
+        [Fact]
+        public void AColourStaysNeededUntilAllItsJewelsAreCollected()
+        {
+            Leaflet leaflet = new Leaflet { ID = 8, CategoryId = 5555, items = new List<LeafletItem> { new LeafletItem { color = "red", desiredQuantity = 2 } } };
+            Thing jewel = Jewel("JewelHalfTest", 410, 300, 10);
+            Run run = new Run { View = c => c == 0 ? new List<Thing> { Self(400, 300), Spot(), leaflet, jewel } : new List<Thing> { Self(400, 300), Spot(), leaflet } };
+            var actions = run.Until(a => a.Count > 1);
+            Assert.Equal(ClarionAgentActionType.COLLECT_JEWEL, actions[0].Item1);
+            double[] activation = (double[])typeof(ClarionAgent).GetField("jewelsActivation", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(run.Agent);
+            Assert.True(activation[(int)jewelColors.red] > 0);
         }
 
         [Fact]

@@ -406,9 +406,7 @@ namespace ClarionSimulation {
                     // chunks are removed first, so the go_/eat_ chunk labels can be created again
                     // for the same name without clashing.
                     if(foodlistItem.X1 != visualizedItem.X1 || foodlistItem.Y1 != visualizedItem.Y1) {
-                        // The removal path for food only drops it from foods. Jewels go through
-                        // the same call, and there it also moves the old entry into
-                        // collectedJewels.
+                        // The removal path for food only drops it from foods.
                         removeCollectedOrEaten(visualizedItem.Name);
                         Thread.Sleep(100);
                         foods.Add(visualizedItem);
@@ -427,8 +425,8 @@ namespace ClarionSimulation {
                 else {
                     jewellistItem.lastSeen = CurrentCognitiveCycle;
                     if(jewellistItem.X1 != visualizedItem.X1 || jewellistItem.Y1 != visualizedItem.Y1) {
-                        // Because of removeCollectedOrEaten, a jewel that moved is counted as
-                        // collected before it is re-added at its new position.
+                        // A jewel that moved is dropped before it is re-added at its new
+                        // position.
                         removeCollectedOrEaten(visualizedItem.Name);
                         Thread.Sleep(100);
                         jewels.Add(visualizedItem);
@@ -554,12 +552,11 @@ namespace ClarionSimulation {
                     jewelsActivation[i] = 0;
                 }
                 else {
-                    // The activation is one minus the collected count plus a small term, not a
-                    // ratio of collected to needed. With 2 needed and 0 collected it is 1 - 0.05 =
-                    // 0.95. With 2 needed and 1 collected it is 1 - 1.05 = -0.05, so any progress
-                    // drops it to zero or below. It becomes exactly 0 only when the collected
-                    // count equals the need or nothing is needed.
-                    jewelsActivation[i] = 1 - (currentNumberOfCollectedJewels + (0.1/jewelsNeeded[i]) );
+                    // The activation is one minus the ratio of collected to needed plus a small
+                    // term. With 2 needed and 0 collected it is 1 - 0.05 = 0.95. With 2 needed and
+                    // 1 collected it is 1 - 0.55 = 0.45. It becomes exactly 0 only when the
+                    // collected count equals the need or nothing is needed.
+                    jewelsActivation[i] = 1 - (currentNumberOfCollectedJewels / (double)jewelsNeeded[i] + (0.1/jewelsNeeded[i]) );
                 }
             }
 
@@ -633,7 +630,7 @@ namespace ClarionSimulation {
         /// Removal relies on the name: a name containing "Jewel" is treated as a jewel and anything
         /// else as food. This decides both the rule prefix and which list the item leaves.
         /// </summary>
-        private void removeCollectedOrEaten(string whichThing) {
+        private void removeCollectedOrEaten(string whichThing, bool wasCollected = false) {
             string actionPrefix;
             bool isjewel = false;
 
@@ -681,11 +678,12 @@ namespace ClarionSimulation {
             Clarion.World.Remove(goChunk);
 
             
-            // For a jewel, removal doubles as recording a collection. Every path that calls this
-            // for a jewel, including the stale and moved cases, adds it to collectedJewels.
+            // For a jewel that the agent collected, removal also records the collection. The
+            // stale and moved cases only drop it from jewels.
             if(isjewel) {
                 Thing collected = jewels.Find(item => item.Name == whichThing);
-                collectedJewels.Add(collected);
+                if(wasCollected)
+                    collectedJewels.Add(collected);
                 jewels.Remove(collected);
             }
             else {
@@ -876,8 +874,7 @@ namespace ClarionSimulation {
                                             creatureCollected = jewels.Find(item => item.Name == jewelName);
                                             // Asking twice for the same thing that has not been
                                             // seen for more than 5 cycles means it has vanished,
-                                            // so it is dropped from memory. Dropping a jewel this
-                                            // way also adds it to collectedJewels.
+                                            // so it is dropped from memory.
                                             if (creatureCollected == lastRequestedThing && creatureCollected.lastSeen < (CurrentCognitiveCycle - CYCLES_TOLERANCE)){
                                                 Console.WriteLine(". Jewel {0} - lastSeen: {1} - current: {2}. Already eaten by other creature...", creatureCollected.Name, creatureCollected.lastSeen, CurrentCognitiveCycle);
                                                 CurrentAgent.ReceiveFeedback(sensoryInformation, 0);
@@ -959,7 +956,7 @@ namespace ClarionSimulation {
                                 Thing collectJewel = jewels.Find(item => item.Name == jewelC);
                                 if(collectJewel != null) {
                                     OnNewExternalActionSelected(actionType, collectJewel, null);
-                                    removeCollectedOrEaten(jewelC);
+                                    removeCollectedOrEaten(jewelC, true);
                                     lastMovementFeedback = 0;
                                     Thread.Sleep(100);
                                 }
