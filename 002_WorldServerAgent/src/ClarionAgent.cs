@@ -265,9 +265,8 @@ namespace WorldServerAgent
                     SackItItem = item;
                     if (JewelList.Any(w => w.Name.Trim() == item.Name.Trim()))
                     {
-                        // Compares the stored name untrimmed with the trimmed item name, while the
-                        // Any check above trims both sides.
-                        JewelList = JewelList.Where(x => x.Name != item.Name.Trim()).ToList();
+                        // Both sides are trimmed, as in the Any check above.
+                        JewelList = JewelList.Where(x => x.Name.Trim() != item.Name.Trim()).ToList();
                         Console.WriteLine("Elimine una comida");
                     }
                     wmc.Add(InputSackIt, CurrentAgent.Parameters.MAX_ACTIVATION);
@@ -287,12 +286,12 @@ namespace WorldServerAgent
                     wmc.Add(InputFoodAhead, CurrentAgent.Parameters.MIN_ACTIVATION);
                     return wmc;
                 }
-                if (item.CategoryId == 21 && !FoodList.Any(w => w.Name == item.Name.Trim()))
+                if (item.CategoryId == 21 && !FoodList.Any(w => w.Name.Trim() == item.Name.Trim()))
                 {
                     FoodList.Add(item);
                 }
 
-                if (item.CategoryId == 3 && !JewelList.Any(w => w.Name == item.Name.Trim()))
+                if (item.CategoryId == 3 && !JewelList.Any(w => w.Name.Trim() == item.Name.Trim()))
                 {
                     JewelList.Add(item);
                     JewelListSeen.Add(item);
