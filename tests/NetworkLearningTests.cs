@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading.Tasks;
 using Clarion;
 using Clarion.Framework;
 using Clarion.Framework.Core;
@@ -149,6 +150,48 @@ namespace Tests
                 Assert.True(extracted.Covers(Assert.Single(RulesFor(go))));
             else
                 Assert.Empty(RulesFor(go));
+        }
+
+        [Fact]
+        public void AFailedActivationLeavesTheNetworkFreeForOtherThreads()
+        {
+            SimplifiedQBPNetwork net = NewNetwork(null, World.NewExternalActionChunk("go"));
+            DimensionValuePair red = World.NewDimensionValuePair("light", "red");
+            net.Input.Add(red, 1);
+            Assert.Throws<KeyNotFoundException>(() => net.PropagateActivation());
+            net.Input.Remove(red);
+            Assert.True(Task.Run(() => net.PropagateActivation()).Wait(TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
+        public void ASpecialisationDelegateIsOfferedANarrowerVariation()
+        {
+            RuleSpecializer<RefineableActionRule> takeOffered = (rule, matchAll, variation, t1, t2) => variation;
+            RefineableActionRule r = AgentInitializer.InitializeActionRule(agent, RefineableActionRule.Factory, World.NewExternalActionChunk("go"), takeOffered);
+            r.GeneralizedCondition.Add(on, true);
+            r.GeneralizedCondition.Add(dim, true);
+            r.GeneralizedCondition.Add(off, false);
+            agent.Commit(r);
+            RefineableActionRule specialised = r.Specialize(null);
+            Assert.True(r.Covers(specialised) && !specialised.Covers(r));
+        }
+
+        /// <summary>
+        /// A rule's own parameters, unlike the global ones, keep the default partial match
+        /// thresholds set on them, and a rule generated from them gets them.
+        /// </summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ARuleGetsTheDefaultPartialMatchThresholdSetOnItsOwnParameters(bool onThreshold)
+        {
+            RefineableActionRule.RefineableActionRuleParameters pars = new RefineableActionRule.RefineableActionRuleParameters();
+            if (onThreshold)
+                pars.DEFAULT_PARTIAL_MATCH_ON_THRESHOLD = 0.75;
+            else
+                pars.DEFAULT_PARTIAL_MATCH_OFF_THRESHOLD = 0.75;
+            RefineableActionRule r = RefineableActionRule.Factory.Generate(World.NewExternalActionChunk("go"), pars);
+            Assert.Equal(0.75, onThreshold ? r.Parameters.DEFAULT_PARTIAL_MATCH_ON_THRESHOLD : r.Parameters.DEFAULT_PARTIAL_MATCH_OFF_THRESHOLD);
         }
     }
 }

@@ -114,10 +114,15 @@ namespace Clarion.Framework.Templates
             // Only a committed component has weight tables to use.
             if (IsReadOnly)
             {
-                ComputeHiddenActivation();
-                ComputeOutputActivation();
-
-                CommitLock.ExitWriteLock();
+                try
+                {
+                    ComputeHiddenActivation();
+                    ComputeOutputActivation();
+                }
+                finally
+                {
+                    CommitLock.ExitWriteLock();
+                }
             }
             else
             {

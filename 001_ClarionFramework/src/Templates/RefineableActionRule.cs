@@ -476,6 +476,8 @@ namespace Clarion.Framework.Templates
                         else
                             base.DEFAULT_PARTIAL_MATCH_ON_THRESHOLD = value;
                     }
+                    else
+                        base.DEFAULT_PARTIAL_MATCH_ON_THRESHOLD = value;
                 }
             }
 
@@ -499,6 +501,8 @@ namespace Clarion.Framework.Templates
                         else
                             base.DEFAULT_PARTIAL_MATCH_OFF_THRESHOLD = value;
                     }
+                    else
+                        base.DEFAULT_PARTIAL_MATCH_OFF_THRESHOLD = value;
                 }
             }
 
@@ -873,7 +877,7 @@ namespace Clarion.Framework.Templates
             // The delegate decides on its own and receives both thresholds. Its result is returned
             // as given.
             if (specMeth != null)
-                return specMeth((this as T), matchAll, MaxVariationPlusOne, this.Parameters.SPECIALIZATION_THRESHOLD_1, this.Parameters.SPECIALIZATION_THRESHOLD_2);
+                return specMeth((this as T), matchAll, MaxVariationMinusOne, this.Parameters.SPECIALIZATION_THRESHOLD_1, this.Parameters.SPECIALIZATION_THRESHOLD_2);
             else
             {
                 // Specialization is considered only when this rule's own gain is below
