@@ -599,8 +599,6 @@ namespace Clarion.Framework
         }
         set
         {
-          // Unlike the other setters, this one changes nothing on a non-global instance. Assigning
-          // it on a per-rule copy leaves the inherited value in place.
           if (IsGlobal)
           {
             // On a global instance, a nested set made during a broadcast still stores the value
@@ -617,6 +615,8 @@ namespace Clarion.Framework
             else
               base.DEFAULT_PARTIAL_MATCH_ON_THRESHOLD = value;
           }
+          else
+            base.DEFAULT_PARTIAL_MATCH_ON_THRESHOLD = value;
         }
       }
       /// <summary>
@@ -633,7 +633,6 @@ namespace Clarion.Framework
         }
         set
         {
-          // As with the on threshold, assignments to a non-global instance are ignored entirely.
           if (IsGlobal)
           {
             // On a global instance, a nested set made during a broadcast still stores the value
@@ -650,6 +649,8 @@ namespace Clarion.Framework
             else
               base.DEFAULT_PARTIAL_MATCH_OFF_THRESHOLD = value;
           }
+          else
+            base.DEFAULT_PARTIAL_MATCH_OFF_THRESHOLD = value;
         }
       }
       /// <summary>
