@@ -58,8 +58,8 @@ namespace Clarion.Framework.Core
         /// </summary>
         private bool finalized = false;
         /// <summary>
-        /// Mutating calls take only the read lock, so they can overlap one another. The write lock
-        /// is taken only by Clear, which finalizes the store.
+        /// Add, Remove and Clear take the write lock, so no two changes overlap; the read lock is
+        /// taken by DiscountMatchStatistics. Clear finalizes the store.
         /// </summary>
         private ReaderWriterLockSlim _flocker = new ReaderWriterLockSlim();
 
@@ -86,12 +86,18 @@ namespace Clarion.Framework.Core
         /// </summary>
         public void Add(T rule)
         {
-            _flocker.EnterReadLock();
-            if (!finalized)
+            _flocker.EnterWriteLock();
+            try
             {
-                TryAdd(rule);
+                if (!finalized)
+                {
+                    TryAdd(rule);
+                }
             }
-            _flocker.ExitReadLock();
+            finally
+            {
+                _flocker.ExitWriteLock();
+            }
         }
 
         /// <summary>
@@ -137,7 +143,8 @@ namespace Clarion.Framework.Core
                     lvl2Dick.Add(DimensionValuePair.NULL_DV_PAIR.WorldID, generalizedRules);
                 }
                 // That bucket holds at most one rule per output chunk. The new rule replaces any
-                // earlier one, and the count still goes up.
+                // earlier one, which leaves the count.
+                rcount -= generalizedRules.Count;
                 generalizedRules.Clear();
                 generalizedRules.Add(rule);
                 rule.ResetStatistics();
@@ -289,7 +296,7 @@ namespace Clarion.Framework.Core
                         {
                             if (rule.Covers(i))
                             {
-                                // DoRemove is called directly so the public Remove's read lock is
+                                // DoRemove is called directly so the public Remove's write lock is
                                 // not taken a second time. ReaderWriterLockSlim's default
                                 // no-recursion policy would throw on that.
                                 DoRemove(i);//going around Remove function because we can't refine a resulting empty set anyways, so we skip some checks
@@ -390,37 +397,43 @@ namespace Clarion.Framework.Core
         //Remove the given rule from the collection
         public bool Remove(T rule)
         {
-            // This is a read lock, like Add, so it only keeps removals out while Clear is running.
+            // This is the write lock, like Add, so removals overlap no other change.
             // A rule the collection does not hold (e.g. a child another parent already promoted)
             // is left alone.
-            _flocker.EnterReadLock();
+            _flocker.EnterWriteLock();
 
             bool retVal = false;
-            if (!finalized)
+            try
             {
-                retVal = Contains(rule) && DoRemove(rule);
-                if (retVal)
-                    rcount--;
+                if (!finalized)
+                {
+                    retVal = Contains(rule) && DoRemove(rule);
+                    if (retVal)
+                        rcount--;
+                }
             }
-
-            _flocker.ExitReadLock();
+            finally
+            {
+                _flocker.ExitWriteLock();
+            }
 
             return retVal;
         }
 
         /// <summary>
-        /// Always returns true, even when the rule was not indexed. Callers that adjust rcount from
-        /// the result must pass only rules known to be stored.
+        /// Returns true only when the rule was indexed and is now taken out, so callers can adjust
+        /// rcount from the result.
         /// </summary>
         private bool DoRemove(T rule)
         {
+            bool removed = false;
             foreach (var i in rule.GeneralizedCondition.UnboxedSettings)
             {
                 if (i.Value)
                 {
                     // Expects the output and pair containers to exist. A rule that was never added
                     // can raise KeyNotFoundException here.
-                    rules[rule.OutputChunkID][i.Key].Remove(rule);
+                    removed = rules[rule.OutputChunkID][i.Key].Remove(rule) || removed;
 
                     //clean up our dictionary if the rule stores are empty
                     if (rules[rule.OutputChunkID][i.Key].Count == 0)
@@ -441,7 +454,7 @@ namespace Clarion.Framework.Core
                 variations.RemoveVariations(rule);
             }
 
-            return true;
+            return removed;
         }
         /// <summary>
         /// Runs the same intersection as the indexer, but returns false where the indexer would
@@ -459,8 +472,8 @@ namespace Clarion.Framework.Core
             if (!rules.TryGetValue(rule.OutputChunkID, out lvl2Dick))
                 return false;//no rules found with this output chunk ID
 
-            // A null-pair rule has no true settings to check, so finding its bucket is enough to
-            // return true.
+            // A null-pair rule is found only in its bucket, so without the bucket it is not
+            // held.
             if (rule.GeneralizedCondition.Contains(DimensionValuePair.NULL_DV_PAIR) && !lvl2Dick.ContainsKey(DimensionValuePair.NULL_DV_PAIR.WorldID))
                 return false;//no rules with this output chunk and match all conditions
 
@@ -499,16 +512,11 @@ namespace Clarion.Framework.Core
                 }
             }
 
-            // With one survivor, the rule is taken as found without comparing conditions. Only
-            // several survivors are compared against the exact condition.
-            if (matches.Count > 1)
-            {
-                foreach (var i in matches)
-                    if (i.GeneralizedCondition.Equals(rule.GeneralizedCondition))
-                        return true;
-                return false;
-            }
-            else return true;
+            // Only a survivor with exactly the rule's condition counts as found.
+            foreach (var i in matches)
+                if (i.GeneralizedCondition.Equals(rule.GeneralizedCondition))
+                    return true;
+            return false;
         }
 
         /// <summary>
@@ -572,7 +580,7 @@ namespace Clarion.Framework.Core
             }
         }
         /// <summary>
-        /// Returns a set without duplicates. For each output chunk it holds the list for the first
+        /// Returns a set without duplicates. For each output chunk it holds the lists of every
         /// active input that has a container, plus any null-pair rule.
         /// </summary>
         public IEnumerable<T> GetCandidates(SensoryInformation si, Guid aID)
@@ -588,17 +596,11 @@ namespace Clarion.Framework.Core
                     if (i.ACTIVATION > World.GetAgent(aID).Parameters.MIN_ACTIVATION
                         && lvl.Value.TryGetValue(i.WORLD_OBJECT.WorldID, out inner))
                     {
-                        //found a sensory match for this output
-                        break;//inner is now the match list
+                        //found a sensory match for this output; inner is now the match list
+                        foreach (T t in inner) matches.Add(t);
                     }
                 }
 
-                // If no active input matched, inner is still null after the inner loop, because
-                // TryGetValue sets the out value to null when it fails.
-                if (inner != null)
-                {
-                    foreach (T t in inner) matches.Add(t);
-                }
                 if (rules[lvl.Key].ContainsKey(DimensionValuePair.NULL_DV_PAIR.WorldID))
                 {
                     foreach (T t in rules[lvl.Key][DimensionValuePair.NULL_DV_PAIR.WorldID]) matches.Add(t);
@@ -765,9 +767,8 @@ namespace Clarion.Framework.Core
                 if (!rules.TryGetValue(outputChunkID, out lvl2Dick))
                     throw new ArgumentException("There are no rules in the rule collection with the specified output chunk.");
 
-                // A null-pair condition has no true settings, so the loop below adds nothing to
-                // matches. First() on the empty set would then throw InvalidOperationException,
-                // which is not caught by TryGetValue.
+                // A condition that has no true settings adds nothing to matches in the loop below,
+                // and is then reported as not found.
                 if (condition.Contains(DimensionValuePair.NULL_DV_PAIR) && !lvl2Dick.ContainsKey(DimensionValuePair.NULL_DV_PAIR.WorldID))
                     throw new ArgumentException("There are no condition-less rules in the rule collection with the specified output chunk.");
 
@@ -806,16 +807,11 @@ namespace Clarion.Framework.Core
                     }
                 }
 
-                // A single survivor is returned without comparing conditions, so it can be a rule
-                // whose condition differs from the one requested.
-                if (matches.Count > 1)
-                {
-                    foreach (var i in matches)
-                        if (i.GeneralizedCondition.Equals(condition))
-                            return i;
-                    throw new ArgumentException("There are no rules in the rule collection that match the specified condition and output chunk.");
-                }
-                else return matches.First();
+                // Only a survivor with exactly the requested condition is returned.
+                foreach (var i in matches)
+                    if (i.GeneralizedCondition.Equals(condition))
+                        return i;
+                throw new ArgumentException("There are no rules in the rule collection that match the specified condition and output chunk.");
             }
         }
 
@@ -927,11 +923,11 @@ namespace Clarion.Framework.Core
             }
 
             /// <summary>
-            /// The visited set is not cleared, so after Reset the rules already yielded do not
-            /// appear again.
+            /// The visited set is cleared, so after Reset every rule is yielded again.
             /// </summary>
             public void Reset()
             {
+                visited.Clear();
                 level1Enumerator = level1Init.GetEnumerator();
                 if (level1Enumerator.MoveNext())
                     level2Enumerator = level1Enumerator.Current.Value.GetEnumerator();
@@ -1178,9 +1174,10 @@ namespace Clarion.Framework.Core
                                 }
                             }
                             // The hash matched but no condition is equal, so this is a collision.
-                            // The new rule is counted here but is never placed in pRules.
+                            // The new rule joins the others of that hash in pRules.
                             if (addedRule == null)
                             {
+                                pRules.Add(rule);
                                 addedRule = rule;
                                 rcount++;
                             }
