@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
 using Clarion;
 using Clarion.Framework;
 using Clarion.Framework.Core;
@@ -11,8 +12,10 @@ namespace Tests
 {
     /// <summary>
     /// Drives, goal selection, the goal structure and working memory, set up through World,
-    /// AgentInitializer and Agent as the simulation's agent sets them up.
+    /// AgentInitializer and Agent as the simulation's agent sets them up; then the agent's own
+    /// lifecycle. One test changes the agents' global parameters.
     /// </summary>
+    [Collection("Global rule parameters")]
     public class DriveAndGoalTests : IDisposable
     {
         private readonly Agent agent = World.NewAgent("driven");
@@ -104,6 +107,91 @@ namespace Tests
             WaitFor(() => agent.CurrentGoal == null && agent.ACS.WM.Count == 0);
             si = Perceive();
             Assert.False(si.Contains(other.WorldID) || si.Contains(otherNote.WorldID));
+        }
+
+        [Fact]
+        public void AGoalAndAChunkSetBeforeTheFirstPerceptionAreInIt()
+        {
+            GoalChunk goal = World.NewGoalChunk("explore");
+            DeclarativeChunk note = new DeclarativeChunk(Guid.NewGuid(), "wall ahead");
+            agent.SetGoal(goal, 0.6);
+            agent.SetWMChunk(note, 0.7);
+            WaitFor(() => agent.CurrentGoal == goal && agent.ACS.WM.Contains(note));
+            SensoryInformation si = Perceive();
+            Assert.Equal(new[] { 0.6, 0.7 }, new[] { si[goal], si[note.WorldID] });
+        }
+
+        [Fact]
+        public void WorkingMemoryIsCopiedIntoAnArrayAndStaysWritable()
+        {
+            DeclarativeChunk note = new DeclarativeChunk(Guid.NewGuid(), "wall ahead");
+            agent.ACS.WM.Add(note, 0.7, 1);
+            ChunkTuple[] copy = new ChunkTuple[1];
+            agent.ACS.WM.CopyTo(copy, 0);
+            Assert.True(agent.ACS.WM.Remove(note));
+            Assert.Equal(0.7, copy[0].ACTIVATION);
+        }
+
+        [Fact]
+        public void ChunksOfATimeStampAreReadWhileWorkingMemoryChanges()
+        {
+            agent.ACS.WM.Add(new DeclarativeChunk(Guid.NewGuid(), "wall ahead"), 0.7, 5);
+            agent.ACS.WM.Add(new DeclarativeChunk(Guid.NewGuid(), "food ahead"), 0.4, 5);
+            int read = 0;
+            foreach (ChunkTuple t in agent.ACS.WM[5])
+                agent.ACS.WM.Add(new DeclarativeChunk(Guid.NewGuid(), "jewel " + read++), t.ACTIVATION, 6);
+            Assert.Equal(2, read);
+        }
+
+        // The agent's lifecycle: perceiving, choosing and the configuration it starts with.
+
+        [Fact]
+        public void AnAgentMadeAfterTheActivationBoundsChangeUsesThem()
+        {
+            Agent.GlobalParameters.MAX_ACTIVATION = 2;
+            Agent.GlobalParameters.MIN_ACTIVATION = 0.5;
+            Agent bounded = World.NewAgent("bounded");
+            try
+            {
+                Assert.Equal(new[] { 2, 0.5 }, new[] { bounded.Parameters.MAX_ACTIVATION, bounded.Parameters.MIN_ACTIVATION });
+            }
+            finally
+            {
+                Agent.GlobalParameters.MAX_ACTIVATION = 1;
+                Agent.GlobalParameters.MIN_ACTIVATION = 0;
+                bounded.Die();
+                World.Remove(bounded);
+            }
+        }
+
+        [Fact]
+        public void AModificationPublishedBeforeAnyPerceptionReachesTheFirstPerception()
+        {
+            DimensionValuePair voice = World.NewDimensionValuePair("Auditory", "voice");
+            SensoryInformation si = World.NewSensoryInformation(agent);
+            ActivationCollection heard = new ActivationCollection();
+            heard.Add(voice, 0.8);
+            Task modify = Task.Factory.StartNew(() => ((ISubscribes<PerceivedSensoryInformationModifiedEventArgs>)agent).OnEventHandler(agent.ACS, new PerceivedSensoryInformationModifiedEventArgs(si.TimeStamp, heard)), TaskCreationOptions.LongRunning);
+            Assert.False(modify.Wait(200));
+            agent.Perceive(si);
+            agent.GetChosenExternalAction(si);
+            Assert.True(modify.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal(0.8, si[voice]);
+        }
+
+        [Fact]
+        public void CallersWaitingForActionsOfDifferentInputsAreAllAnswered()
+        {
+            SensoryInformation first = World.NewSensoryInformation(agent);
+            SensoryInformation second = World.NewSensoryInformation(agent);
+            Task forSecond = Task.Factory.StartNew(() => agent.GetChosenExternalAction(second), TaskCreationOptions.LongRunning);
+            Thread.Sleep(100);
+            Task forFirst = Task.Factory.StartNew(() => agent.GetChosenExternalAction(first), TaskCreationOptions.LongRunning);
+            Thread.Sleep(100);
+            agent.Perceive(first);
+            Assert.True(forFirst.Wait(TimeSpan.FromSeconds(5)));
+            agent.Perceive(second);
+            Assert.True(forSecond.Wait(TimeSpan.FromSeconds(5)));
         }
 
         private SensoryInformation PerceiveSwitches(double food, double leaflet)

@@ -89,11 +89,11 @@ namespace Clarion.Framework
             /// <param name="agent">The agent associated with the parameters</param>
             /// <param name="isGlobal">Whether the paramters are shared by all agents</param>
             public AgentParameters(AgentParameters p, Agent agent = null, bool isGlobal = false) : this(agent, isGlobal) { 
-                // Only the times and the real-time flag are copied. The activation bounds keep
-                // their defaults of 1.0 and 0.0.
                 PERCEPTION_TIME = p.PERCEPTION_TIME;
                 ACTUATION_TIME = p.ACTUATION_TIME;
                 IN_REAL_TIME = p.IN_REAL_TIME;
+                MAX_ACTIVATION = p.MAX_ACTIVATION;
+                MIN_ACTIVATION = p.MIN_ACTIVATION;
             }
 
             /// <summary>
@@ -310,7 +310,7 @@ namespace Clarion.Framework
         private ReaderWriterLockSlim _misclocker = new ReaderWriterLockSlim();
         private ReaderWriterLockSlim _nlocker = new ReaderWriterLockSlim();
         private ReaderWriterLockSlim _alocker = new ReaderWriterLockSlim();
-        private AutoResetEvent exWaitHandle = new AutoResetEvent(false);
+        private object exWaitHandle = new object();
 
         private Dictionary<TimedEventArgs.Timings, Dictionary<IPublishes, WaitPublisherTuple>> WaitPublishers = new Dictionary<TimedEventArgs.Timings, Dictionary<IPublishes, WaitPublisherTuple>>();
         private ReaderWriterLockSlim _wlocker = new ReaderWriterLockSlim();
@@ -325,12 +325,12 @@ namespace Clarion.Framework
         {
             this.wID = worldID;
             dying = false;
-            chRep = new DeclarativeChunk(wID, agentName);
-            dvRep = chRep.AsDimensionValuePair;
             if (name == null)
                 agentName = wID;
             else
                 agentName = name;
+            chRep = new DeclarativeChunk(wID, agentName);
+            dvRep = chRep.AsDimensionValuePair;
             // Without explicit parameters the agent copies the global ones. The copy is local and
             // does not follow later global changes.
             if (agent_pars == null)
@@ -444,7 +444,7 @@ namespace Clarion.Framework
                     // If the modification targets the perception already processed, it is also
                     // applied to lastPerc directly. A later perception would never pick it up for
                     // that time stamp.
-                    if (lastPerc.TimeStamp == e.TimeStamp)
+                    if (lastPerc != null && lastPerc.TimeStamp == e.TimeStamp)
                     {
                         foreach (ActivationTuple at in (e.SensoryInformationModifications))
                             lastPerc.Add(at.WORLD_OBJECT, at.ACTIVATION);
@@ -875,14 +875,19 @@ namespace Clarion.Framework
                         // minus the time already spent since perception. For example, with rt at
                         // 900 and 300 ms elapsed, it sleeps 600 ms. It does not sleep when the
                         // time already spent is larger.
+                        _misclocker.EnterReadLock();
                         int diff = (int)(rt - (long)DateTime.Now.Subtract(realTS[da_input.RelatedInput.TimeStamp]).TotalMilliseconds);
+                        _misclocker.ExitReadLock();
                         if (diff > 0)
                             Thread.Sleep(diff);
+                        _misclocker.EnterWriteLock();
                         realTS.Remove(da_input.RelatedInput.TimeStamp);
+                        _misclocker.ExitWriteLock();
                     }
-                    // This wakes any GetChosenExternalAction caller. Those callers recheck exActs
-                    // in a loop, so a shared wake-up is enough.
-                    exWaitHandle.Set();
+                    // This wakes every GetChosenExternalAction caller. Those callers recheck
+                    // exActs in a loop, so a shared wake-up is enough.
+                    lock (exWaitHandle)
+                        Monitor.PulseAll(exWaitHandle);
                     if (NewExternalActionChose != null)
                     {
                         InvokeEvent(new NewExternalActionChosenEventArgs(da_input.RelatedInput, da_input.ChosenAction, rt, da_input.ExpectsNewInput));
@@ -1117,10 +1122,10 @@ namespace Clarion.Framework
         {
             List<Tuple<GoalStructure.RecognizedActions, Guid, double>> actions = new List<Tuple<GoalStructure.RecognizedActions, Guid, double>>();
             actions.Add(new Tuple<GoalStructure.RecognizedActions, Guid, double>(GoalStructure.RecognizedActions.SET, g.WorldID, activation));
-            // The update is stamped with the last perception's time. These calls therefore need at
-            // least one processed perception.
+            // The update is stamped with the last perception's time, or 0 before the first
+            // perception.
             _misclocker.EnterReadLock();
-            long ts = lastPerc.TimeStamp;
+            long ts = lastPerc == null ? 0 : lastPerc.TimeStamp;
             _misclocker.ExitReadLock();
             InvokeEvent(new GoalStructureUpdateRequestedEventArgs(ts, actions));
         }
@@ -1133,7 +1138,7 @@ namespace Clarion.Framework
             List<Tuple<GoalStructure.RecognizedActions, Guid, double>> actions = new List<Tuple<GoalStructure.RecognizedActions, Guid, double>>();
             actions.Add(new Tuple<GoalStructure.RecognizedActions, Guid, double>(GoalStructure.RecognizedActions.RESET, g.WorldID, 0));
             _misclocker.EnterReadLock();
-            long ts = lastPerc.TimeStamp;
+            long ts = lastPerc == null ? 0 : lastPerc.TimeStamp;
             _misclocker.ExitReadLock();
             InvokeEvent(new GoalStructureUpdateRequestedEventArgs(ts, actions));
         }
@@ -1148,7 +1153,7 @@ namespace Clarion.Framework
             List<Tuple<GoalStructure.RecognizedActions, Guid, double>> actions = new List<Tuple<GoalStructure.RecognizedActions, Guid, double>>();
             actions.Add(new Tuple<GoalStructure.RecognizedActions, Guid, double>(GoalStructure.RecognizedActions.SET_RESET, g.WorldID, activation));
             _misclocker.EnterReadLock();
-            long ts = lastPerc.TimeStamp;
+            long ts = lastPerc == null ? 0 : lastPerc.TimeStamp;
             _misclocker.ExitReadLock();
             InvokeEvent(new GoalStructureUpdateRequestedEventArgs(ts, actions));
         }
@@ -1161,7 +1166,7 @@ namespace Clarion.Framework
             List<Tuple<GoalStructure.RecognizedActions, Guid, double>> actions = new List<Tuple<GoalStructure.RecognizedActions, Guid, double>>();
             actions.Add(new Tuple<GoalStructure.RecognizedActions, Guid, double>(GoalStructure.RecognizedActions.RESET_ALL, Guid.Empty, 0));
             _misclocker.EnterReadLock();
-            long ts = lastPerc.TimeStamp;
+            long ts = lastPerc == null ? 0 : lastPerc.TimeStamp;
             _misclocker.ExitReadLock();
             InvokeEvent(new GoalStructureUpdateRequestedEventArgs(ts, actions));
         }
@@ -1176,7 +1181,7 @@ namespace Clarion.Framework
             List<Tuple<WorkingMemory.RecognizedActions, Guid, double>> actions = new List<Tuple<WorkingMemory.RecognizedActions, Guid, double>>();
             actions.Add(new Tuple<WorkingMemory.RecognizedActions, Guid, double>(WorkingMemory.RecognizedActions.SET, ch.WorldID, activation));
             _misclocker.EnterReadLock();
-            long ts = lastPerc.TimeStamp;
+            long ts = lastPerc == null ? 0 : lastPerc.TimeStamp;
             _misclocker.ExitReadLock();
             InvokeEvent(new WorkingMemoryUpdateRequestedEventArgs(ts, actions));
         }
@@ -1189,7 +1194,7 @@ namespace Clarion.Framework
             List<Tuple<WorkingMemory.RecognizedActions, Guid, double>> actions = new List<Tuple<WorkingMemory.RecognizedActions, Guid, double>>();
             actions.Add(new Tuple<WorkingMemory.RecognizedActions, Guid, double>(WorkingMemory.RecognizedActions.RESET, ch.WorldID, 0));
             _misclocker.EnterReadLock();
-            long ts = lastPerc.TimeStamp;
+            long ts = lastPerc == null ? 0 : lastPerc.TimeStamp;
             _misclocker.ExitReadLock();
             InvokeEvent(new WorkingMemoryUpdateRequestedEventArgs(ts, actions));
         }
@@ -1204,7 +1209,7 @@ namespace Clarion.Framework
             List<Tuple<WorkingMemory.RecognizedActions, Guid, double>> actions = new List<Tuple<WorkingMemory.RecognizedActions, Guid, double>>();
             actions.Add(new Tuple<WorkingMemory.RecognizedActions, Guid, double>(WorkingMemory.RecognizedActions.SET_RESET, ch.WorldID, activation));
             _misclocker.EnterReadLock();
-            long ts = lastPerc.TimeStamp;
+            long ts = lastPerc == null ? 0 : lastPerc.TimeStamp;
             _misclocker.ExitReadLock();
             InvokeEvent(new WorkingMemoryUpdateRequestedEventArgs(ts, actions));
         }
@@ -1217,7 +1222,7 @@ namespace Clarion.Framework
             List<Tuple<WorkingMemory.RecognizedActions, Guid, double>> actions = new List<Tuple<WorkingMemory.RecognizedActions, Guid, double>>();
             actions.Add(new Tuple<WorkingMemory.RecognizedActions, Guid, double>(WorkingMemory.RecognizedActions.RESET_ALL, Guid.Empty, 0));
             _misclocker.EnterReadLock();
-            long ts = lastPerc.TimeStamp;
+            long ts = lastPerc == null ? 0 : lastPerc.TimeStamp;
             _misclocker.ExitReadLock();
             InvokeEvent(new WorkingMemoryUpdateRequestedEventArgs(ts, actions));
         }
@@ -1521,8 +1526,13 @@ namespace Clarion.Framework
             while (!exActs.ContainsKey(siTimeStamp))
             {
                 Trace.WriteLineIf(World.LoggingSwitch.TraceVerbose, "Waiting for agent " + agentName + " to choose an external action based on the sensory information perceived at time: " + siTimeStamp);
-                _nlocker.ExitReadLock();
-                exWaitHandle.WaitOne();
+                // The monitor is taken before the read lock is released, so an action recorded
+                // after the check cannot be signalled before this caller waits.
+                lock (exWaitHandle)
+                {
+                    _nlocker.ExitReadLock();
+                    Monitor.Wait(exWaitHandle);
+                }
                 _nlocker.EnterReadLock();
             }
             ExternalActionChunk eac = exActs[siTimeStamp].ChosenAction;
@@ -1755,7 +1765,7 @@ namespace Clarion.Framework
             return GetResponseTime(relatedSI.TimeStamp);
         }
 
-        internal DateTime GetRealTimeStamp(long timeStamp) { return realTS[timeStamp]; }
+        internal DateTime GetRealTimeStamp(long timeStamp) { _misclocker.EnterReadLock(); try { return realTS[timeStamp]; } finally { _misclocker.ExitReadLock(); } }
 
         /// <summary>
         /// Ends an agent episode
@@ -1960,7 +1970,7 @@ namespace Clarion.Framework
             exActs = new Dictionary<long, NewExternalActionChosenEventArgs>();
             exFeed = new Dictionary<long, double>();
             realTS = new Dictionary<long, DateTime>();
-            exWaitHandle = new AutoResetEvent(false);
+            exWaitHandle = new object();
             _nlocker = new ReaderWriterLockSlim();
             ms.CompleteDeserialization();
             InitializePublisherSubscriber(ms);

@@ -20,9 +20,9 @@ namespace Clarion.Framework
 
         /// <summary>
         /// One lock guards wm. Callers that take the lock from UnboxedCollectionLocker must release
-        /// it themselves.
+        /// it themselves. A thread may take the read lock again while it holds it.
         /// </summary>
-        private ReaderWriterLockSlim _locker = new ReaderWriterLockSlim();
+        private ReaderWriterLockSlim _locker = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
 
         [DataMember(Name = "AgentID")]
         private Guid aID;
@@ -78,18 +78,21 @@ namespace Clarion.Framework
 
             _locker.EnterWriteLock();
 
-            // At capacity the entry with the smallest time stamp is evicted first; with equal time
-            // stamps, whichever sorts first is dropped.
-            if (wm.Count == acsp.WORKING_MEMORY_CAPACITY)
+            // A time stamp of -1 means the agent's last perception time is used. Entries with the
+            // same ID but a different stamp or activation are separate tuples, so one chunk can
+            // appear more than once.
+            Tuple<Guid, long, double> toAdd = new Tuple<Guid, long,double>(chID,timeStamp==-1?World.GetAgent(aID).LastPerceptionAt:timeStamp,activation);
+
+            // At or above capacity the entries with the smallest time stamp are evicted first; with
+            // equal time stamps, whichever sorts first is dropped. An entry already held evicts
+            // nothing.
+            while (wm.Count >= acsp.WORKING_MEMORY_CAPACITY && !wm.Contains(toAdd))
             {
                 Tuple<Guid, long, double> minTime = wm.OrderBy(t2 => t2.Item2).First();
                 wm.Remove(minTime);
             }
 
-            // A time stamp of -1 means the agent's last perception time is used. Entries with the
-            // same ID but a different stamp or activation are separate tuples, so one chunk can
-            // appear more than once.
-            wm.Add(new Tuple<Guid, long,double>(chID,timeStamp==-1?World.GetAgent(aID).LastPerceptionAt:timeStamp,activation));
+            wm.Add(toAdd);
 
             _locker.ExitWriteLock();
         }
@@ -274,17 +277,21 @@ namespace Clarion.Framework
         public void CopyTo(ChunkTuple[] array, int arrayIndex)
         {
             // The nested enumerator takes and releases a read lock again inside this one, so the
-            // lock must allow recursion or this throws.
+            // lock allows recursion.
             _locker.EnterReadLock();
-
-            int index = arrayIndex;
-            foreach (ChunkTuple ch in this)
+            try
             {
-                array.SetValue(ch, index);
-                index++;
+                int index = arrayIndex;
+                foreach (ChunkTuple ch in this)
+                {
+                    array.SetValue(ch, index);
+                    index++;
+                }
             }
-
-            _locker.ExitReadLock();
+            finally
+            {
+                _locker.ExitReadLock();
+            }
         }
 
         /// <summary>
@@ -309,7 +316,7 @@ namespace Clarion.Framework
         [OnDeserialized()]
         private void CompleteDeserialization(StreamingContext sc)
         {
-            _locker = new ReaderWriterLockSlim();
+            _locker = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
         }
 
         #endregion
@@ -367,10 +374,10 @@ namespace Clarion.Framework
             get
             {
                 _locker.EnterReadLock();
-                // The query is deferred, so it runs after the lock is released, when the caller
-                // enumerates. It is never null, so an unmatched stamp yields an empty sequence
-                // rather than the exception.
-                var result = wm.Where(i => i.Item2 == timeStamp).Select(i => new ChunkTuple(World.GetWorldObject(i.Item1) as Chunk,i.Item3,timeStamp));
+                // The query runs here, under the lock, and the caller enumerates its copy. It is
+                // never null, so an unmatched stamp yields an empty sequence rather than the
+                // exception.
+                var result = wm.Where(i => i.Item2 == timeStamp).Select(i => new ChunkTuple(World.GetWorldObject(i.Item1) as Chunk,i.Item3,timeStamp)).ToList();
                 _locker.ExitReadLock();
                 if (result == null)
                     throw new ArgumentException("Chunks for the specified time stamp could not be found in working memory.");
