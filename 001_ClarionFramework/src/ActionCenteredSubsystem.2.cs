@@ -79,15 +79,17 @@ namespace Clarion.Framework
                                         ca_hold.Any(x => x.Value.TimeStamp <= e.TimeStamp && !x.Value.IsReasoningComplete || x.Value.TimeStamp <= e.TimeStamp) :
                                         true;
                     
-                    // When nothing in the perception queue holds this change, the handler releases
+                    // When an input in the perception queue holds this change, the handler releases
                     // both locks and blocks on a per-timestamp handle until another thread sets
                     // it. Both locks must be released before Wait, or the thread that signals
                     // would deadlock trying to take them.
-                    if (!any_s_holding)
+                    if (any_s_holding)
                     {
                         // Instantiate a new WaitHandle ManualResetEventSlim
                         if (!pWaitHandle.ContainsKey(e.TimeStamp))
                             pWaitHandle.Add(e.TimeStamp, new ManualResetEventSlim(false));
+                        // The handle is taken under the lock, because a release removes it there.
+                        ManualResetEventSlim handle = pWaitHandle[e.TimeStamp];
 
                         // Exit the write lock for letting other threads processing this and others CA
                         _cahlocker.ExitWriteLock();
@@ -95,7 +97,7 @@ namespace Clarion.Framework
                         _alocker.ExitReadLock();
 
                         // Send the CA-event to wait
-                        pWaitHandle[e.TimeStamp].Wait();
+                        handle.Wait();
 
                         // If the ACS is alive, it might be that the event is being answered and not needs to be hold, or that a S arrived and 
                         // it needs to be processed first. If not alive at all, the event simply must be killed.
@@ -140,13 +142,12 @@ namespace Clarion.Framework
                     {
                         _lhlocker.EnterWriteLock();
 
-                        // The local episodic memory is stored under its own lock. Dictionary.Add
-                        // throws if the same learning timestamp comes twice with episodic memory,
-                        // and that would leave _lhlocker and _alocker held.
+                        // The local episodic memory is stored under its own lock. For a repeated
+                        // learning timestamp, the newer one replaces the older one.
                         if (e.LocalEpisodicMemory != null)
                         {
                             _lemlocker.EnterWriteLock();
-                            localem.Add(e.LearningInfo.Time_Stamp, e.LocalEpisodicMemory);
+                            localem[e.LearningInfo.Time_Stamp] = e.LocalEpisodicMemory;
                             _lemlocker.ExitWriteLock();
                         }
 

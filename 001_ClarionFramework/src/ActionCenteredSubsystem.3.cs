@@ -64,7 +64,7 @@ namespace Clarion.Framework
                     //*************************ADDDED**OnDemandWMPublication**in**6.2.0.**BECAUSE EVEN THOUGH WE NOW KEEP 
                     //THE WM UPDATED AT ALL TIMES, CHUNKS THAT CAN USE IT WOULD SET THEMSELVES TO GET ONDEMAND PUBS. ALSO, IT 
                     //CAN BE USEFUL TO RECEIVE PUBs OF WM VALUES ON-DEMAND.
-                    ((ISubscribes)sender).PublicationTimingsSpecifiedEventHandler(this, GoalStructureUpdatedEventArgs.GeneratePublicationTimingSpec(true, ((this.contWMUpubs > 0)), false) );
+                    ((ISubscribes)sender).PublicationTimingsSpecifiedEventHandler(this, WorkingMemoryUpdatedEventArgs.GeneratePublicationTimingSpec(true, ((this.contWMUpubs > 0)), false) );
                     //*************************ADDDED**OnDemandWMPublication**in**6.2.0.**BECAUSE EVEN THOUGH WE NOW KEEP 
                     this._wulocker.ExitReadLock();
                     //*************************ADDDED**in**5.3.3.**BECAUSE ONCE THE ACS SYSTEM BEGINS TO RETURN RESULTS DIRECTLY
@@ -433,10 +433,12 @@ namespace Clarion.Framework
         /// </summary>
         public void InvokeEvent(TimingHoldRequestedEventArgs e)
         {
-            // This is a null check, so a hold with no listeners does nothing.
-            if (this.ny != null)
+            // The channel is read once into a local, so a listener leaving between the check
+            // and the call cannot leave it null. A hold with no listeners does nothing.
+            var temp = this.ny;
+            if (temp != null)
             {
-                this.ny(this, e);
+                temp(this, e);
             }
         }
 

@@ -182,10 +182,10 @@ namespace Clarion.Framework
                         }
                         Trace.WriteLineIf(World.LoggingSwitch.TraceVerbose, "The ACS (in agent " + (a != null ? a.Name : aID.ToString()) + ") is publishing the following parameter change requests (at time: " + decisionTime + ") as specified by the chosen action:\r\n\tTarget = " + targetedParams.Target.ToString() + ", Parameters:\r\n" +
                           (from t in toOutput select "\t\t" + t.ToString() + "\r\n").Aggregate((s, e) => s + e).TrimEnd(new char[] { '\r', '\n' }));
-                        // This calls the handler directly rather than publishing. The original
-                        // tuples are passed, not toOutput, so variable parameters reach the
-                        // handler unsubstituted.
-                        ActionCenteredSubsystem_OnParameterChangeRequested(this, new ParameterChangeRequestedEventArgs(decisionTime, targetedParams.Target, targetedParams.Parameters.ToArray<ParameterTuple>()));
+                        // This calls the handler directly rather than publishing. toOutput is
+                        // passed, so variable parameters reach the handler with the chosen value
+                        // and the decision time.
+                        ActionCenteredSubsystem_OnParameterChangeRequested(this, new ParameterChangeRequestedEventArgs(decisionTime, targetedParams.Target, toOutput.ToArray()));
                     }
                     #endregion
 
@@ -417,7 +417,9 @@ namespace Clarion.Framework
                 Trace.WriteLineIf(World.LoggingSwitch.TraceVerbose, "The learning thread (in the ACS of agent " + Agent.TryGetName(aID) + ") was signaled");
                 //Check that we aren't being killed
                 _alocker.EnterReadLock();
-                if (alive_l)
+                // A request whose record an earlier round for the same time stamp has already
+                // used and removed is passed over. Only this thread removes records.
+                if (alive_l && HasLocalEM(l_input.Time_Stamp))
                 {
                     // Parameter changes scheduled for LEARNING timing are applied before this
                     // round of learning uses them.

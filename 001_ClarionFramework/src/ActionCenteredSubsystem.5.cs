@@ -375,7 +375,7 @@ namespace Clarion.Framework
             if (m_a.Count == 0) //no action type was chosen, so recommend doing nothing
             {
                 bestaID = ExternalActionChunk.DO_NOTHING.WorldID;
-                rules.Add(bestaID, new List<ClarionComponent>());
+                rules[bestaID] = new List<ClarionComponent>();
                 Trace.WriteLineIf(World.LoggingSwitch.TraceError, "The ACS (in agent " + Agent.TryGetName(aID) + ") was unable to decide on an action type to use for the sensory information perceived at time stamp " + ca_input.TimeStamp + " and so it is recommending the \"DO NOTHING\" action chunk" );
             }
             else
@@ -422,7 +422,7 @@ namespace Clarion.Framework
             foreach (var t in
                     naDVs.Select(
                         dv => World.GetActionChunksContainingDV(dv.Key).Select(aix =>
-                        new { Action = aix, Activation = 1 / aix.Count * dv.Value }
+                        new { Action = aix, Activation = 1.0 / aix.Count * dv.Value }
                     )).SelectMany(t => t))
             {
                 if (!naCs.ContainsKey(t.Action))

@@ -42,8 +42,11 @@ namespace Clarion.Framework
 
             // Always take the rule lock before the network lock. Both stay held until the end of
             // the extraction step, so rule stores and networks change together within one round.
+            // The finally below releases them even when the round fails.
             this._rlocker.EnterWriteLock();
             this._idnlocker.EnterWriteLock();
+            try
+            {
 
             // ComponentsUsed may mix bottom-level networks and top-level rules. Each kind records
             // what it contributed to outputs_retrieved, which the COMBINED level selection needs.
@@ -510,10 +513,14 @@ namespace Clarion.Framework
                     Trace.WriteLineIf(World.LoggingSwitch.TraceWarning, "The following rule (in he ACS of agent " + Agent.TryGetName(this.aID) + ") was added to the rule store based on sensory information at time: " + lem_tuple.RelatedSI.TimeStamp + ":\r\n" + add_r);
                 }
             }
+            }
+            finally
+            {
             // This releases the locks in the reverse order they were taken. The deletion counter
             // below runs outside both locks.
             this._rlocker.ExitWriteLock();
             this._idnlocker.ExitWriteLock();
+            }
 
             // This gives one signal every DELETION_FREQUENCY + 1 calls. With DELETION_FREQUENCY 3,
             // calls one to three raise the counter from 0 to 3, and call four resets it and

@@ -125,6 +125,8 @@ namespace Clarion.Framework
                 PERFORM_TOP_DOWN_LEARNING = p.PERFORM_TOP_DOWN_LEARNING;
                 PERFORM_RER_REFINEMENT = p.PERFORM_RER_REFINEMENT;
                 PERFORM_IRL_REFINEMENT = p.PERFORM_IRL_REFINEMENT;
+                PERFORM_DELETION_BY_DENSITY = p.PERFORM_DELETION_BY_DENSITY;
+                MIN_NEIGHBORS = p.MIN_NEIGHBORS;
                 DISCOUNT = p.DISCOUNT;
                 PERSISTENCE = p.PERSISTENCE;
                 SELECTION_TEMPERATURE = p.SELECTION_TEMPERATURE;
@@ -774,6 +776,11 @@ namespace Clarion.Framework
                 }
                 set
                 {
+                    // Deletion counts as learning and is signalled by the learning thread, so the
+                    // learning threads are started by the same rule as for the learning flags.
+                    if (!isG && value != false && (!PERFORM_LEARNING && acs != null))
+                        acs.StartLThreads();
+
                     // Unlike the learning flags, deletion threads are started or stopped only when
                     // the value actually changes. Writing the same value twice is a no-op for the
                     // threads.
