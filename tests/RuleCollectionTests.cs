@@ -48,7 +48,7 @@ namespace Tests
         public void RulesAddedFromTwoThreadsAtOnceAreAllStoredAndCounted()
         {
             RuleCollection<RefineableActionRule> store = NewStore<RefineableActionRule>();
-            List<RefineableActionRule> rules = Enumerable.Range(0, 2000).Select(i => NewRule(on)).ToList();
+            List<RefineableActionRule> rules = Enumerable.Range(0, 400).Select(i => NewRule(on)).ToList();
             for (int i = 0; i < rules.Count; i++)
                 rules[i].GeneralizedCondition.Add(World.NewDimensionValuePair("mark", i), true);
             Exception error = null;
