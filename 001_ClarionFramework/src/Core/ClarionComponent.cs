@@ -104,17 +104,17 @@ namespace Clarion.Framework.Core
         public class ClarionComponentParameters
         {
             [DataMember(Name = "IsGlobal")]
-            private readonly bool isG;
+            private readonly bool isGlobal;
             private static bool g_pEvent_Invoked = false;
 
             public ClarionComponentParameters(bool isGlobal = false)
             {
-                isG = isGlobal;
+                this.isGlobal = isGlobal;
             }
 
             public ClarionComponentParameters(ClarionComponentParameters p, bool isGlobal = false) : this(isGlobal) { }
 
-            protected bool IsGlobal { get { return isG; } }
+            protected bool IsGlobal { get { return isGlobal; } }
 
             /// <summary>
             /// Set while a global change is being passed on, so that handlers do not raise it again.
