@@ -115,18 +115,18 @@ namespace Clarion.Framework.Core
             // Becomes true once the candidate set has been seeded, and also when a dictionary is
             // created now. Both cases skip the intersection step that would follow.
             bool newSubDictionary = false;
-            //Step 1: Try to retrieve the level 1 dictionary for the given output chunk, create it if it does not exist
-            Dictionary<Guid, List<T>> lvl2Dick;
+            //Try to retrieve the level 1 dictionary for the given output chunk, create it if it does not exist
+            Dictionary<Guid, List<T>> lvl2Dict;
             //attempt to get the level one dictionary with this output chunk
-            if (!rules.TryGetValue(rule.OutputChunkID, out lvl2Dick))
+            if (!rules.TryGetValue(rule.OutputChunkID, out lvl2Dict))
             {
                 //Create a new level 1 dictionary if it does not exist
                 if (rule.GeneralizedCondition.Contains(DimensionValuePair.NULL_DV_PAIR))
-                    lvl2Dick = new Dictionary<Guid, List<T>>(1);
-                else lvl2Dick = new Dictionary<Guid, List<T>>(rule.GeneralizedCondition.Count);
+                    lvl2Dict = new Dictionary<Guid, List<T>>(1);
+                else lvl2Dict = new Dictionary<Guid, List<T>>(rule.GeneralizedCondition.Count);
                 // A new output bucket is empty, so no existing rule can match. The seeding and
                 // intersection steps are skipped for the whole call.
-                rules.Add(rule.OutputChunkID, lvl2Dick);
+                rules.Add(rule.OutputChunkID, lvl2Dict);
                 newSubDictionary = true;
             }
 
@@ -137,10 +137,10 @@ namespace Clarion.Framework.Core
                 List<T> generalizedRules;
                 // A rule whose condition holds the null pair has no features to index by. It goes
                 // into a single bucket keyed by the null pair's world ID.
-                if (!lvl2Dick.TryGetValue(DimensionValuePair.NULL_DV_PAIR.WorldID, out generalizedRules))
+                if (!lvl2Dict.TryGetValue(DimensionValuePair.NULL_DV_PAIR.WorldID, out generalizedRules))
                 {
                     generalizedRules = new List<T>(1);
-                    lvl2Dick.Add(DimensionValuePair.NULL_DV_PAIR.WorldID, generalizedRules);
+                    lvl2Dict.Add(DimensionValuePair.NULL_DV_PAIR.WorldID, generalizedRules);
                 }
                 // That bucket holds at most one rule per output chunk. The new rule replaces any
                 // earlier one, which leaves the count.
@@ -169,7 +169,7 @@ namespace Clarion.Framework.Core
                             // so no rule can match every feature. The candidate set is emptied and
                             // the flag stops further intersecting.
                             matching = new List<T>(rules[rule.OutputChunkID].Count);
-                            lvl2Dick.Add(i.Key, matching);
+                            lvl2Dict.Add(i.Key, matching);
                             matches.Clear();
                             newSubDictionary = true;//disables the condition check below
                         }
@@ -354,9 +354,8 @@ namespace Clarion.Framework.Core
                 // variations store.
                 foreach (var i in added.BackLinks)
                 {
-                    var val = (T)i;
                     if (!blRemoved) blRemoved = true;
-                    variations.RemoveBackLinks(new Tuple<T, T>(val, added));
+                    variations.RemoveBackLinks(new Tuple<T, T>((T)i, added));
                 }
                 if (blRemoved)
                 {
@@ -463,18 +462,18 @@ namespace Clarion.Framework.Core
         public bool Contains(T rule)
         {
             HashSet<T> matches = new HashSet<T>();
-            Dictionary<Guid, List<T>> lvl2Dick;
+            Dictionary<Guid, List<T>> lvl2Dict;
             bool found = false;
 
 
             //attempt to get the level one dictionary with this output chunk
             //and make sure we found a matching level one container and than a specific rule condition
-            if (!rules.TryGetValue(rule.OutputChunkID, out lvl2Dick))
+            if (!rules.TryGetValue(rule.OutputChunkID, out lvl2Dict))
                 return false;//no rules found with this output chunk ID
 
             // A null-pair rule is found only in its bucket, so without the bucket it is not
             // held.
-            if (rule.GeneralizedCondition.Contains(DimensionValuePair.NULL_DV_PAIR) && !lvl2Dick.ContainsKey(DimensionValuePair.NULL_DV_PAIR.WorldID))
+            if (rule.GeneralizedCondition.Contains(DimensionValuePair.NULL_DV_PAIR) && !lvl2Dict.ContainsKey(DimensionValuePair.NULL_DV_PAIR.WorldID))
                 return false;//no rules with this output chunk and match all conditions
 
             //Within the given output chunk ID's container, we check each individual dimension-value pair
@@ -758,18 +757,18 @@ namespace Clarion.Framework.Core
             get
             {
                 HashSet<T> matches = new HashSet<T>();
-                Dictionary<Guid, List<T>> lvl2Dick;
+                Dictionary<Guid, List<T>> lvl2Dict;
                 bool found = false;
 
 
                 //attempt to get the level one dictionary with this output chunk
                 //and make sure we found a matching level one container and than a specific rule condition
-                if (!rules.TryGetValue(outputChunkID, out lvl2Dick))
+                if (!rules.TryGetValue(outputChunkID, out lvl2Dict))
                     throw new ArgumentException("There are no rules in the rule collection with the specified output chunk.");
 
                 // A condition that has no true settings adds nothing to matches in the loop below,
                 // and is then reported as not found.
-                if (condition.Contains(DimensionValuePair.NULL_DV_PAIR) && !lvl2Dick.ContainsKey(DimensionValuePair.NULL_DV_PAIR.WorldID))
+                if (condition.Contains(DimensionValuePair.NULL_DV_PAIR) && !lvl2Dict.ContainsKey(DimensionValuePair.NULL_DV_PAIR.WorldID))
                     throw new ArgumentException("There are no condition-less rules in the rule collection with the specified output chunk.");
 
                 //Within the given output chunk ID's container, we check each individual dimension-value pair
@@ -887,8 +886,8 @@ namespace Clarion.Framework.Core
                                 level3Enumerator = level2Enumerator.Current.Value.GetEnumerator();
                                 break;
                             }
-                                //or the next level 1 dictwinar which is surely not emepty unless this 
-                                //class was initialized with a valid lvl2Dick
+                                //or the next level 1 dictionary which is surely not empty unless this 
+                                //class was initialized with a valid lvl2Dict
                             else if (level1Enumerator.MoveNext())
                             {
                                 //get the level 2 dictionary, go clear around
