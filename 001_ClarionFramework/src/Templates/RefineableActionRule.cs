@@ -772,7 +772,7 @@ namespace Clarion.Framework.Templates
                 // Counts conditions whose weight is non-zero. double.Epsilon is the smallest
                 // positive double, so any non-zero weight counts. For weights {1, 0, 0.5} the
                 // count is 2.
-                int ownCount = ((IEnumerable<KeyValuePair<object, double>>)this.GeneralizedCondition.ConditionWeights)
+                int ownCount = this.GeneralizedCondition.ConditionWeights
                     .Count(i => Math.Abs(i.Value) >= double.Epsilon);
 
                 // The read lock is held across every information-gain calculation. Writers wait
@@ -780,7 +780,7 @@ namespace Clarion.Framework.Templates
                 _vlocker.EnterReadLock();
                 foreach (T variation in vars)
                 {
-                    int varCount = ((IEnumerable<KeyValuePair<object, double>>)variation.GeneralizedCondition.ConditionWeights)
+                    int varCount = variation.GeneralizedCondition.ConditionWeights
                         .Count(i => Math.Abs(i.Value) >= double.Epsilon);
                     // Only variations with strictly more active conditions than this rule qualify.
                     // Variations with the same count are skipped.
@@ -807,13 +807,13 @@ namespace Clarion.Framework.Templates
             get
             {
                 T best = null;
-                int ownCount = ((IEnumerable<KeyValuePair<object, double>>)this.GeneralizedCondition.ConditionWeights)
+                int ownCount = this.GeneralizedCondition.ConditionWeights
                     .Count(i => Math.Abs(i.Value) >= double.Epsilon);
 
                 _vlocker.EnterReadLock();
                 foreach (T variation in vars)
                 {
-                    int varCount = ((IEnumerable<KeyValuePair<object, double>>)variation.GeneralizedCondition.ConditionWeights)
+                    int varCount = variation.GeneralizedCondition.ConditionWeights
                         .Count(i => Math.Abs(i.Value) >= double.Epsilon);
                     // Only variations with strictly fewer active conditions than this rule
                     // qualify. Ties keep the first in list order, as in MaxVariationPlusOne.
