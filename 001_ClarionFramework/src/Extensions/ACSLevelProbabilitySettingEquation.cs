@@ -40,14 +40,14 @@ namespace Clarion.Framework.Extensions
             // The base class runs this delegate as the equation body.
             Equation = LevelProbabilityEquation;
 
-            var pcacz = World.NewParameterChangeActionChunk();
+            var parameterChanges = World.NewParameterChangeActionChunk();
 
             // The two tuple names added here must match the names tested in
             // LevelProbabilityEquation, or the equation finds nothing to write. Both changes are
             // applied at the CHOOSE_ACTION timing of the target agent's ACS.
-            pcacz.Add(targetAgent.ACS, "MCS_BL_SELECTION_MEASURE", null, TimedEventArgs.Timings.CHOOSE_ACTION);
-            pcacz.Add(targetAgent.ACS, "MCS_RER_SELECTION_MEASURE", null, TimedEventArgs.Timings.CHOOSE_ACTION);
-            Output.AddRange(pcacz);
+            parameterChanges.Add(targetAgent.ACS, "MCS_BL_SELECTION_MEASURE", null, TimedEventArgs.Timings.CHOOSE_ACTION);
+            parameterChanges.Add(targetAgent.ACS, "MCS_RER_SELECTION_MEASURE", null, TimedEventArgs.Timings.CHOOSE_ACTION);
+            Output.AddRange(parameterChanges);
         }
 
         /// <summary>
@@ -227,7 +227,7 @@ namespace Clarion.Framework.Extensions
                         // The -1 and null arguments to ParameterChangeRequestedEventArgs are
                         // passed the same way in every setter of this class.
                         g_ACSLevelProbabilitySettingEquation_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null,
-                            new ParameterTuple("A", (IComparable)value, Clarion.Framework.Core.TimedEventArgs.Timings.NOW)));
+                            new ParameterTuple("A", value, Clarion.Framework.Core.TimedEventArgs.Timings.NOW)));
                         // The event is raised before the field is written. Handlers that read this
                         // instance during the event still see the old value.
                         this.a = value;
@@ -250,7 +250,7 @@ namespace Clarion.Framework.Extensions
                     {
                         ClarionComponentParameters.ParameterChange_EventInvoked = true;
                         g_ACSLevelProbabilitySettingEquation_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null,
-                            new ParameterTuple("B", (IComparable)value, Clarion.Framework.Core.TimedEventArgs.Timings.NOW)));
+                            new ParameterTuple("B", value, Clarion.Framework.Core.TimedEventArgs.Timings.NOW)));
                         this.b = value;
                         ClarionComponentParameters.ParameterChange_EventInvoked = false;
                     }
@@ -271,7 +271,7 @@ namespace Clarion.Framework.Extensions
                     {
                         ClarionComponentParameters.ParameterChange_EventInvoked = true;
                         g_ACSLevelProbabilitySettingEquation_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null,
-                            new ParameterTuple("C", (IComparable)value, Clarion.Framework.Core.TimedEventArgs.Timings.NOW)));
+                            new ParameterTuple("C", value, Clarion.Framework.Core.TimedEventArgs.Timings.NOW)));
                         this.c = value;
                         ClarionComponentParameters.ParameterChange_EventInvoked = false;
                     }
@@ -293,7 +293,7 @@ namespace Clarion.Framework.Extensions
                     {
                         ClarionComponentParameters.ParameterChange_EventInvoked = true;
                         g_ACSLevelProbabilitySettingEquation_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null,
-                            new ParameterTuple("ELIGIBILITY", (IComparable)value, Clarion.Framework.Core.TimedEventArgs.Timings.NOW)));
+                            new ParameterTuple("ELIGIBILITY", value, Clarion.Framework.Core.TimedEventArgs.Timings.NOW)));
                         base.ELIGIBILITY = value;
                         ClarionComponentParameters.ParameterChange_EventInvoked = false;
                     }
@@ -315,7 +315,7 @@ namespace Clarion.Framework.Extensions
                     {
                         ClarionComponentParameters.ParameterChange_EventInvoked = true;
                         g_ACSLevelProbabilitySettingEquation_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null,
-                            new ParameterTuple("MAX_ACTIVATION", (IComparable)value, Clarion.Framework.Core.TimedEventArgs.Timings.NOW)));
+                            new ParameterTuple("MAX_ACTIVATION", value, Clarion.Framework.Core.TimedEventArgs.Timings.NOW)));
                         base.MAX_ACTIVATION = value;
                         ClarionComponentParameters.ParameterChange_EventInvoked = false;
                     }
@@ -337,7 +337,7 @@ namespace Clarion.Framework.Extensions
                     {
                         ClarionComponentParameters.ParameterChange_EventInvoked = true;
                         g_ACSLevelProbabilitySettingEquation_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null,
-                            new ParameterTuple("MIN_ACTIVATION", (IComparable)value, Clarion.Framework.Core.TimedEventArgs.Timings.NOW)));
+                            new ParameterTuple("MIN_ACTIVATION", value, Clarion.Framework.Core.TimedEventArgs.Timings.NOW)));
                         base.MIN_ACTIVATION = value;
                         ClarionComponentParameters.ParameterChange_EventInvoked = false;
                     }
