@@ -27,8 +27,8 @@ namespace Tests
             Thing other = new Thing { CategoryId = 3, Name = "Other", X1 = 50, Y1 = 50, DistanceToCreature = 60 };
             other.Material.Color = "blue";
             ClarionAgent agent = new ClarionAgent { MaxNumberOfCognitiveCycles = 1 };
-            agent.Oss.Fuel = fuel;
-            agent.Oss.ActiveGoals.Add("red");
+            agent.Creature.Fuel = fuel;
+            agent.Creature.ActiveGoals.Add("red");
             ClarionAgentActionType? chosen = null;
             agent.OnNewVisualSensorialInformation += () => new[] { thing, other };
             agent.OnNewExternalActionSelected += action => chosen = action;

@@ -45,7 +45,7 @@ namespace WorldServerAgentExample
         private static IList<Thing> See(WorldServerClient client, string name, ClarionAgent agent)
         {
             IList<Thing> view = client.GetView(name);
-            agent.Oss = (Creature)view[0];
+            agent.Creature = (Creature)view[0];
             return view.Skip(1).Where(t => !(t is Leaflet) && t.CategoryId != 4).ToList();
         }
 
@@ -55,7 +55,7 @@ namespace WorldServerAgentExample
         /// </summary>
         private static void Act(WorldServerClient client, string name, ClarionAgent agent, ClarionAgentActionType action)
         {
-            Creature self = agent.Oss;
+            Creature self = agent.Creature;
             Console.WriteLine("{0} at {1:0}, {2:0}, fuel {3:0}: {4}", name, self.X1, self.Y1, self.Fuel, action);
             switch (action)
             {

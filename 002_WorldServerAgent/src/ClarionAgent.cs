@@ -40,7 +40,7 @@ namespace WorldServerAgent
         /// Fuel and ActiveGoals are read from this object every cycle, so the caller must keep it
         /// current before each perception.
         /// </summary>
-        public Creature Oss = new Creature();
+        public Creature Creature = new Creature();
         #region Agent Infrastructure
         private string SENSOR_VISUAL_DIMENSION = "VisualSensor";
         private string DIMENSION_WALL_AHEAD = "WallAhead";
@@ -278,7 +278,7 @@ namespace WorldServerAgent
 
                 // While fuel is at least 500, nearby food is treated as an obstacle so the agent
                 // rotates instead of driving into it.
-                if (item.CategoryId == 21 && item.DistanceToCreature <= 40 && Oss.Fuel >= 500)
+                if (item.CategoryId == 21 && item.DistanceToCreature <= 40 && Creature.Fuel >= 500)
                 {
                     wmc.Add(InputWallAhead, CurrentAgent.Parameters.MAX_ACTIVATION);
                     wmc.Add(InputSackIt, CurrentAgent.Parameters.MIN_ACTIVATION);
@@ -300,7 +300,7 @@ namespace WorldServerAgent
             }
             // The food list only includes food seen this cycle, so with low fuel and no food in
             // view the agent falls through to the jewel checks.
-            if (Oss.Fuel < 500 && FoodList.Count>0)
+            if (Creature.Fuel < 500 && FoodList.Count>0)
             {
                 Console.Out.WriteLine("Baja energia \n");
                 // The nearest food is picked by distance, and coordinates are cut to int; for
@@ -323,7 +323,7 @@ namespace WorldServerAgent
             // Goal jewels seen for the first time this cycle take priority over remembered ones.
             foreach (Thing item in JewelListSeen)
             {
-                if (Oss.ActiveGoals.Any(w => w.Trim().Equals(item.Material.Color.Trim()))){
+                if (Creature.ActiveGoals.Any(w => w.Trim().Equals(item.Material.Color.Trim()))){
                     nub.Add(item);
                 }
             }
@@ -333,7 +333,7 @@ namespace WorldServerAgent
             {
                 foreach (Thing item in JewelList)
                 {
-                    if (Oss.ActiveGoals.Any(w => w.Trim().Equals(item.Material.Color.Trim())))
+                    if (Creature.ActiveGoals.Any(w => w.Trim().Equals(item.Material.Color.Trim())))
                     {
                         nub.Add(item);
                     }
