@@ -319,32 +319,32 @@ namespace WorldServerAgent
                 wmc.Add(InputFoodAhead, CurrentAgent.Parameters.MAX_ACTIVATION);
                 return wmc;
             }
-            List<Thing> nub = new List<Thing>();
+            List<Thing> goalJewels = new List<Thing>();
             // Goal jewels seen for the first time this cycle take priority over remembered ones.
             foreach (Thing item in JewelListSeen)
             {
                 if (Creature.ActiveGoals.Any(w => w.Trim().Equals(item.Material.Color.Trim()))){
-                    nub.Add(item);
+                    goalJewels.Add(item);
                 }
             }
             // Falls back to remembered jewels only when no new goal jewel was seen, so a closer
             // remembered jewel can be passed over.
-            if (nub.Count == 0)
+            if (goalJewels.Count == 0)
             {
                 foreach (Thing item in JewelList)
                 {
                     if (Creature.ActiveGoals.Any(w => w.Trim().Equals(item.Material.Color.Trim())))
                     {
-                        nub.Add(item);
+                        goalJewels.Add(item);
                     }
                 }
             }
-            if (nub.Count > 0)
+            if (goalJewels.Count > 0)
             {
-                nub = nub.OrderBy(o => o.DistanceToCreature).ToList();
-                int x = (int)nub[0].X1;
-                int y = (int)nub[0].Y1;
-                int dist = (int)nub[0].DistanceToCreature;
+                goalJewels = goalJewels.OrderBy(o => o.DistanceToCreature).ToList();
+                int x = (int)goalJewels[0].X1;
+                int y = (int)goalJewels[0].Y1;
+                int dist = (int)goalJewels[0].DistanceToCreature;
                 param[0] = x;
                 param[1] = y;
                 param[2] = dist;
