@@ -306,12 +306,9 @@ namespace WorldServerAgent
                 // The nearest food is picked by distance, and coordinates are cut to int; for
                 // example X1 = 120.7 is stored as 120.
                 FoodList = FoodList.OrderBy(o => o.DistanceToCreature).ToList();
-                int x = (int)FoodList[0].X1;
-                int y = (int)FoodList[0].Y1;
-                int dist = (int)FoodList[0].DistanceToCreature;
-                param_food[0] = x;
-                param_food[1] = y;
-                param_food[2] = dist;
+                param_food[0] = (int)FoodList[0].X1;
+                param_food[1] = (int)FoodList[0].Y1;
+                param_food[2] = (int)FoodList[0].DistanceToCreature;
                 foodName = FoodList[0].Name;
                 wmc.Add(InputWallAhead, CurrentAgent.Parameters.MIN_ACTIVATION);
                 wmc.Add(InputSackIt, CurrentAgent.Parameters.MIN_ACTIVATION);
@@ -342,12 +339,9 @@ namespace WorldServerAgent
             if (goalJewels.Count > 0)
             {
                 goalJewels = goalJewels.OrderBy(o => o.DistanceToCreature).ToList();
-                int x = (int)goalJewels[0].X1;
-                int y = (int)goalJewels[0].Y1;
-                int dist = (int)goalJewels[0].DistanceToCreature;
-                param[0] = x;
-                param[1] = y;
-                param[2] = dist;
+                param[0] = (int)goalJewels[0].X1;
+                param[1] = (int)goalJewels[0].Y1;
+                param[2] = (int)goalJewels[0].DistanceToCreature;
                 // Only the jewel input is added; the rules treat the missing wall, pickup and food
                 // inputs as not present at maximum.
                 wmc.Add(InputJewel, CurrentAgent.Parameters.MAX_ACTIVATION);                        
