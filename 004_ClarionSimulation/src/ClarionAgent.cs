@@ -243,8 +243,7 @@ namespace ClarionSimulation
             // Returns full support only when the front input carries exactly MAX_ACTIVATION; any
             // other value gives zero support, so this rule can only fire when the perception step
             // set the front flag.
-            double activation = (currentInput.Contains(InputSomethingAtFront, CurrentAgent.Parameters.MAX_ACTIVATION)) ? 1.0 : 0.0;
-            return activation;
+            return (currentInput.Contains(InputSomethingAtFront, CurrentAgent.Parameters.MAX_ACTIVATION)) ? 1.0 : 0.0;
         }
 
         //Description of FixedRuleDelegateMove:
@@ -253,8 +252,7 @@ namespace ClarionSimulation
         {
             // Same all-or-nothing support as the back rule, keyed on the target-ahead input
             // instead.
-            double activation = (currentInput.Contains(InputTargetAhead, CurrentAgent.Parameters.MAX_ACTIVATION)) ? 1.0 : 0.0;
-            return activation;
+            return (currentInput.Contains(InputTargetAhead, CurrentAgent.Parameters.MAX_ACTIVATION)) ? 1.0 : 0.0;
         }
 
         // -------------------------------------------------------------------
