@@ -40,7 +40,7 @@ namespace WorldServerAgent
         /// Fuel and ActiveGoals are read from this object every cycle, so the caller must keep it
         /// current before each perception.
         /// </summary>
-        public Creature Oss = new Creature();
+        public Creature Creature = new Creature();
         #region Agent Infrastructure
         private string SENSOR_VISUAL_DIMENSION = "VisualSensor";
         private string DIMENSION_WALL_AHEAD = "WallAhead";
@@ -278,7 +278,7 @@ namespace WorldServerAgent
 
                 // While fuel is at least 500, nearby food is treated as an obstacle so the agent
                 // rotates instead of driving into it.
-                if (item.CategoryId == 21 && item.DistanceToCreature <= 40 && Oss.Fuel >= 500)
+                if (item.CategoryId == 21 && item.DistanceToCreature <= 40 && Creature.Fuel >= 500)
                 {
                     wmc.Add(InputWallAhead, CurrentAgent.Parameters.MAX_ACTIVATION);
                     wmc.Add(InputSackIt, CurrentAgent.Parameters.MIN_ACTIVATION);
@@ -300,18 +300,15 @@ namespace WorldServerAgent
             }
             // The food list only includes food seen this cycle, so with low fuel and no food in
             // view the agent falls through to the jewel checks.
-            if (Oss.Fuel < 500 && FoodList.Count>0)
+            if (Creature.Fuel < 500 && FoodList.Count>0)
             {
                 Console.Out.WriteLine("Baja energia \n");
                 // The nearest food is picked by distance, and coordinates are cut to int; for
                 // example X1 = 120.7 is stored as 120.
                 FoodList = FoodList.OrderBy(o => o.DistanceToCreature).ToList();
-                int x = (int)FoodList[0].X1;
-                int y = (int)FoodList[0].Y1;
-                int dist = (int)FoodList[0].DistanceToCreature;
-                param_food[0] = x;
-                param_food[1] = y;
-                param_food[2] = dist;
+                param_food[0] = (int)FoodList[0].X1;
+                param_food[1] = (int)FoodList[0].Y1;
+                param_food[2] = (int)FoodList[0].DistanceToCreature;
                 foodName = FoodList[0].Name;
                 wmc.Add(InputWallAhead, CurrentAgent.Parameters.MIN_ACTIVATION);
                 wmc.Add(InputSackIt, CurrentAgent.Parameters.MIN_ACTIVATION);
@@ -319,35 +316,32 @@ namespace WorldServerAgent
                 wmc.Add(InputFoodAhead, CurrentAgent.Parameters.MAX_ACTIVATION);
                 return wmc;
             }
-            List<Thing> nub = new List<Thing>();
+            List<Thing> goalJewels = new List<Thing>();
             // Goal jewels seen for the first time this cycle take priority over remembered ones.
             foreach (Thing item in JewelListSeen)
             {
-                if (Oss.ActiveGoals.Any(w => w.Trim().Equals(item.Material.Color.Trim()))){
-                    nub.Add(item);
+                if (Creature.ActiveGoals.Any(w => w.Trim().Equals(item.Material.Color.Trim()))){
+                    goalJewels.Add(item);
                 }
             }
             // Falls back to remembered jewels only when no new goal jewel was seen, so a closer
             // remembered jewel can be passed over.
-            if (nub.Count == 0)
+            if (goalJewels.Count == 0)
             {
                 foreach (Thing item in JewelList)
                 {
-                    if (Oss.ActiveGoals.Any(w => w.Trim().Equals(item.Material.Color.Trim())))
+                    if (Creature.ActiveGoals.Any(w => w.Trim().Equals(item.Material.Color.Trim())))
                     {
-                        nub.Add(item);
+                        goalJewels.Add(item);
                     }
                 }
             }
-            if (nub.Count > 0)
+            if (goalJewels.Count > 0)
             {
-                nub = nub.OrderBy(o => o.DistanceToCreature).ToList();
-                int x = (int)nub[0].X1;
-                int y = (int)nub[0].Y1;
-                int dist = (int)nub[0].DistanceToCreature;
-                param[0] = x;
-                param[1] = y;
-                param[2] = dist;
+                goalJewels = goalJewels.OrderBy(o => o.DistanceToCreature).ToList();
+                param[0] = (int)goalJewels[0].X1;
+                param[1] = (int)goalJewels[0].Y1;
+                param[2] = (int)goalJewels[0].DistanceToCreature;
                 // Only the jewel input is added; the rules treat the missing wall, pickup and food
                 // inputs as not present at maximum.
                 wmc.Add(InputJewel, CurrentAgent.Parameters.MAX_ACTIVATION);                        
