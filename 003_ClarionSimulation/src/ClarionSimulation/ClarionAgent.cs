@@ -657,25 +657,25 @@ namespace ClarionSimulation {
             // The go_ chunk has to leave the movement network before its dimensions and the chunk
             // itself are removed from the world.
             CurrentAgent.Retract(movementNet, Agent.InternalContainers.IMPLICIT_DECISION_NETWORKS);
-            // Despite its name, this variable holds the go_ chunk, and goChunk further down holds
-            // the collect_ or eat_ chunk.
-            ExternalActionChunk eatChunk = (ExternalActionChunk)Clarion.World.GetActionChunk("go_"+whichThing);
-            movementNet.Output.Remove(eatChunk);
+            // This variable holds the go_ chunk, and actionChunk further down holds the collect_
+            // or eat_ chunk.
+            ExternalActionChunk goChunk = (ExternalActionChunk)Clarion.World.GetActionChunk("go_"+whichThing);
+            movementNet.Output.Remove(goChunk);
             CurrentAgent.Commit(movementNet);
 
-            foreach(DimensionValuePair dimension in eatChunk) {
-                Clarion.World.Remove(dimension);
-            }
-
-            Clarion.World.Remove(eatChunk);
-
-            ExternalActionChunk goChunk = (ExternalActionChunk)Clarion.World.GetActionChunk(actionPrefix+whichThing);
-            
             foreach(DimensionValuePair dimension in goChunk) {
                 Clarion.World.Remove(dimension);
             }
 
             Clarion.World.Remove(goChunk);
+
+            ExternalActionChunk actionChunk = (ExternalActionChunk)Clarion.World.GetActionChunk(actionPrefix+whichThing);
+            
+            foreach(DimensionValuePair dimension in actionChunk) {
+                Clarion.World.Remove(dimension);
+            }
+
+            Clarion.World.Remove(actionChunk);
 
             
             // For a jewel that the agent collected, removal also records the collection. The
@@ -828,7 +828,7 @@ namespace ClarionSimulation {
                     if(OnNewExternalActionSelected != null) {
                         switch (actionType) {
                             case ClarionAgentActionType.GO_POSITION:
-                                Thing creatureCollected = null;
+                                Thing requestedThing = null;
                                 rotateRequested = false;
                                 // The x and y values are read back as doubles, so they must be
                                 // stored as doubles when the chunks are built.
@@ -840,7 +840,7 @@ namespace ClarionSimulation {
                                     if(completedLeaflet != null) {
                                         CurrentAgent.ReceiveFeedback(sensoryInformation, CurrentAgent.Parameters.MAX_ACTIVATION);
                                         lastMovementFeedback = 1;
-                                        creatureCollected = deliverySpot;
+                                        requestedThing = deliverySpot;
                                         Console.WriteLine(". Going to delivery spot...");
                                     }
                                     else {
@@ -871,16 +871,16 @@ namespace ClarionSimulation {
                                         if(feedback > lastMovementFeedback){                                             
                                             string jewelName = (string)chosenExternalActionChunk.First(item => item.AsDimensionValuePair.Dimension.ToString() == "jewel").Value.AsIComparable;
 
-                                            creatureCollected = jewels.Find(item => item.Name == jewelName);
+                                            requestedThing = jewels.Find(item => item.Name == jewelName);
                                             // Asking twice for the same thing that has not been
                                             // seen for more than 5 cycles means it has vanished,
                                             // so it is dropped from memory.
-                                            if (creatureCollected == lastRequestedThing && creatureCollected.lastSeen < (CurrentCognitiveCycle - CYCLES_TOLERANCE)){
-                                                Console.WriteLine(". Jewel {0} - lastSeen: {1} - current: {2}. Already eaten by other creature...", creatureCollected.Name, creatureCollected.lastSeen, CurrentCognitiveCycle);
+                                            if (requestedThing == lastRequestedThing && requestedThing.lastSeen < (CurrentCognitiveCycle - CYCLES_TOLERANCE)){
+                                                Console.WriteLine(". Jewel {0} - lastSeen: {1} - current: {2}. Already eaten by other creature...", requestedThing.Name, requestedThing.lastSeen, CurrentCognitiveCycle);
                                                 CurrentAgent.ReceiveFeedback(sensoryInformation, 0);
                                                 Thread.Sleep(100);
-                                                removeCollectedOrEaten(creatureCollected.Name);
-                                                creatureCollected = null;
+                                                removeCollectedOrEaten(requestedThing.Name);
+                                                requestedThing = null;
                                                 lastMovementFeedback = 0;
                                             }
                                             else{
@@ -911,16 +911,16 @@ namespace ClarionSimulation {
                                         if(feedback > lastMovementFeedback) {
                                             string foodName = (string)chosenExternalActionChunk.First(item => item.AsDimensionValuePair.Dimension.ToString() == "food").Value.AsIComparable;
 
-                                            creatureCollected = foods.Find(item => item.Name == foodName);
+                                            requestedThing = foods.Find(item => item.Name == foodName);
                                             // This is the same stale-target check as for jewels.
                                             // Only a repeated request for an unseen food removes
                                             // it.
-                                            if(creatureCollected == lastRequestedThing && creatureCollected.lastSeen < (CurrentCognitiveCycle - CYCLES_TOLERANCE)) {
-                                                Console.WriteLine(". Food {0} - lastSeen: {1} - current: {2}. Already eaten by other creature...", creatureCollected.Name, creatureCollected.lastSeen, CurrentCognitiveCycle);
+                                            if(requestedThing == lastRequestedThing && requestedThing.lastSeen < (CurrentCognitiveCycle - CYCLES_TOLERANCE)) {
+                                                Console.WriteLine(". Food {0} - lastSeen: {1} - current: {2}. Already eaten by other creature...", requestedThing.Name, requestedThing.lastSeen, CurrentCognitiveCycle);
                                                 CurrentAgent.ReceiveFeedback(sensoryInformation, 0);
                                                 Thread.Sleep(100);
-                                                removeCollectedOrEaten(creatureCollected.Name);
-                                                creatureCollected = null;
+                                                removeCollectedOrEaten(requestedThing.Name);
+                                                requestedThing = null;
                                                 lastMovementFeedback = 0;
                                             }
                                             else {
@@ -945,18 +945,18 @@ namespace ClarionSimulation {
                                 // The world is told to move only when a target survived the
                                 // checks. Remembering it lets the next cycle detect a repeated
                                 // stale request.
-                                if(creatureCollected != null){
-                                    OnNewExternalActionSelected(actionType, creatureCollected, null);
-                                    lastRequestedThing = creatureCollected;
+                                if(requestedThing != null){
+                                    OnNewExternalActionSelected(actionType, requestedThing, null);
+                                    lastRequestedThing = requestedThing;
                                 }
                                 break;
                             case ClarionAgentActionType.COLLECT_JEWEL:
                                 rotateRequested = false;
-                                string jewelC = (string)chosenExternalActionChunk.First(item => item.AsDimensionValuePair.Dimension.ToString() == "jewel").Value.AsIComparable;
-                                Thing collectJewel = jewels.Find(item => item.Name == jewelC);
+                                string jewelToCollect = (string)chosenExternalActionChunk.First(item => item.AsDimensionValuePair.Dimension.ToString() == "jewel").Value.AsIComparable;
+                                Thing collectJewel = jewels.Find(item => item.Name == jewelToCollect);
                                 if(collectJewel != null) {
                                     OnNewExternalActionSelected(actionType, collectJewel, null);
-                                    removeCollectedOrEaten(jewelC, true);
+                                    removeCollectedOrEaten(jewelToCollect, true);
                                     lastMovementFeedback = 0;
                                     Thread.Sleep(100);
                                 }
@@ -966,12 +966,12 @@ namespace ClarionSimulation {
                                 break;
 
                             case ClarionAgentActionType.EAT_FOOD:
-                                string eatFood = (string)chosenExternalActionChunk.First(item => item.AsDimensionValuePair.Dimension.ToString() == "food").Value.AsIComparable;
-                                Thing eaten = foods.Find(item => item.Name == eatFood);
+                                string foodToEat = (string)chosenExternalActionChunk.First(item => item.AsDimensionValuePair.Dimension.ToString() == "food").Value.AsIComparable;
+                                Thing eaten = foods.Find(item => item.Name == foodToEat);
                                 rotateRequested = false;
                                 if(eaten != null) {
                                     OnNewExternalActionSelected(actionType, eaten, null);
-                                    removeCollectedOrEaten(eatFood);
+                                    removeCollectedOrEaten(foodToEat);
                                     lastMovementFeedback = 0;
                                     Thread.Sleep(100);
                                 }

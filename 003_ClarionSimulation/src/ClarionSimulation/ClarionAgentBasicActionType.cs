@@ -3,7 +3,7 @@ namespace ClarionSimulation
     /// <summary>
     /// Values follow DO_NOTHING = 0, so ROTATE_CLOCKWISE is 1 through SACK_IT 4.
     /// </summary>
-    public enum ClarionAgentActionTyp2e
+    public enum ClarionAgentBasicActionType
     {
         /// <summary>
         /// No action.
