@@ -17,7 +17,7 @@ namespace ClarionSimulation {
         /// The order here is the exchange order. Index 0 opens, 1 is the message and 2 closes, and
         /// these indices are compared with the communicationCycles values.
         /// </summary>
-        public string[] communicationMessages = new string[3] { "hello", "carring", "bye" };
+        public string[] communicationMessages = new string[(int)communicationCycles.NUM_OF_CYCLES] { "hello", "carring", "bye" };
 
         private string SENSOR_VISUAL_DIMENSION = "VisualSensor";
         private string DIMENSION_WALL_AHEAD = "WallAhead";
@@ -168,9 +168,9 @@ namespace ClarionSimulation {
             creatures = new Hashtable();
             collectedJewels = new List<Thing> ();
             // There is one slot per jewelColors value, and the code indexes these arrays by
-            // casting the enum, so the enum must have six members in order.
-            jewelsNeeded = new int[6];
-            jewelsActivation = new double[6];
+            // casting the enum, so the colours must keep their order.
+            jewelsNeeded = new int[(int)jewelColors.NUM_OF_COLORS];
+            jewelsActivation = new double[(int)jewelColors.NUM_OF_COLORS];
 
             SetupACS();
 
@@ -783,11 +783,10 @@ namespace ClarionSimulation {
         }
 
         private bool CustomEligibilityCheckerMovementNetwork(ActivationCollection currentInput, ClarionComponent target) {
-            bool desiredValue = true;
             Console.WriteLine("\n\n\n>>>>>>>>>>>>>>>>>MovementNetwork - creatureNear: {0}  communicatonDone: {1}", creatureNear, communicationDone);
             // The movement network stays eligible when nobody is near or the conversation is done,
             // so walking stops only while an exchange is in progress.
-            return !creatureNear || communicationDone == desiredValue;
+            return !creatureNear || communicationDone;
         }
 
         private void RunThread(object obj) {
@@ -1139,7 +1138,7 @@ namespace ClarionSimulation {
                                                 // The loop ends with i = 3 when the word is not a
                                                 // known message, and 3 is never below currentCycle,
                                                 // so unknown words cause no rollback.
-                                                for(i = 0; i < 3; i++) {
+                                                for(i = 0; i < (int)communicationCycles.NUM_OF_CYCLES; i++) {
                                                     if(communicationMessages[i].Equals(message[3]))
                                                         break;
                                                 }
