@@ -17,7 +17,7 @@ namespace ClarionSimulation {
         /// The order here is the exchange order. Index 0 opens, 1 is the message and 2 closes, and
         /// these indices are compared with the communicationCycles values.
         /// </summary>
-        public string[] communicationMessages = new string[3] { "hello", "carring", "bye" };
+        public string[] communicationMessages = new string[(int)communicationCycles.NUM_OF_CYCLES] { "hello", "carring", "bye" };
 
         private string SENSOR_VISUAL_DIMENSION = "VisualSensor";
         private string DIMENSION_WALL_AHEAD = "WallAhead";
@@ -168,9 +168,9 @@ namespace ClarionSimulation {
             creatures = new Hashtable();
             collectedJewels = new List<Thing> ();
             // There is one slot per jewelColors value, and the code indexes these arrays by
-            // casting the enum, so the enum must have six members in order.
-            jewelsNeeded = new int[6];
-            jewelsActivation = new double[6];
+            // casting the enum, so the colours must keep their order.
+            jewelsNeeded = new int[(int)jewelColors.NUM_OF_COLORS];
+            jewelsActivation = new double[(int)jewelColors.NUM_OF_COLORS];
 
             SetupACS();
 
@@ -657,25 +657,25 @@ namespace ClarionSimulation {
             // The go_ chunk has to leave the movement network before its dimensions and the chunk
             // itself are removed from the world.
             CurrentAgent.Retract(movementNet, Agent.InternalContainers.IMPLICIT_DECISION_NETWORKS);
-            // Despite its name, this variable holds the go_ chunk, and goChunk further down holds
-            // the collect_ or eat_ chunk.
-            ExternalActionChunk eatChunk = (ExternalActionChunk)Clarion.World.GetActionChunk("go_"+whichThing);
-            movementNet.Output.Remove(eatChunk);
+            // This variable holds the go_ chunk, and actionChunk further down holds the collect_
+            // or eat_ chunk.
+            ExternalActionChunk goChunk = (ExternalActionChunk)Clarion.World.GetActionChunk("go_"+whichThing);
+            movementNet.Output.Remove(goChunk);
             CurrentAgent.Commit(movementNet);
 
-            foreach(DimensionValuePair dimension in eatChunk) {
-                Clarion.World.Remove(dimension);
-            }
-
-            Clarion.World.Remove(eatChunk);
-
-            ExternalActionChunk goChunk = (ExternalActionChunk)Clarion.World.GetActionChunk(actionPrefix+whichThing);
-            
             foreach(DimensionValuePair dimension in goChunk) {
                 Clarion.World.Remove(dimension);
             }
 
             Clarion.World.Remove(goChunk);
+
+            ExternalActionChunk actionChunk = (ExternalActionChunk)Clarion.World.GetActionChunk(actionPrefix+whichThing);
+            
+            foreach(DimensionValuePair dimension in actionChunk) {
+                Clarion.World.Remove(dimension);
+            }
+
+            Clarion.World.Remove(actionChunk);
 
             
             // For a jewel that the agent collected, removal also records the collection. The
@@ -783,11 +783,10 @@ namespace ClarionSimulation {
         }
 
         private bool CustomEligibilityCheckerMovementNetwork(ActivationCollection currentInput, ClarionComponent target) {
-            bool desiredValue = true;
             Console.WriteLine("\n\n\n>>>>>>>>>>>>>>>>>MovementNetwork - creatureNear: {0}  communicatonDone: {1}", creatureNear, communicationDone);
             // The movement network stays eligible when nobody is near or the conversation is done,
             // so walking stops only while an exchange is in progress.
-            return !creatureNear || communicationDone == desiredValue;
+            return !creatureNear || communicationDone;
         }
 
         private void RunThread(object obj) {
@@ -828,7 +827,7 @@ namespace ClarionSimulation {
                     if(OnNewExternalActionSelected != null) {
                         switch (actionType) {
                             case ClarionAgentActionType.GO_POSITION:
-                                Thing creatureCollected = null;
+                                Thing requestedThing = null;
                                 rotateRequested = false;
                                 // The x and y values are read back as doubles, so they must be
                                 // stored as doubles when the chunks are built.
@@ -840,7 +839,7 @@ namespace ClarionSimulation {
                                     if(completedLeaflet != null) {
                                         CurrentAgent.ReceiveFeedback(sensoryInformation, CurrentAgent.Parameters.MAX_ACTIVATION);
                                         lastMovementFeedback = 1;
-                                        creatureCollected = deliverySpot;
+                                        requestedThing = deliverySpot;
                                         Console.WriteLine(". Going to delivery spot...");
                                     }
                                     else {
@@ -871,16 +870,16 @@ namespace ClarionSimulation {
                                         if(feedback > lastMovementFeedback){                                             
                                             string jewelName = (string)chosenExternalActionChunk.First(item => item.AsDimensionValuePair.Dimension.ToString() == "jewel").Value.AsIComparable;
 
-                                            creatureCollected = jewels.Find(item => item.Name == jewelName);
+                                            requestedThing = jewels.Find(item => item.Name == jewelName);
                                             // Asking twice for the same thing that has not been
                                             // seen for more than 5 cycles means it has vanished,
                                             // so it is dropped from memory.
-                                            if (creatureCollected == lastRequestedThing && creatureCollected.lastSeen < (CurrentCognitiveCycle - CYCLES_TOLERANCE)){
-                                                Console.WriteLine(". Jewel {0} - lastSeen: {1} - current: {2}. Already eaten by other creature...", creatureCollected.Name, creatureCollected.lastSeen, CurrentCognitiveCycle);
+                                            if (requestedThing == lastRequestedThing && requestedThing.lastSeen < (CurrentCognitiveCycle - CYCLES_TOLERANCE)){
+                                                Console.WriteLine(". Jewel {0} - lastSeen: {1} - current: {2}. Already eaten by other creature...", requestedThing.Name, requestedThing.lastSeen, CurrentCognitiveCycle);
                                                 CurrentAgent.ReceiveFeedback(sensoryInformation, 0);
                                                 Thread.Sleep(100);
-                                                removeCollectedOrEaten(creatureCollected.Name);
-                                                creatureCollected = null;
+                                                removeCollectedOrEaten(requestedThing.Name);
+                                                requestedThing = null;
                                                 lastMovementFeedback = 0;
                                             }
                                             else{
@@ -911,16 +910,16 @@ namespace ClarionSimulation {
                                         if(feedback > lastMovementFeedback) {
                                             string foodName = (string)chosenExternalActionChunk.First(item => item.AsDimensionValuePair.Dimension.ToString() == "food").Value.AsIComparable;
 
-                                            creatureCollected = foods.Find(item => item.Name == foodName);
+                                            requestedThing = foods.Find(item => item.Name == foodName);
                                             // This is the same stale-target check as for jewels.
                                             // Only a repeated request for an unseen food removes
                                             // it.
-                                            if(creatureCollected == lastRequestedThing && creatureCollected.lastSeen < (CurrentCognitiveCycle - CYCLES_TOLERANCE)) {
-                                                Console.WriteLine(". Food {0} - lastSeen: {1} - current: {2}. Already eaten by other creature...", creatureCollected.Name, creatureCollected.lastSeen, CurrentCognitiveCycle);
+                                            if(requestedThing == lastRequestedThing && requestedThing.lastSeen < (CurrentCognitiveCycle - CYCLES_TOLERANCE)) {
+                                                Console.WriteLine(". Food {0} - lastSeen: {1} - current: {2}. Already eaten by other creature...", requestedThing.Name, requestedThing.lastSeen, CurrentCognitiveCycle);
                                                 CurrentAgent.ReceiveFeedback(sensoryInformation, 0);
                                                 Thread.Sleep(100);
-                                                removeCollectedOrEaten(creatureCollected.Name);
-                                                creatureCollected = null;
+                                                removeCollectedOrEaten(requestedThing.Name);
+                                                requestedThing = null;
                                                 lastMovementFeedback = 0;
                                             }
                                             else {
@@ -945,18 +944,18 @@ namespace ClarionSimulation {
                                 // The world is told to move only when a target survived the
                                 // checks. Remembering it lets the next cycle detect a repeated
                                 // stale request.
-                                if(creatureCollected != null){
-                                    OnNewExternalActionSelected(actionType, creatureCollected, null);
-                                    lastRequestedThing = creatureCollected;
+                                if(requestedThing != null){
+                                    OnNewExternalActionSelected(actionType, requestedThing, null);
+                                    lastRequestedThing = requestedThing;
                                 }
                                 break;
                             case ClarionAgentActionType.COLLECT_JEWEL:
                                 rotateRequested = false;
-                                string jewelC = (string)chosenExternalActionChunk.First(item => item.AsDimensionValuePair.Dimension.ToString() == "jewel").Value.AsIComparable;
-                                Thing collectJewel = jewels.Find(item => item.Name == jewelC);
+                                string jewelToCollect = (string)chosenExternalActionChunk.First(item => item.AsDimensionValuePair.Dimension.ToString() == "jewel").Value.AsIComparable;
+                                Thing collectJewel = jewels.Find(item => item.Name == jewelToCollect);
                                 if(collectJewel != null) {
                                     OnNewExternalActionSelected(actionType, collectJewel, null);
-                                    removeCollectedOrEaten(jewelC, true);
+                                    removeCollectedOrEaten(jewelToCollect, true);
                                     lastMovementFeedback = 0;
                                     Thread.Sleep(100);
                                 }
@@ -966,12 +965,12 @@ namespace ClarionSimulation {
                                 break;
 
                             case ClarionAgentActionType.EAT_FOOD:
-                                string eatFood = (string)chosenExternalActionChunk.First(item => item.AsDimensionValuePair.Dimension.ToString() == "food").Value.AsIComparable;
-                                Thing eaten = foods.Find(item => item.Name == eatFood);
+                                string foodToEat = (string)chosenExternalActionChunk.First(item => item.AsDimensionValuePair.Dimension.ToString() == "food").Value.AsIComparable;
+                                Thing eaten = foods.Find(item => item.Name == foodToEat);
                                 rotateRequested = false;
                                 if(eaten != null) {
                                     OnNewExternalActionSelected(actionType, eaten, null);
-                                    removeCollectedOrEaten(eatFood);
+                                    removeCollectedOrEaten(foodToEat);
                                     lastMovementFeedback = 0;
                                     Thread.Sleep(100);
                                 }
@@ -1139,7 +1138,7 @@ namespace ClarionSimulation {
                                                 // The loop ends with i = 3 when the word is not a
                                                 // known message, and 3 is never below currentCycle,
                                                 // so unknown words cause no rollback.
-                                                for(i = 0; i < 3; i++) {
+                                                for(i = 0; i < (int)communicationCycles.NUM_OF_CYCLES; i++) {
                                                     if(communicationMessages[i].Equals(message[3]))
                                                         break;
                                                 }
