@@ -56,19 +56,19 @@ namespace Clarion.Framework
             /// </summary>
             private static event EventHandler<ParameterChangeRequestedEventArgs> g_Agent_pEvent;
             [DataMember(Name = "AssociatedAgent")]
-            private Agent a;
+            private Agent agent;
             [DataMember(Name = "PerceptionTime")]
-            private long ptime = 200;
+            private long perceptionTime = 200;
             [DataMember(Name = "ActuationTime")]
-            private long atime = 500;
+            private long actuationTime = 500;
             [DataMember(Name = "RealTime")]
-            private bool realtime = false;
+            private bool inRealTime = false;
             [DataMember(Name = "MaximumActivation")]
-            private double max = 1.0;
+            private double maxActivation = 1.0;
             [DataMember(Name = "MinimumActivation")]
-            private double min = 0.0;
+            private double minActivation = 0.0;
             [DataMember(Name = "IsGlobal")]
-            private readonly bool isG = false;
+            private readonly bool isGlobal = false;
 
             /// <summary>
             /// Initializes an instance of the Parameters class
@@ -76,8 +76,8 @@ namespace Clarion.Framework
             /// <param name="agent">The agent associated with the parameters</param>
             /// <param name="isGlobal">Whether the parameters are shared by all agents</param>
             public AgentParameters(Agent agent = null, bool isGlobal = false) {
-                isG = isGlobal;
-                a = agent;
+                this.isGlobal = isGlobal;
+                this.agent = agent;
                 if (IsGlobal) 
                     g_Agent_pEvent += new EventHandler<ParameterChangeRequestedEventArgs>(Global_OnParameterChanged);
             }
@@ -147,13 +147,13 @@ namespace Clarion.Framework
                     {
                         ParameterChange_EventInvoked = true;
                         g_Agent_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null, new ParameterTuple("PERCEPTION_TIME", value, TimedEventArgs.Timings.NOW)));
-                        ptime = value;
+                        perceptionTime = value;
                         ParameterChange_EventInvoked = false;
                     }
                     else
-                        ptime = value;
+                        perceptionTime = value;
                 }
-                get { return ptime; }
+                get { return perceptionTime; }
             }
 
             /// <summary>
@@ -167,13 +167,13 @@ namespace Clarion.Framework
                     {
                         ParameterChange_EventInvoked = true;
                         g_Agent_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null, new ParameterTuple("ACTUATION_TIME", value, TimedEventArgs.Timings.NOW)));
-                        atime = value;
+                        actuationTime = value;
                         ParameterChange_EventInvoked = false;
                     }
                     else
-                        atime = value;
+                        actuationTime = value;
                 }
-                get { return atime; }
+                get { return actuationTime; }
             }
 
             /// <summary>
@@ -182,7 +182,7 @@ namespace Clarion.Framework
             public virtual long MAX_RESPONSE_TIME {
                 // Global parameters use the global ACS decision time, while local ones use the
                 // associated agent's ACS. For example, 200 + 300 + 500 gives 1000 ms.
-                get { return IsGlobal ? ptime + ActionCenteredSubsystem.GlobalParameters.TOP_LEVEL_DECISION_TIME + atime : ptime + a.ACS.Parameters.TOP_LEVEL_DECISION_TIME + atime; }
+                get { return IsGlobal ? perceptionTime + ActionCenteredSubsystem.GlobalParameters.TOP_LEVEL_DECISION_TIME + actuationTime : perceptionTime + agent.ACS.Parameters.TOP_LEVEL_DECISION_TIME + actuationTime; }
             }
 
             /// <summary>
@@ -194,12 +194,12 @@ namespace Clarion.Framework
                         if (IsGlobal && !ParameterChange_EventInvoked) {
                             ParameterChange_EventInvoked = true;
                             g_Agent_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null, new ParameterTuple("MAX_ACTIVATION", value, TimedEventArgs.Timings.NOW)));
-                            max = value;
+                            maxActivation = value;
                             ParameterChange_EventInvoked = false;
                         }
                         else
-                            max = value;}
-                get { return max; }
+                            maxActivation = value;}
+                get { return maxActivation; }
             }
 
             /// <summary>
@@ -210,12 +210,12 @@ namespace Clarion.Framework
                         if (IsGlobal && !ParameterChange_EventInvoked) {
                             ParameterChange_EventInvoked = true;
                             g_Agent_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null, new ParameterTuple("MIN_ACTIVATION", value, TimedEventArgs.Timings.NOW)));
-                            min = value;
+                            minActivation = value;
                             ParameterChange_EventInvoked = false;
                         }
                         else
-                            min = value;}
-                get { return min; }
+                            minActivation = value;}
+                get { return minActivation; }
             }
 
             /// <summary>
@@ -229,19 +229,19 @@ namespace Clarion.Framework
                     {
                         ParameterChange_EventInvoked = true;
                         g_Agent_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null, new ParameterTuple("IN_REAL_TIME", value, TimedEventArgs.Timings.NOW)));
-                        realtime = value;
+                        inRealTime = value;
                         ParameterChange_EventInvoked = false;
                     }
                     else
-                        realtime = value;
+                        inRealTime = value;
                 }
-                get { return realtime; }
+                get { return inRealTime; }
             }
 
             /// <summary>
             /// Whether the parameters are Global-Agent parameters
             /// </summary>
-            protected bool IsGlobal { get { return isG; } }
+            protected bool IsGlobal { get { return isGlobal; } }
         }
 
         private static Agent.AgentParameters g_p;
