@@ -376,7 +376,7 @@ namespace Clarion.Framework
         /// </summary>
         public static string TryGetName(Guid agentID) {
             Agent a = World.GetAgent(agentID);
-            return ((a == null) ? (object)agentID : a.Name).ToString();
+            return ((a == null) ? agentID : a.Name).ToString();
         }
 
         private void Agent_OnParameterChangeRequested(object sender, ParameterChangeRequestedEventArgs e)
@@ -860,8 +860,7 @@ namespace Clarion.Framework
                     // time. It is the perception time plus the decision time plus the actuation
                     // time.
                     long rt = GetResponseTime(da_input.RelatedInput.TimeStamp);
-                    NewExternalActionChosenEventArgs nexa = new NewExternalActionChosenEventArgs(da_input.RelatedInput, ach.WorldID, rt, da_input.ExpectsNewInput);
-                    exActs.Add(da_input.RelatedInput.TimeStamp, nexa);
+                    exActs.Add(da_input.RelatedInput.TimeStamp, new NewExternalActionChosenEventArgs(da_input.RelatedInput, ach.WorldID, rt, da_input.ExpectsNewInput));
                     _nlocker.ExitWriteLock();
                     Trace.WriteLineIf(World.LoggingSwitch.TraceWarning, "The following external action chunk is being delivered to the external world (by agent " + agentName + ") at time: " + (da_input.RelatedInput.TimeStamp + rt) + ":\r\n" + ach);
                     _misclocker.EnterWriteLock();
@@ -1610,8 +1609,7 @@ namespace Clarion.Framework
             InitializePublisherSubscriber(agentInternal);
             if (agentInternal is IDefinesAgentMetaInfo)
             {
-                IWorldObject[] mis = ((IDefinesAgentMetaInfo)agentInternal).MetaInfo;
-                World.RegisterAgentMetaInfo(wID, InternalWorldObjectContainers.META_INFO, mis);
+                World.RegisterAgentMetaInfo(wID, InternalWorldObjectContainers.META_INFO, ((IDefinesAgentMetaInfo)agentInternal).MetaInfo);
             }
             initializing.Remove(agentInternal);
             agentInternal.Commit();
@@ -1669,8 +1667,7 @@ namespace Clarion.Framework
             initializing.Add(agentInternal, container);
             if (agentInternal is IDefinesAgentMetaInfo)
             {
-                IWorldObject[] mis = ((IDefinesAgentMetaInfo)agentInternal).MetaInfo;
-                World.UnregisterAgentMetaInfo(wID, InternalWorldObjectContainers.META_INFO, mis);
+                World.UnregisterAgentMetaInfo(wID, InternalWorldObjectContainers.META_INFO, ((IDefinesAgentMetaInfo)agentInternal).MetaInfo);
             }
         }
 
@@ -2098,8 +2095,7 @@ namespace Clarion.Framework
         /// </summary>
         static Agent()
         {
-            bool globalParameters = true; 
-            g_p = new AgentParameters(null, globalParameters);
+            g_p = new AgentParameters(null, isGlobal: true);
         }
     }
 }
