@@ -88,8 +88,7 @@ namespace Clarion.Framework
             // nothing.
             while (wm.Count >= acsp.WORKING_MEMORY_CAPACITY && !wm.Contains(toAdd))
             {
-                Tuple<Guid, long, double> minTime = wm.OrderBy(t2 => t2.Item2).First();
-                wm.Remove(minTime);
+                wm.Remove(wm.OrderBy(t => t.Item2).First());
             }
 
             wm.Add(toAdd);
