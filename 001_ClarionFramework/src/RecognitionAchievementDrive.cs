@@ -75,7 +75,7 @@ namespace Clarion.Framework
                             // the plain else branch instead of raising the event again. The event
                             // field has no null check, so it relies on the constructor having
                             // subscribed before any setter runs.
-                            g_RecognitionAchievementDrive_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null, new []{new ParameterTuple("DEFICIT_CHANGE_RATE",(IComparable)value,TimedEventArgs.Timings.NOW,-1)}));
+                            g_RecognitionAchievementDrive_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null, new []{new ParameterTuple("DEFICIT_CHANGE_RATE",value,TimedEventArgs.Timings.NOW,-1)}));
 		                    base.DEFICIT_CHANGE_RATE = value;
 		                    ParameterChange_EventInvoked = false;
 		                }
@@ -92,7 +92,7 @@ namespace Clarion.Framework
 		                if (IsGlobal && !ParameterChange_EventInvoked)
 		                {
 		                    ParameterChange_EventInvoked = true;
-                            g_RecognitionAchievementDrive_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null, new[] { new ParameterTuple("DRIVE_GAIN", (IComparable)value, TimedEventArgs.Timings.NOW, -1) }));
+                            g_RecognitionAchievementDrive_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null, new[] { new ParameterTuple("DRIVE_GAIN", value, TimedEventArgs.Timings.NOW, -1) }));
 		                    base.DRIVE_GAIN = value;
 		                    ParameterChange_EventInvoked = false;
 		                }
@@ -109,7 +109,7 @@ namespace Clarion.Framework
 		                if (IsGlobal && !ParameterChange_EventInvoked)
 		                {
 		                    ParameterChange_EventInvoked = true;
-                            g_RecognitionAchievementDrive_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null, new[] { new ParameterTuple("BASELINE", (IComparable)value, TimedEventArgs.Timings.NOW, -1) }));
+                            g_RecognitionAchievementDrive_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null, new[] { new ParameterTuple("BASELINE", value, TimedEventArgs.Timings.NOW, -1) }));
 		                    base.BASELINE = value;
 		                    ParameterChange_EventInvoked = false;
 		                }
@@ -126,7 +126,7 @@ namespace Clarion.Framework
 		                if (IsGlobal && !ParameterChange_EventInvoked)
 		                {
 		                    ParameterChange_EventInvoked = true;
-                            g_RecognitionAchievementDrive_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null, new[] { new ParameterTuple("DRIVE_SYSTEM", (IComparable)value, TimedEventArgs.Timings.NOW, -1) }));
+                            g_RecognitionAchievementDrive_pEvent(this, new ParameterChangeRequestedEventArgs(-1, null, new[] { new ParameterTuple("DRIVE_SYSTEM", value, TimedEventArgs.Timings.NOW, -1) }));
 		                    base.DRIVE_SYSTEM = value;
 		                    ParameterChange_EventInvoked = false;
 		                }
@@ -170,7 +170,7 @@ namespace Clarion.Framework
                     Guid agentID = Guid.Empty;
                     double initialDeficit = -1;
                     DeficitChangeProcessor deficitChangeMethod = null;
-                    RecognitionAchievementDriveParameters parameters2 = null;
+                    RecognitionAchievementDriveParameters pars = null;
                     MotivationalSubsystem.DriveSystemSpecifications driveSpecification = MotivationalSubsystem.DriveSystemSpecifications.APPROACH;
                     // Arguments are matched by runtime type, not by position, so their order is
                     // free. When two arguments share a type, the last one wins, and arguments of
@@ -182,7 +182,7 @@ namespace Clarion.Framework
                         else if (parameter is DeficitChangeProcessor)
                             deficitChangeMethod = parameter;
                         else if (parameter is RecognitionAchievementDriveParameters)
-                            parameters2 = parameter;
+                            pars = parameter;
                         else if (parameter is MotivationalSubsystem.DriveSystemSpecifications)
                             driveSpecification = parameter;
                         else if (parameter is Guid)
@@ -202,14 +202,14 @@ namespace Clarion.Framework
                     // caller's parameters or from the global defaults. That way, later edits to
                     // the source object neither reach this drive nor raise the global change
                     // event.
-                    if (parameters2 == null)
-                        parameters2 = new RecognitionAchievementDriveParameters(GlobalParameters, false);
-                    else parameters2 = new RecognitionAchievementDriveParameters(parameters2, false);
+                    if (pars == null)
+                        pars = new RecognitionAchievementDriveParameters(GlobalParameters, false);
+                    else pars = new RecognitionAchievementDriveParameters(pars, false);
                     // A drive system set in the copied parameters takes precedence. The passed or
                     // default APPROACH specification fills in only when that value is UNSPECIFIED.
-                    if (parameters2.DRIVE_SYSTEM == MotivationalSubsystem.DriveSystemSpecifications.UNSPECIFIED)
-                        parameters2.DRIVE_SYSTEM = driveSpecification;
-                    return new RecognitionAchievementDrive(agentID, parameters2, initialDeficit, deficitChangeMethod);
+                    if (pars.DRIVE_SYSTEM == MotivationalSubsystem.DriveSystemSpecifications.UNSPECIFIED)
+                        pars.DRIVE_SYSTEM = driveSpecification;
+                    return new RecognitionAchievementDrive(agentID, pars, initialDeficit, deficitChangeMethod);
                 }
             }
 
