@@ -21,18 +21,18 @@ namespace Clarion.Framework
         #region Properties
 
         /// <summary>
-        /// Hides the base factory so callers get drives typed as RestDrive.
+        /// The factory that generates rest drives.
         /// </summary>
-        public static new RestDriveFactory Factory { get { return factory; } }
+        public static RestDriveFactory Factory { get { return factory; } }
 
-        public static new RestDriveParameters GlobalParameters
+        public static RestDriveParameters GlobalParameters
         {
             get { return g_p; }
         }
 
         //Used for serialization
         [DataMember(Name = "GlobalParametersInstance")]
-        private new RestDriveParameters GlobalParametersSerialization
+        private RestDriveParameters GlobalParametersSerialization
         {
             get { return g_p; }
             set { g_p = value; }
