@@ -207,7 +207,7 @@ namespace Clarion.Framework
         {
             // The field is read once into a local. A concurrent unsubscribe between the null check
             // and GetInvocationList then cannot leave it null partway through.
-            var temp = nw;
+            var temp = ParameterChangeRequest;
             if (temp != null)
             {
                 EventHandler<ParameterChangeRequestedEventArgs> handler;
@@ -238,7 +238,7 @@ namespace Clarion.Framework
         public void InvokeEvent(WorkingMemoryUpdatedEventArgs e)
         {
             // The field is copied to a local for the same race reason as the other publishers.
-            var temp = np;
+            var temp = WorkingMemoryUpdate;
             if (temp != null)
             {
                 EventHandler<WorkingMemoryUpdatedEventArgs> handler;
@@ -263,7 +263,7 @@ namespace Clarion.Framework
         /// </summary>
         public void InvokeEvent(WorkingMemoryUpdateRequestedEventArgs e)
         {
-            var temp = nq;
+            var temp = WorkingMemoryUpdateRequest;
             if (temp != null)
             {
                 EventHandler<WorkingMemoryUpdateRequestedEventArgs> handler;
@@ -287,7 +287,7 @@ namespace Clarion.Framework
         /// </summary>
         public void InvokeEvent(GoalStructureUpdateRequestedEventArgs e)
         {
-            var temp = ns;
+            var temp = GoalStructureUpdateRequest;
             if (temp != null)
             {
                 EventHandler<GoalStructureUpdateRequestedEventArgs> handler;
@@ -311,7 +311,7 @@ namespace Clarion.Framework
         /// </summary>
         public void InvokeEvent(ReasoningRequestedEventArgs e)
         {
-            var temp = nt;
+            var temp = NACSReasoningRequest;
             if (temp != null)
             {
                 EventHandler<ReasoningRequestedEventArgs> handler;
@@ -336,7 +336,7 @@ namespace Clarion.Framework
         /// </summary>
         public void InvokeEvent(RetrieveRequestedEventArgs e)
         {
-            var temp = nu;
+            var temp = NACSRetrieveRequest;
             if (temp != null)
             {
                 EventHandler<RetrieveRequestedEventArgs> handler;
@@ -360,7 +360,7 @@ namespace Clarion.Framework
         /// </summary>
         public void InvokeEvent(ExternalActionRecommendedEventArgs e)
         {
-            var temp = nv;
+            var temp = ExternalActionRecommend;
             if (temp != null)
             {
                 EventHandler<ExternalActionRecommendedEventArgs> handler;
@@ -384,7 +384,7 @@ namespace Clarion.Framework
         /// </summary>
         public void InvokeEvent(PerceivedSensoryInformationModifiedEventArgs e)
         {
-            var temp = nx;
+            var temp = PerceptModification;
             if (temp != null)
             {
                 EventHandler<PerceivedSensoryInformationModifiedEventArgs> handler;
@@ -408,7 +408,7 @@ namespace Clarion.Framework
         /// </summary>
         public void InvokeEvent(Core.Emotion.ActionPotentialUpdatedEventArgs e)
         {
-            var temp = nz;
+            var temp = APModification;
             if (temp != null)
             {
                 EventHandler<Core.Emotion.ActionPotentialUpdatedEventArgs> handler;
@@ -435,7 +435,7 @@ namespace Clarion.Framework
         {
             // The channel is read once into a local, so a listener leaving between the check
             // and the call cannot leave it null. A hold with no listeners does nothing.
-            var temp = this.ny;
+            var temp = this.WMUpdateTimingHold;
             if (temp != null)
             {
                 temp(this, e);
@@ -514,14 +514,14 @@ namespace Clarion.Framework
                             }
                         }
                         // The republish happens only when the continuous state actually flipped
-                        // and someone is listening on nr.
-                        if (performtriggeroutputpublishing==true && this.nr != null)
+                        // and someone is listening.
+                        if (performtriggeroutputpublishing==true && this.WorkingMemoryFrequencyUpdate != null)
                         {
                             // This sends the flags of the spec that caused the flip. The
                             // working-memory and perceived-input subscribers therefore see the
                             // same continuous state.
-                            this.nr(this, WorkingMemoryUpdatedEventArgs.GeneratePublicationTimingSpec(tup.IsRegistered, tup.IsContinuous, tup.WaitAtStart));
-                            this.nr(this, PerceivedSensoryInformationModifiedEventArgs.GeneratePublicationTimingSpec(tup.IsRegistered, tup.IsContinuous, tup.WaitAtStart));
+                            this.WorkingMemoryFrequencyUpdate(this, WorkingMemoryUpdatedEventArgs.GeneratePublicationTimingSpec(tup.IsRegistered, tup.IsContinuous, tup.WaitAtStart));
+                            this.WorkingMemoryFrequencyUpdate(this, PerceivedSensoryInformationModifiedEventArgs.GeneratePublicationTimingSpec(tup.IsRegistered, tup.IsContinuous, tup.WaitAtStart));
                         }
                         
                         //*************************ADDDED**HOLDING**in**5.3.3**FROM**SUBSYSTEM**(uses the WaitPublishers -- for the NACS to handle this now)

@@ -50,19 +50,6 @@ namespace Clarion.Framework
         private event EventHandler<ActionPotentialUpdatedEventArgs> APModification;
         private event EventHandler<TimingHoldRequestedEventArgs> WMUpdateTimingHold;
 
-        // The channels the InvokeEvent methods raise are the events that subscribers are added to.
-        private EventHandler<ParameterChangeRequestedEventArgs> nw { get { return ParameterChangeRequest; } }
-        private EventHandler<WorkingMemoryUpdatedEventArgs> np { get { return WorkingMemoryUpdate; } }
-        private EventHandler<WorkingMemoryUpdateRequestedEventArgs> nq { get { return WorkingMemoryUpdateRequest; } }
-        private EventHandler<GoalStructureUpdateRequestedEventArgs> ns { get { return GoalStructureUpdateRequest; } }
-        private EventHandler<ReasoningRequestedEventArgs> nt { get { return NACSReasoningRequest; } }
-        private EventHandler<RetrieveRequestedEventArgs> nu { get { return NACSRetrieveRequest; } }
-        private EventHandler<ExternalActionRecommendedEventArgs> nv { get { return ExternalActionRecommend; } }
-        private EventHandler<PerceivedSensoryInformationModifiedEventArgs> nx { get { return PerceptModification; } }
-        private EventHandler<ActionPotentialUpdatedEventArgs> nz { get { return APModification; } }
-        private EventHandler<TimingHoldRequestedEventArgs> ny { get { return WMUpdateTimingHold; } }
-        private EventHandler<PublicationTimingsSpecifiedEventArgs> nr { get { return WorkingMemoryFrequencyUpdate; } }
-
         #endregion
 
         #region Construction and threads
