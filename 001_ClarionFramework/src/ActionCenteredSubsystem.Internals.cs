@@ -778,7 +778,7 @@ namespace Clarion.Framework
 
         public partial class ActionCenteredSubsystemParameters
         {
-            private readonly bool isG;
+            private readonly bool isGlobal;
             private ActionCenteredSubsystem acs;
             private LevelSelectionMethods lsMeth = LevelSelectionMethods.STOCHASTIC;
             private LevelSelectionOptions lsOpt = LevelSelectionOptions.FIXED;
@@ -792,7 +792,7 @@ namespace Clarion.Framework
 
             internal ActionCenteredSubsystemParameters(bool isGlobal = false)
             {
-                isG = isGlobal;
+                this.isGlobal = isGlobal;
             }
 
             /// <summary>

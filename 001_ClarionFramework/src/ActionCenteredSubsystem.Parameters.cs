@@ -144,7 +144,7 @@ namespace Clarion.Framework
                 set
                 {
                     // Ensures that rules or any other object which relies on the current ACS object is updated correctly.
-                    if (!isG)
+                    if (!isGlobal)
                     {
                         // Only a non-global instance is bound to a subsystem. A global one ignores
                         // the assignment, and all the thread side effects of the setters stay off
@@ -619,7 +619,7 @@ namespace Clarion.Framework
                     // Threads are started before the flag is stored, and only when no learning
                     // flag was set beforehand. PERFORM_LEARNING is read here while it still holds
                     // the old value, so it marks the switch from no learning to some learning.
-                    if (!isG && value != false && (!PERFORM_LEARNING && acs != null))
+                    if (!isGlobal && value != false && (!PERFORM_LEARNING && acs != null))
                         acs.StartLThreads();
 
                     extract = value;
@@ -627,7 +627,7 @@ namespace Clarion.Framework
                     // After the write, the learning threads are stopped whenever no learning flag
                     // is set, deletion by density included. This runs on every write that leaves
                     // them all off, including a write of false when nothing was on.
-                    if(!isG && !PERFORM_LEARNING && acs != null)
+                    if(!isGlobal && !PERFORM_LEARNING && acs != null)
                         acs.KillLThreads();
                 }
             }
@@ -645,13 +645,13 @@ namespace Clarion.Framework
                 {
                     // Same rule as PERFORM_RULE_EXTRACTION: start the learning threads only when
                     // the first learning flag is switched on.
-                    if (!isG && value != false && (!PERFORM_LEARNING && acs != null))
+                    if (!isGlobal && value != false && (!PERFORM_LEARNING && acs != null))
                         acs.StartLThreads();
 
                     learnBL = value;
 
                     // Stop the learning threads once every flag in PERFORM_LEARNING is off.
-                    if (!isG && !PERFORM_LEARNING && acs != null)
+                    if (!isGlobal && !PERFORM_LEARNING && acs != null)
                         acs.KillLThreads();
                 }
             }
@@ -669,13 +669,13 @@ namespace Clarion.Framework
                 {
                     // Same rule as PERFORM_RULE_EXTRACTION: start the learning threads only when
                     // the first learning flag is switched on.
-                    if (!isG && value != false && (!PERFORM_LEARNING && acs != null))
+                    if (!isGlobal && value != false && (!PERFORM_LEARNING && acs != null))
                         acs.StartLThreads();
 
                     learnTD = value;
 
                     // Stop the learning threads once every flag in PERFORM_LEARNING is off.
-                    if (!isG && !PERFORM_LEARNING && acs != null)
+                    if (!isGlobal && !PERFORM_LEARNING && acs != null)
                         acs.KillLThreads();
                 }
             }
@@ -692,19 +692,19 @@ namespace Clarion.Framework
                 set
                 {
                     // Same start rule as the other learning flags.
-                    if (!isG && value != false && (!PERFORM_LEARNING && acs != null))
+                    if (!isGlobal && value != false && (!PERFORM_LEARNING && acs != null))
                         acs.StartLThreads();
 
                     // The RER rule set reads its own HandleRefinement flag, so it is updated here
                     // as well as in refineRER. Both must stay equal. AffiliatedACS depends on this
                     // when it copies refineRER into a newly attached subsystem.
-                    if (!isG && acs != null)
+                    if (!isGlobal && acs != null)
                         acs.rers.HandleRefinement = value;
 
                     refineRER = value;
 
                     // Stop the learning threads once every flag in PERFORM_LEARNING is off.
-                    if (!isG && !PERFORM_LEARNING && acs != null)
+                    if (!isGlobal && !PERFORM_LEARNING && acs != null)
                         acs.KillLThreads();
                 }
             }
@@ -721,18 +721,18 @@ namespace Clarion.Framework
                 set
                 {
                     // Same start rule as the other learning flags.
-                    if (!isG && value != false && (!PERFORM_LEARNING && acs != null))
+                    if (!isGlobal && value != false && (!PERFORM_LEARNING && acs != null))
                         acs.StartLThreads();
 
                     // Keeps the IRL rule set's HandleRefinement flag equal to refineIRL.
                     // AffiliatedACS copies refineIRL back on attach.
-                    if (!isG && acs != null)
+                    if (!isGlobal && acs != null)
                         acs.irls.HandleRefinement = value;
 
                     refineIRL = value;
 
                     // Stop the learning threads once every flag in PERFORM_LEARNING is off.
-                    if (!isG && !PERFORM_LEARNING && acs != null)
+                    if (!isGlobal && !PERFORM_LEARNING && acs != null)
                         acs.KillLThreads();
                 }
             }
@@ -778,13 +778,13 @@ namespace Clarion.Framework
                 {
                     // Deletion counts as learning and is signalled by the learning thread, so the
                     // learning threads are started by the same rule as for the learning flags.
-                    if (!isG && value != false && (!PERFORM_LEARNING && acs != null))
+                    if (!isGlobal && value != false && (!PERFORM_LEARNING && acs != null))
                         acs.StartLThreads();
 
                     // Unlike the learning flags, deletion threads are started or stopped only when
                     // the value actually changes. Writing the same value twice is a no-op for the
                     // threads.
-                    if (!isG && value != doDel && acs != null)
+                    if (!isGlobal && value != doDel && acs != null)
                     {
                         if (!value)
                             acs.KillDelThreads();
@@ -911,7 +911,7 @@ namespace Clarion.Framework
                     useAP = value;
                     // A global instance, or one not yet attached to a subsystem, only stores the
                     // flag.
-                    if (!isG && acs != null)
+                    if (!isGlobal && acs != null)
                     {
                         if (value) 
                             acs.StartAPThreads();
