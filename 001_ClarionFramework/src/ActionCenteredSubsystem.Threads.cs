@@ -45,13 +45,11 @@ namespace Clarion.Framework
             int sleepTime;
             ActionChunk act;
             List<ParameterTuple> toOutput;
-            ParameterTuple p;
             IEnumerable<Tuple<WorkingMemory.RecognizedActions, Guid, double>> wmUpdates;
             IEnumerable<Tuple<GoalStructure.RecognizedActions, Guid, double>> gsUpdates;
             IEnumerable<Tuple<NonActionCenteredSubsystem.RecognizedReasoningActions, int, bool>> reasoningRequest;
             IEnumerable<IGrouping<NonActionCenteredSubsystem.RecognizedRetrieveActions, DimensionValuePair>> retrieveRequest;
             ActivationCollection activationMask;
-            DimensionValuePair dimval;
             #endregion
 
             _alocker.EnterReadLock();
@@ -137,9 +135,8 @@ namespace Clarion.Framework
                     foreach (var targetedParameters in targetedPs)
                     {
                         toOutput = new List<ParameterTuple>();
-                        foreach (ParameterTuple param in targetedParameters.Parameters)
+                        foreach (ParameterTuple p in targetedParameters.Parameters)
                         {
-                            p = param;
                             // A variable parameter takes the chosen action's value, choice.Item2,
                             // and the decision time. A fixed parameter is passed on unchanged.
                             if (p.IsVariable) toOutput.Add(new ParameterTuple(p.NAME, choice.Item2, p.TIMING, decisionTime));
@@ -174,9 +171,8 @@ namespace Clarion.Framework
                     if (targetedParams != null)
                     {
                         toOutput = new List<ParameterTuple>();
-                        foreach (ParameterTuple param in targetedParams.Parameters)
+                        foreach (ParameterTuple p in targetedParams.Parameters)
                         {
-                            p = param;
                             if (p.IsVariable) toOutput.Add(new ParameterTuple(p.NAME, choice.Item2, p.TIMING, decisionTime));
                             else toOutput.Add(p);
                         }
@@ -265,9 +261,8 @@ namespace Clarion.Framework
                                 {
                                     case NonActionCenteredSubsystem.RecognizedRetrieveActions.GET_KNOWLEDGE:
                                         activationMask = new ActivationCollection();
-                                        foreach (DimensionValuePair atr in dim)
+                                        foreach (DimensionValuePair dimval in dim)
                                         {
-                                            dimval = atr;
                                             if (dimval.Value.AsIComparable is Guid)
                                                 //'this' is never chained to, but some externals add 'World' to the chunk.  We need to get rid of it here, since the WM templates treat all entries
                                                 //as mappings between buffer and associative subsystems.  In reality 'World' needs to be there to make sure the ACS doesn't get a null EM.
@@ -286,15 +281,13 @@ namespace Clarion.Framework
                                         InvokeEvent(new RetrieveRequestedEventArgs(decisionTime, dim.Key, ((rtiFilter != null) ? rtiFilter(activationMask) : activationMask), -1));
                                         break;
                                     case NonActionCenteredSubsystem.RecognizedRetrieveActions.GET_EPISODE:
-                                        foreach (DimensionValuePair atr in dim)
+                                        foreach (DimensionValuePair dimval in dim)
                                         {
-                                            dimval = atr;
                                             // Each Int64 value produces its own episode request.
                                             // Values of any other type are ignored.
                                             if (dimval.Value.AsIComparable is Int64)
                                             {
-                                                Int64 l = (Int64)dimval.Value.AsIComparable;
-                                                InvokeEvent(new RetrieveRequestedEventArgs(decisionTime, dim.Key, null, l));
+                                                InvokeEvent(new RetrieveRequestedEventArgs(decisionTime, dim.Key, null, (Int64)dimval.Value.AsIComparable));
                                             }
                                         }
                                         break;
