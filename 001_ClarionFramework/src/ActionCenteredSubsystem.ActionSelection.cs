@@ -139,9 +139,8 @@ namespace Clarion.Framework
             // receives all bottom-level recommendations and the rule map to merge into m_a.
             if (Parameters.LEVEL_SELECTION_METHOD == ActionCenteredSubsystem.LevelSelectionMethods.COMBINED)
             {
-                foreach (var i in IDN_Recommendations)
+                foreach (var dkvp in IDN_Recommendations)
                 {
-                    var dkvp = i;
                     m_a[dkvp.Key] = dkvp.Value;
                 }
 
@@ -158,18 +157,17 @@ namespace Clarion.Framework
                 // A null result means the bottom level was picked, or no type was picked at all.
                 // Either way no rules are tried, and the bottom-level recommendations are used
                 // through the fallback below.
-                var rIt = SelectType();
+                var candidates = SelectType();
                 // A maximum decision time set by the MCS overrides the subsystem's own, unless it
                 // is -1. Top-level rules are only consulted when their decision time fits within
                 // that limit.
-                if (rIt != null && Parameters.TOP_LEVEL_DECISION_TIME <= (Parameters.MCS_MAXIMUM_DECISION_TIME != -1 ? Parameters.MCS_MAXIMUM_DECISION_TIME : Parameters.MAXIMUM_DECISION_TIME))
+                if (candidates != null && Parameters.TOP_LEVEL_DECISION_TIME <= (Parameters.MCS_MAXIMUM_DECISION_TIME != -1 ? Parameters.MCS_MAXIMUM_DECISION_TIME : Parameters.MAXIMUM_DECISION_TIME))
                 {
-                    var ating = rIt;
-                    while (ating.MoveNext())
+                    while (candidates.MoveNext())
                     {
-                        if (ating.Current.IsEligible(ca_input))
+                        if (candidates.Current.IsEligible(ca_input))
                         {
-                            ating.Current.LastEligibleTimeStamp = ca_input.TimeStamp;
+                            candidates.Current.LastEligibleTimeStamp = ca_input.TimeStamp;
 
                             // The first eligible rule drops every bottom-level contributor from
                             // rules. Once any rule matches, the top level alone decides, and later
@@ -180,52 +178,51 @@ namespace Clarion.Framework
                                 rules.Clear();
                             }
 
-                            if (!rules.ContainsKey(ating.Current.ActionChunkID))
-                                rules.Add(ating.Current.ActionChunkID, new List<ClarionComponent>());
+                            if (!rules.ContainsKey(candidates.Current.ActionChunkID))
+                                rules.Add(candidates.Current.ActionChunkID, new List<ClarionComponent>());
 
-                            rules[ating.Current.ActionChunkID].Add(ating.Current);
+                            rules[candidates.Current.ActionChunkID].Add(candidates.Current);
 
                             // Each eligible rule scores its action either by support for this
                             // input or by utility. The measure is chosen per rule through its own
                             // SELECTION_TYPE.
                             double s = 0;
-                            if (ating.Current.Parameters.SELECTION_TYPE == ActionRule.SelectionTypes.SUPPORT)
+                            if (candidates.Current.Parameters.SELECTION_TYPE == ActionRule.SelectionTypes.SUPPORT)
                             {
-                                s = ating.Current.CalculateSupport(ca_input);
-                                Trace.WriteLineIf(World.LoggingSwitch.TraceInfo, "The following rule (in the top level of the ACS for agent " + Agent.TryGetName(aID) + ") is eligible given the sensory information perceived at time stamp " + ca_input.TimeStamp + ":\r\n" + ating.Current +
+                                s = candidates.Current.CalculateSupport(ca_input);
+                                Trace.WriteLineIf(World.LoggingSwitch.TraceInfo, "The following rule (in the top level of the ACS for agent " + Agent.TryGetName(aID) + ") is eligible given the sensory information perceived at time stamp " + ca_input.TimeStamp + ":\r\n" + candidates.Current +
                                 "\r\nThe action associated with this rule is being recommended for action selection using the rule support measure");
                             }
                             else
                             {
-                                s = ating.Current.CalculateUtility(0.35, 1);
-                                Trace.WriteLineIf(World.LoggingSwitch.TraceInfo, "The following rule (in the top level of the ACS for agent " + Agent.TryGetName(aID) + ") is eligible given the sensory information perceived at time stamp " + ca_input.TimeStamp + ":\r\n" + ating.Current +
+                                s = candidates.Current.CalculateUtility(0.35, 1);
+                                Trace.WriteLineIf(World.LoggingSwitch.TraceInfo, "The following rule (in the top level of the ACS for agent " + Agent.TryGetName(aID) + ") is eligible given the sensory information perceived at time stamp " + ca_input.TimeStamp + ":\r\n" + candidates.Current +
                                 "\r\nThe action associated with this rule is being recommended for action selection using the utility measure");
                             }
 
                             // Several rules can recommend the same action, and the action keeps
                             // the highest score among them.
-                            if (C.ContainsKey(ating.Current.ActionChunkID))
+                            if (C.ContainsKey(candidates.Current.ActionChunkID))
                             {
-                                if (s > C[ating.Current.ActionChunkID])
-                                    C[ating.Current.ActionChunkID] = s;
+                                if (s > C[candidates.Current.ActionChunkID])
+                                    C[candidates.Current.ActionChunkID] = s;
                             }
                             else
-                                C[ating.Current.ActionChunkID] = s;
+                                C[candidates.Current.ActionChunkID] = s;
                         }
                         // This runs for ineligible rules too. It only copies a score that an
                         // eligible rule has already set, so an action gets no score from a rule
                         // that did not match.
-                        if (C.ContainsKey(ating.Current.ActionChunkID))
-                            m_a[ating.Current.ActionChunkID] = C[ating.Current.ActionChunkID];
+                        if (C.ContainsKey(candidates.Current.ActionChunkID))
+                            m_a[candidates.Current.ActionChunkID] = C[candidates.Current.ActionChunkID];
                     }
                 }
                 // If no rule matched, or no rules were tried, the bottom-level recommendations
                 // become the candidates.
                 if (!match_found)
                 {
-                    foreach (var i in IDN_Recommendations)
+                    foreach (var dkvp in IDN_Recommendations)
                     {
-                        var dkvp = i;
                         m_a[dkvp.Key] = dkvp.Value;
                     }
                 }
@@ -240,9 +237,8 @@ namespace Clarion.Framework
             _pemlocker.EnterReadLock();
             if (prevEM != null)
             {
-                foreach (var i in m_a)
+                foreach (var dkvp in m_a)
                 {
-                    var dkvp = i;
                     if (dkvp.Key == prevEM.ChosenActionID)
                         BeH[dkvp.Key] = AdjustSelectionMeasure(dkvp.Value, 1);
                     else
@@ -255,9 +251,8 @@ namespace Clarion.Framework
             else
             {
                 _pemlocker.ExitReadLock();
-                foreach (var i in m_a)
+                foreach (var dkvp in m_a)
                 {
-                    var dkvp = i;
                     BeH[dkvp.Key] = m_a[dkvp.Key];
                 }
             }
@@ -283,9 +278,8 @@ namespace Clarion.Framework
             // chosen category.
             if (rand_num >= max_prob)
             {
-                foreach (var i in externalQuery)
+                foreach (var dkvp in externalQuery)
                 {
-                    var dkvp = i;
                     m_a[dkvp.Key] = dkvp.Value;
                 }
                 Trace.WriteLineIf(World.LoggingSwitch.TraceInfo, "The ACS (in agent " + Agent.TryGetName(aID) + ") has opted to select from the external action chunks for the sensory information perceived at time stamp " + ca_input.TimeStamp);
@@ -297,9 +291,8 @@ namespace Clarion.Framework
                     max_prob -= Parameters.WM_UPDATE_ACTION_PROBABILITY;
                 if (rand_num >= max_prob)
                 {
-                    foreach (var i in wmUpdateQuery)
+                    foreach (var dkvp in wmUpdateQuery)
                     {
-                        var dkvp = i;
                         m_a[dkvp.Key] = dkvp.Value;
                     }
                     Trace.WriteLineIf(World.LoggingSwitch.TraceInfo, "The ACS (in agent " + Agent.TryGetName(aID) + ") has opted to select from the working memory update action chunks for the sensory information perceived at time stamp " + ca_input.TimeStamp);
@@ -311,9 +304,8 @@ namespace Clarion.Framework
                         max_prob -= Parameters.GS_UPDATE_ACTION_PROBABILITY;
                     if (rand_num >= max_prob)
                     {
-                        foreach (var i in gsUpdateQuery)
+                        foreach (var dkvp in gsUpdateQuery)
                         {
-                            var dkvp = i;
                             m_a[dkvp.Key] = dkvp.Value;
                         }
                         Trace.WriteLineIf(World.LoggingSwitch.TraceInfo, "The ACS (in agent " + Agent.TryGetName(aID) + ") has opted to select from the goal structure update action chunks for the sensory information perceived at time stamp " + ca_input.TimeStamp);
@@ -325,9 +317,8 @@ namespace Clarion.Framework
                             max_prob -= Parameters.NACS_REASONING_ACTION_PROBABILITY;
                         if (rand_num >= max_prob)
                         {
-                            foreach (var i in nacsRequestQuery)
+                            foreach (var dkvp in nacsRequestQuery)
                             {
-                                var dkvp = i;
                                 m_a[dkvp.Key] = dkvp.Value;
                             }
                             Trace.WriteLineIf(World.LoggingSwitch.TraceInfo, "The ACS (in agent " + Agent.TryGetName(aID) + ") has opted to select from the NACS reasoning action chunks for the sensory information perceived at time stamp " + ca_input.TimeStamp);
@@ -339,9 +330,8 @@ namespace Clarion.Framework
                                 max_prob -= Parameters.NACS_RETRIEVE_ACTION_PROBABILITY;
                             if (rand_num >= max_prob)
                             {
-                                foreach (var i in nacsRetrieveQuery)
+                                foreach (var dkvp in nacsRetrieveQuery)
                                 {
-                                    var dkvp = i;
                                     m_a[dkvp.Key] = dkvp.Value;
                                 }
                                 Trace.WriteLineIf(World.LoggingSwitch.TraceInfo, "The ACS (in agent " + Agent.TryGetName(aID) + ") has opted to select from the NACS retrieve action chunks for the sensory information perceived at time stamp " + ca_input.TimeStamp);
@@ -353,9 +343,8 @@ namespace Clarion.Framework
                                     max_prob -= Parameters.PARAMETER_CHANGE_ACTION_PROBABILITY;
                                 if (rand_num >= max_prob)
                                 {
-                                    foreach (var i in pacQuery)
+                                    foreach (var dkvp in pacQuery)
                                     {
-                                        var dkvp = i;
                                         m_a[dkvp.Key] = dkvp.Value;
                                     }
                                     Trace.WriteLineIf(World.LoggingSwitch.TraceInfo, "The ACS (in agent " + Agent.TryGetName(aID) + ") has opted to select from the parameter action chunks for the sensory information perceived at time stamp " + ca_input.TimeStamp);
