@@ -89,9 +89,8 @@ namespace Clarion.Framework
             ////////////////////
             // prepare default candidates from RER rules
             var recCandidateRER = new Dictionary<Guid, double>();
-            foreach (var ruleCandidate in rers.GetCandidates(ca_input, aID))
+            foreach (var curRule in rers.GetCandidates(ca_input, aID))
             {
-                RefineableActionRule curRule = ruleCandidate;
                 if (curRule.IsEligible(ca_input))
                 {
                     // Eligible rules are stamped with the input's time stamp before scoring.
@@ -125,9 +124,8 @@ namespace Clarion.Framework
             }
             // prepare default candidates from IRL rules
             var recCandidateIRL = new Dictionary<Guid, double>();
-            foreach (var ruleCandidate in irls.GetCandidates(ca_input, aID))
+            foreach (var curRule in irls.GetCandidates(ca_input, aID))
             {
-                IRLRule curRule = ruleCandidate;
                 if (curRule.IsEligible(ca_input))
                 {
                     curRule.LastEligibleTimeStamp = ca_input.TimeStamp;
@@ -154,9 +152,8 @@ namespace Clarion.Framework
             }
             // prepare default candidates from fixed rules
             var recCandidateFR = new Dictionary<Guid, double>();
-            foreach (var ruleCandidate in frs.GetCandidates(ca_input, aID))
+            foreach (var curRule in frs.GetCandidates(ca_input, aID))
             {
-                FixedRule curRule = ruleCandidate;
                 if (curRule.IsEligible(ca_input))
                 {
                     curRule.LastEligibleTimeStamp = ca_input.TimeStamp;
