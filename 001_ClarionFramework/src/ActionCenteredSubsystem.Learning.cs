@@ -218,12 +218,8 @@ namespace Clarion.Framework
             // Deletions are applied before additions. A replaced rule therefore leaves the store
             // before its specialization goes in, and it is unsubscribed only if it was really
             // there.
-            foreach (RefineableActionRule r in del_rers)
+            foreach (RefineableActionRule del_r in del_rers)
             {
-                RefineableActionRule del_r;
-
-                del_r = r;
-
                 if (this.rers.Remove(del_r))
                 {
                     World.GetAgent(this.aID).RemovePublisherSubscriber(del_r);
@@ -231,12 +227,8 @@ namespace Clarion.Framework
                 }
             }
 
-            foreach (RefineableActionRule r in add_rers)
+            foreach (RefineableActionRule add_r in add_rers)
             {
-                RefineableActionRule add_r;
-
-                add_r = r;
-
                 this.rers.Add(add_r);
                 // Add may not place the rule in the store. Only a rule that landed there gets a
                 // time stamp and a subscription.
@@ -248,12 +240,8 @@ namespace Clarion.Framework
 
                     // The children of a newly stored rule are unsubscribed, so only the rule that
                     // now covers them receives events.
-                    foreach (Rule ac in add_r.Children)
+                    foreach (Rule c in add_r.Children)
                     {
-                        Rule c;
-
-                        c = ac;
-
                         World.GetAgent(this.aID).RemovePublisherSubscriber(c);
                     }
 
@@ -266,12 +254,8 @@ namespace Clarion.Framework
             HashSet<RefineableActionRule> new_variations;
 
             new_variations = new HashSet<RefineableActionRule>();
-            foreach (RefineableActionRule r in del_rers)
+            foreach (RefineableActionRule del_r in del_rers)
             {
-                RefineableActionRule del_r;
-
-                del_r = r;
-
                 foreach (Rule c in del_r.Children)
                 {
                     RefineableActionRule new_variation;
@@ -283,12 +267,8 @@ namespace Clarion.Framework
                 }
             }
 
-            foreach (RefineableActionRule nv in new_variations)
+            foreach (RefineableActionRule nvr in new_variations)
             {
-                RefineableActionRule nvr;
-
-                nvr = nv;
-
                 // The child is detached from the store's Children before being re-added as a rule
                 // of its own. This keeps it from being held in both places.
                 this.rers.Children.Remove(nvr);
@@ -306,12 +286,8 @@ namespace Clarion.Framework
 
             // This is the IRL counterpart of the rule deletion, addition and child promotion
             // above, in the same order.
-            foreach (IRLRule r in del_irls)
+            foreach (IRLRule del_r in del_irls)
             {
-                IRLRule del_r;
-
-                del_r = r;
-
                 if (this.irls.Remove(del_r))
                 {
                     World.GetAgent(this.aID).RemovePublisherSubscriber(del_r);
@@ -319,12 +295,8 @@ namespace Clarion.Framework
                 }
             }
 
-            foreach (IRLRule r in add_irls)
+            foreach (IRLRule add_r in add_irls)
             {
-                IRLRule add_r;
-
-                add_r = r;
-
                 this.irls.Add(add_r);
                 if (add_r.InRuleStore)
                 {
@@ -332,12 +304,8 @@ namespace Clarion.Framework
 
                     World.GetAgent(this.aID).InitializePublisherSubscriber(add_r);
 
-                    foreach (Rule ac in add_r.Children)
+                    foreach (Rule c in add_r.Children)
                     {
-                        Rule c;
-
-                        c = ac;
-
                         World.GetAgent(this.aID).RemovePublisherSubscriber(c);
                     }
 
@@ -348,12 +316,8 @@ namespace Clarion.Framework
             HashSet<IRLRule> new_irl_variations;
 
             new_irl_variations = new HashSet<IRLRule>();
-            foreach (IRLRule r in del_irls)
+            foreach (IRLRule del_r in del_irls)
             {
-                IRLRule del_r;
-
-                del_r = r;
-
                 foreach (Rule c in del_r.Children)
                 {
                     IRLRule new_variation;
@@ -365,12 +329,8 @@ namespace Clarion.Framework
                 }
             }
 
-            foreach (IRLRule nv in new_irl_variations)
+            foreach (IRLRule nvr in new_irl_variations)
             {
-                IRLRule nvr;
-
-                nvr = nv;
-
                 this.irls.Children.Remove(nvr);
                 this.irls.Add(nvr);
 
@@ -457,9 +417,8 @@ namespace Clarion.Framework
 
             // Extracted rules are added last, after refinement. Rules created this round are
             // therefore never refined in the same round.
-            foreach (RefineableActionRule r in extracted_rer_rules)
+            foreach (RefineableActionRule add_r in extracted_rer_rules)
             {
-                RefineableActionRule add_r = r;
                 this.rers.Add(add_r);
                 if (add_r.InRuleStore)
                 {
@@ -501,12 +460,8 @@ namespace Clarion.Framework
 
                     World.GetAgent(this.aID).InitializePublisherSubscriber(add_r);
 
-                    foreach (Rule ac in add_r.Children)
+                    foreach (Rule c in add_r.Children)
                     {
-                        Rule c;
-
-                        c = ac;
-
                         World.GetAgent(this.aID).RemovePublisherSubscriber(c);
                     }
 
