@@ -605,9 +605,9 @@ namespace Clarion.Framework
 
         /// <summary>
         /// The time the choice made for this input took: the top level's decision time when rules
-        /// made it, the bottom level's otherwise. With flag set it is forgotten afterwards.
+        /// made it, the bottom level's otherwise. With forget set it is forgotten afterwards.
         /// </summary>
-        internal long GetDecisionTime(long timeStamp, bool flag)
+        internal long GetDecisionTime(long timeStamp, bool forget)
         {
             lock (decisionTimes)
             {
@@ -619,7 +619,7 @@ namespace Clarion.Framework
                         Parameters.TOP_LEVEL_DECISION_TIME : Parameters.BOTTOM_LEVEL_DECISION_TIME;
                     decisionTimes[timeStamp] = dt;
                 }
-                if (flag)
+                if (forget)
                     decisionTimes.Remove(timeStamp);
                 return dt;
             }
