@@ -50,19 +50,6 @@ namespace Clarion.Framework
         private event EventHandler<ActionPotentialUpdatedEventArgs> APModification;
         private event EventHandler<TimingHoldRequestedEventArgs> WMUpdateTimingHold;
 
-        // The channels the InvokeEvent methods raise are the events that subscribers are added to.
-        private EventHandler<ParameterChangeRequestedEventArgs> nw { get { return ParameterChangeRequest; } }
-        private EventHandler<WorkingMemoryUpdatedEventArgs> np { get { return WorkingMemoryUpdate; } }
-        private EventHandler<WorkingMemoryUpdateRequestedEventArgs> nq { get { return WorkingMemoryUpdateRequest; } }
-        private EventHandler<GoalStructureUpdateRequestedEventArgs> ns { get { return GoalStructureUpdateRequest; } }
-        private EventHandler<ReasoningRequestedEventArgs> nt { get { return NACSReasoningRequest; } }
-        private EventHandler<RetrieveRequestedEventArgs> nu { get { return NACSRetrieveRequest; } }
-        private EventHandler<ExternalActionRecommendedEventArgs> nv { get { return ExternalActionRecommend; } }
-        private EventHandler<PerceivedSensoryInformationModifiedEventArgs> nx { get { return PerceptModification; } }
-        private EventHandler<ActionPotentialUpdatedEventArgs> nz { get { return APModification; } }
-        private EventHandler<TimingHoldRequestedEventArgs> ny { get { return WMUpdateTimingHold; } }
-        private EventHandler<PublicationTimingsSpecifiedEventArgs> nr { get { return WorkingMemoryFrequencyUpdate; } }
-
         #endregion
 
         #region Construction and threads
@@ -618,9 +605,9 @@ namespace Clarion.Framework
 
         /// <summary>
         /// The time the choice made for this input took: the top level's decision time when rules
-        /// made it, the bottom level's otherwise. With flag set it is forgotten afterwards.
+        /// made it, the bottom level's otherwise. With forget set it is forgotten afterwards.
         /// </summary>
-        internal long GetDecisionTime(long timeStamp, bool flag)
+        internal long GetDecisionTime(long timeStamp, bool forget)
         {
             lock (decisionTimes)
             {
@@ -632,7 +619,7 @@ namespace Clarion.Framework
                         Parameters.TOP_LEVEL_DECISION_TIME : Parameters.BOTTOM_LEVEL_DECISION_TIME;
                     decisionTimes[timeStamp] = dt;
                 }
-                if (flag)
+                if (forget)
                     decisionTimes.Remove(timeStamp);
                 return dt;
             }
@@ -791,7 +778,7 @@ namespace Clarion.Framework
 
         public partial class ActionCenteredSubsystemParameters
         {
-            private readonly bool isG;
+            private readonly bool isGlobal;
             private ActionCenteredSubsystem acs;
             private LevelSelectionMethods lsMeth = LevelSelectionMethods.STOCHASTIC;
             private LevelSelectionOptions lsOpt = LevelSelectionOptions.FIXED;
@@ -805,7 +792,7 @@ namespace Clarion.Framework
 
             internal ActionCenteredSubsystemParameters(bool isGlobal = false)
             {
-                isG = isGlobal;
+                this.isGlobal = isGlobal;
             }
 
             /// <summary>
