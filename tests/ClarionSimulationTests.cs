@@ -117,10 +117,11 @@ namespace Tests
 
             // A jewel seen at a new position was not collected: the leaflet stays incomplete.
             Thing moved = Jewel("JewelMovedTest", 600, 300, 500);
+            int cycles = 0;
             var notCollected = new Run
             {
-                View = c => new List<Thing> { Self(35, 35), Spot(), leaflet, c == 0 ? moved : Jewel("JewelMovedTest", 610, 300, 500) }
-            }.Until(a => a.Count > 1);
+                View = c => new List<Thing> { Self(35, 35), Spot(), leaflet, (cycles = c) == 0 ? moved : Jewel("JewelMovedTest", 610, 300, 500) }
+            }.Until(a => a.Count > 1 || cycles > 100);
             Assert.DoesNotContain(notCollected, a => a.Item1 == ClarionAgentActionType.DELIVER_LEAFLET);
         }
 
